@@ -33,7 +33,7 @@ namespace BriveTro.AutoCad
 
         /// <summary>Celulele cartușului: cheia, eticheta, rândul (0..6) și
         /// marginile stânga/dreapta ale celulei.</summary>
-        private static readonly (string t, string e, int k, double x, double l)[] Celule = {
+        private static readonly (string Atrib, string Eticheta, int Rand, double X, double l)[] Celule = {
             ("elaborator", "Elaborator", 0, 0, 120),
             ("nr_inmatriculare", "Nr. înmatriculare", 0, 120, 180),
             ("beneficiar", "Beneficiar", 1, 0, 180),

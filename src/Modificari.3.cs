@@ -21,7 +21,7 @@ internal static partial class Modificari
         {
             case "strat":
             {
-                var strat = Strat(db, tr, T(p, "strat"), create: true);
+                var strat = Strat(db, tr, T(p, "strat"), trebuie: true);
                 foreach (var sp in o.Handles) Ent(db, tr, sp, OpenMode.ForWrite).Layer = strat;
                 break;
             }

@@ -205,7 +205,7 @@ internal static partial class Modificari {
             case "curente":
                 if (T(p, "strat").Length > 0)
                     db.Clayer = ((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead))[
-                        Strat(db, tr, T(p, "strat"), creeaza: true)];
+                        Strat(db, tr, T(p, "strat"), trebuie: true)];
                 if (T(p, "stil_text").Length > 0)
                     db.Textstyle = DinTabel(tr, db.TextStyleTableId, T(p, "stil_text"), "stilul de text");
                 if (T(p, "stil_cota").Length > 0) {

@@ -346,7 +346,7 @@ internal static partial class Modificari
         return l.Distinct().ToList();
     }
 
-    private static Entity Ent(Database db, Transaction tr, string handle, OpenMode mod)
+    private static Entity Ent(Database db, Transaction tr, string handle, OpenMode mod = OpenMode.ForRead)
     {
         ObjectId id;
         try
