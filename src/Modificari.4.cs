@@ -369,8 +369,8 @@ namespace BriveTro.AutoCad
                         var ent = (Entity)obj;
                         // Without an explicit `strat`, each offset inherits the source curve's
                         // layer.
-                        if (T(p, "strat").Length == 0) ent.Layer = c.Layer;
                         o.Handles.Add(Adauga(db, tr, ent, p));
+                        if (T(p, "strat").Length == 0) ent.Layer = c.Layer;
                     }
                     // Drops the source curve's handle so the operation lists only the new offsets.
                     o.Handles.RemoveAt(0);                                          // originalul rămâne

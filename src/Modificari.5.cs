@@ -210,15 +210,15 @@ namespace BriveTro.AutoCad
             var psv = PlotSettingsValidator.Current;
             try
             {
-                // întâi o foaie full bleed / borderless din lista imprimantei, apoi numele ISO full bleed în ambele orientări
+                // întâi o foaie full bleed / borderless de formatul cerut din lista imprimantei, apoi numele ISO full bleed în ambele orientări
                 string? rotatie = null;
                 try
                 {
                     psv.SetPlotConfigurationName(l, "DWG To PDF.pc3", null);
                     psv.RefreshLists(l);
                     var media = psv.GetCanonicalMediaNameList(l).Cast<string>().ToList();
-                    rotatie = media.FirstOrDefault(m => m.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0)
-                        ?? media.FirstOrDefault(m => m.IndexOf("borderless", StringComparison.OrdinalIgnoreCase) >= 0);
+                    rotatie = media.FirstOrDefault(m => m.IndexOf("full_bleed_" + format + "_", StringComparison.OrdinalIgnoreCase) >= 0)
+                        ?? media.FirstOrDefault(m => m.IndexOf("borderless", StringComparison.OrdinalIgnoreCase) >= 0 && m.IndexOf("_" + format + "_", StringComparison.OrdinalIgnoreCase) >= 0);
                 }
                 catch (AcRtEx) { }
                 // An unknown format throws here and ends in the outer catch. Example: if Formate
