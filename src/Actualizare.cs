@@ -100,7 +100,7 @@ internal static class Actualizare
                 _intrebatPentru = versiune;
             }
             Jurnal.Scrie($"actualizare: serverul ofera {versiune} (am 0.7.2)");
-            _fir?.BeginInvoke(new Action(() => Intreaba(versiune, sha, semnatura)));
+            _fir?.BeginInvoke(DispatcherPriority.Normal, new Action(() => Intreaba(versiune, sha, semnatura)));
         }
         catch (Exception e)
         {
@@ -186,7 +186,7 @@ internal static class Actualizare
     private static void Anunta(string text)
     {
         Bulina.Anunta(text);
-        _fir?.BeginInvoke(new Action(() =>
+        _fir?.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
         {
             try { AcApp.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nDaltelor-ai: {text}\n"); }
             catch { }

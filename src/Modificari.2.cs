@@ -211,7 +211,7 @@ internal static partial class Modificari {
                 else if (EAdnotare(op.Tip)) DescrieAdnotare(db, tr, op.P, op);
                 else throw new ArgumentException(
                     "operatie necunoscuta „" + op.Tip + "” (strat, strat_nou, strat_stare, text, text_nou, atribut, " +
-                    "polilinie, linie, bloc, muta, sterge, hasura, cota; planse: cartus, plansa, desen, cartus_completeaza; " +
+                    "polilinie, linie, bloc, muta, sterge, hasura, cota; planse: cartus, plansa, desen, cartus_completeaza; georef: georef; " +
                     "desen: cerc, arc, dreptunghi, paralela, copiaza, multiplica, oglindeste, roteste, scaleaza; " +
                     "setare: vezi daltelor_autocad_setari; " +
                     "schita: pereti, usa, fereastra, incapere, scara_forma, gol_placa, text_schita; " +

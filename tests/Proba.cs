@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using AutoCadGazda;
 using Xunit;
@@ -36,20 +35,9 @@ internal static class Proba
     public static string Comenzi(string fel, string json) =>
         PeFir(() => global::BriveTro.AutoCad.Comenzi.Executa(fel, json));
 
-    public static void PeFir(Action a) => PeFir<object?>(() => { a(); return null; });
+    public static void PeFir(Action a) => Gazda.PeFir(a);
 
-    public static T PeFir<T>(Func<T> f)
-    {
-        T rez = default!;
-        Exception? eroare = null;
-        Gazda.FirPrincipal().Invoke(new Action(() =>
-        {
-            try { rez = f(); }
-            catch (Exception e) { eroare = e; }
-        }));
-        if (eroare != null) ExceptionDispatchInfo.Capture(eroare).Throw();
-        return rez;
-    }
+    public static T PeFir<T>(Func<T> f) => Gazda.PeFir(f);
 
     public static string Dosar()
     {

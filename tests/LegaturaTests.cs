@@ -1,0 +1,103 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace BriveTro.AutoCad.Tests;
+
+/// <summary>Comenzile serviciului prin Executor, ca de la legătură, și stările legăturii.</summary>
+public class LegaturaTests
+{
+    [Fact]
+    public void Citire_IntoarceJsonul()
+    {
+        Proba.Desen();
+        Assert.Equal("0", JsonCititor.Text(Proba.Json(Proba.Executa("straturi", "{}")), "strat_curent"));
+    }
+
+    [Fact]
+    public void Modifica_PropunereaAcceptataInChat_SeAplicaInComanda()
+    {
+        Proba.Desen();
+        string id = JsonCititor.Text(Proba.Json(Proba.Executa("modifica",
+            "{\"operatii\":[{\"tip\":\"strat_nou\",\"nume\":\"PROBA\"}]}")), "propunere");
+        var o = Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
+        Assert.True(JsonCititor.Bool(o, "modificat"));
+        Assert.Equal("chat", JsonCititor.Text(o, "acord"));
+        Assert.Contains("\"PROBA\"", Proba.Executa("straturi", "{}"));
+    }
+
+    [Fact]
+    public void DesenPdf_PregatireaLaComenzi_LotulInComanda()
+    {
+        Proba.Desen();
+        string id = JsonCititor.Text(Proba.Json(Proba.Executa("desen_pdf",
+            "{\"pregateste\":{\"cod\":\"P1\",\"elemente\":1}}")), "propunere");
+        var o = Proba.Json(Proba.Executa("desen_pdf", "{\"cod\":\"P1\",\"propunere\":\"" + id + "\",\"lot\":1," +
+            "\"categorii\":[{\"id\":1,\"strat\":\"PDF-LINII\"}],\"operatii\":[{\"t\":\"l\",\"c\":1,\"p\":[0,0,10,10]}]}"));
+        Assert.Equal(1, JsonCititor.Intreg(o, "create"));
+    }
+
+    [Fact]
+    public void FelNecunoscut_DaEroarea()
+    {
+        Proba.Desen();
+        Assert.Contains("nu e cunoscuta", Assert.ThrowsAny<Exception>(() => Proba.Executa("xyz", "{}")).Message);
+    }
+
+    [Fact]
+    public void FaraCheie() => Stare("http://127.0.0.1:" + PortLiber(), null, "fără cheie");
+
+    [Fact]
+    public void FaraLegatura() => Stare("http://127.0.0.1:" + PortLiber(), "mx_proba_123456", "fără legătură");
+
+    [Fact]
+    public async Task CheieRefuzata_DeServiciulDeProba()
+    {
+        int port = PortLiber();
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Serviciu.exe");
+        bool mono = Type.GetType("Mono.Runtime") != null;
+        using var p = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? $"\"{exe}\" " : "") + port)
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        try
+        {
+            var pornit = p.StandardOutput.ReadLineAsync();   // prima linie: asculta
+            Assert.Same(pornit, await Task.WhenAny(pornit, Task.Delay(10_000)));
+            Stare("http://127.0.0.1:" + port, "mx_proba_123456", "refuzat cheia (401)");
+        }
+        finally { p.Kill(); }
+    }
+
+    private static int PortLiber()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>Repornește legătura cu serverul și cheia de probă date, într-o casă (HOME) fără cheie
+    /// salvată; așteaptă starea cel mult 10 s.</summary>
+    private static void Stare(string server, string? cheie, string asteptata)
+    {
+        string[] nume = { "HOME", "DALTELOR_SERVER", "DALTELOR_CHEIE_PROBA" };
+        string?[] vechi = nume.Select(Environment.GetEnvironmentVariable).ToArray();
+        string?[] noi = { Proba.Dosar(), server, cheie };
+        for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], noi[i]);
+        try
+        {
+            Legatura.Opreste(curta: true);
+            Legatura.Porneste();
+            for (var t = Stopwatch.StartNew(); !Legatura.Stare.Contains(asteptata) && t.ElapsedMilliseconds < 10_000;)
+                Thread.Sleep(50);
+            Assert.Contains(asteptata, Legatura.Stare);
+        }
+        finally
+        {
+            Legatura.Opreste(curta: true);
+            for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], vechi[i]);
+        }
+    }
+}
