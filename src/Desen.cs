@@ -646,6 +646,7 @@ internal static class Desen
         }
 
         // The implied selection is replaced, with an empty array too, before zooming.
+        ids = ids.Distinct().ToList();
         doc.Editor.SetImpliedSelection(ids.ToArray());
         bool zoomat = false;
         // The zoom happens only with a non-empty result and only while model space is active.

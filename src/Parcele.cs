@@ -19,7 +19,7 @@ namespace BriveTro.AutoCad;
 /// </summary>
 internal static class Parcele
 {
-    static readonly string[] PrefixeNumar = { "CADASTRAL", "NUMARUL", "NUMAR", "TOPO", "TOP", "CAD", "NR", "IE", "CF" };
+    static readonly string[] PrefixeNumar = { "CADASTRAL", "NUMARUL", "NUMAR", "TOPO", "TOP", "CAD", "NR", "IE", "CF", "C.F" };
     static readonly char[] SeparatoriText = { ' ', ',', ';', '(', ')', ':', '\n', '\r', '\t' };
     static readonly HashSet<string> PrefixeUat = new HashSet<string> { "MUNICIPIUL", "MUN", "ORASUL", "ORAS", "OR", "COMUNA", "COM", "JUDETUL", "JUD" };
 
