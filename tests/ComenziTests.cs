@@ -60,7 +60,7 @@ public class ComenziTests
     public void Parcela_GasesteNumarulCuAria_FaraNumarEroare()
     {
         Proba.Desen();
-        var h = ModificariTests.Aplica("""
+        var h = Proba.Aplica("""
             [{"tip":"strat_nou","nume":"IMOBILE"},
              {"tip":"polilinie","puncte":[[0,0],[100,0],[100,100],[0,100]],"strat":"IMOBILE"},
              {"tip":"polilinie","puncte":[[200,0],[300,0],[300,50],[200,50]],"strat":"IMOBILE"},
@@ -82,7 +82,7 @@ public class ComenziTests
     public void Parcela_StratulPreferatCladirileSiIndexulRefacut()
     {
         Proba.Desen();
-        ModificariTests.Aplica("""
+        Proba.Aplica("""
             [{"tip":"strat_nou","nume":"IMOBILE"},{"tip":"strat_nou","nume":"GARD"},{"tip":"strat_nou","nume":"CONSTRUCTII"},
              {"tip":"polilinie","puncte":[[0,0],[100,0],[100,100],[0,100]],"strat":"IMOBILE"},
              {"tip":"polilinie","puncte":[[10,10],[90,10],[90,90],[10,90]],"strat":"GARD"},
@@ -96,7 +96,7 @@ public class ComenziTests
         Assert.Equal("88", O(Assert.Single(L(r, "fara_parcela")), "eticheta")["text"]);
         Assert.StartsWith("numarul e in desen, dar nu e in niciun contur", (string)r["motiv"]!);
         Assert.Equal(true, O(r, "index")["din_cache"]);
-        ModificariTests.Aplica("""[{"tip":"polilinie","puncte":[[450,450],[550,450],[550,550],[450,550]],"strat":"GARD"}]""");
+        Proba.Aplica("""[{"tip":"polilinie","puncte":[[450,450],[550,450],[550,550],[450,550]],"strat":"GARD"}]""");
         r = R("parcela", """{"numar":"88","arata":false}""");
         Assert.Equal(false, O(r, "index")["din_cache"]);
         Assert.Equal("GARD", Assert.Single(L(r, "gasite"))["strat"]);
@@ -106,7 +106,7 @@ public class ComenziTests
     public void Parcela_NumarulCuCFPrescurtat_SeCautaFaraPrefix()
     {
         Proba.Desen();
-        ModificariTests.Aplica("""
+        Proba.Aplica("""
             [{"tip":"polilinie","puncte":[[0,0],[100,0],[100,100],[0,100]]},
              {"tip":"text_nou","text":"C.F. NR. 373152","x":50,"y":50,"inaltime":2}]
             """);

@@ -19,7 +19,7 @@ public class DesenPdfTests
     public void Sterge_DupaUnLot_StergeRefacereaSiStraturileEi_CelBlocatRamane()
     {
         Proba.Desen();
-        ModificariTests.Aplica("""
+        Proba.Aplica("""
             [{"tip":"strat_nou","nume":"DALTELOR-PDF S1 rest"},{"tip":"strat_nou","nume":"ALTUL"},
              {"tip":"linie","x1":0,"y1":0,"x2":5,"y2":5,"strat":"DALTELOR-PDF S1 rest"},
              {"tip":"linie","x1":0,"y1":0,"x2":5,"y2":5,"strat":"ALTUL"}]
@@ -31,7 +31,7 @@ public class DesenPdfTests
                         {"t":"o","c":1,"p":[5,5,2]},{"t":"x","c":2,"p":[1,1],"s":"NOTA"},{"t":"l","c":3,"p":[0,0,1,1]}]}
             """);
         Assert.Equal(5.0, r["create"]);
-        ModificariTests.Aplica("""[{"tip":"strat_stare","nume":"PDF BLOCAT","blocat":true}]""");
+        Proba.Aplica("""[{"tip":"strat_stare","nume":"PDF BLOCAT","blocat":true}]""");
         r = Pdf("""{"sterge":"S1"}""");
         Assert.Equal(5.0, r["sterse"]);              // 4 ale refacerii + linia de pe „DALTELOR-PDF S1 rest”
         Assert.Equal(3.0, r["straturi_sterse"]);

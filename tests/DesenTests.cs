@@ -25,12 +25,6 @@ public class DesenTests
 
     static object[] Nr(params double[] v) => v.Cast<object>().ToArray();
 
-    internal static void Aplica(string operatii)
-    {
-        string id = JsonCititor.Text(R("modifica", "{\"operatii\":" + operatii + "}"), "propunere");
-        Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}");
-    }
-
     [Fact]
     public void Context_DesenulDeschisLayoutulSiDesenulGol()
     {
@@ -55,7 +49,7 @@ public class DesenTests
         // stratul 0 are cele două viewporturi din „Plansa 1”
         Assert.Equal("0:7:2 A:1:5 B:5:5", C(R("straturi"), "straturi", "nume", "culoare", "entitati"));
         Proba.Desen();
-        Aplica("""[{"tip":"setare","sectiune":"straturi","actiune":"creeaza","nume":"RGB","culoare":"#FF8000"}]""");
+        Proba.Aplica("""[{"tip":"setare","sectiune":"straturi","actiune":"creeaza","nume":"RGB","culoare":"#FF8000"}]""");
         Assert.Equal("0:7:- RGB:-:255,128,0", C(R("straturi"), "straturi", "nume", "culoare", "culoare_rgb"));
     }
 
@@ -187,7 +181,7 @@ public class DesenTests
     public void PoliliniaInchisaPrinCapete_SiStratulLiniilor()
     {
         Proba.Desen();
-        Aplica("""
+        Proba.Aplica("""
             [{"tip":"strat_nou","nume":"A-PERETI"},
              {"tip":"polilinie","puncte":[[0,0],[10,0],[10,10],[0,0]],"inchisa":false,"strat":"A-PERETI"},
              {"tip":"polilinie","puncte":[[0,0],[20,0],[30,5]],"inchisa":false}]
@@ -204,7 +198,7 @@ public class DesenTests
     public void TexteToate_CeluleIndicatiiCautaSiMax()
     {
         Proba.Desen();
-        Aplica("""
+        Proba.Aplica("""
             [{"tip":"tabel","x":100,"y":100,"randuri":[["Nr","Nume"],["1","Usa"]],"titlu":"Tablou"},
              {"tip":"mleader","text":"Nota A","x":50,"y":50,"sageti":[[40,40],[60,40]]},
              {"tip":"text_nou","text":"Camera","x":5,"y":5,"inaltime":2}]

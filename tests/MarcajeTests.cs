@@ -42,7 +42,7 @@ public class MarcajeTests
         var r = R("selecteaza", """{"criteriu":{"tip":"cerc","strat":"X"}}""");
         Assert.Equal("0 False A,B", r["selectate"] + " " + r["zoom"] + " " + string.Join(",", (List<object?>)r["straturi_in_desen"]!));
         Assert.Equal(0d, R("context")["selectie"]);
-        Aplica("""[{"tip":"sterge","handle":"40"}]""");
+        Proba.Aplica("""[{"tip":"sterge","handle":"40"}]""");
         r = R("selecteaza", """{"handles":["ZZ","999","40","41"]}""");
         Assert.Equal("1 ZZ,999,40", r["selectate"] + " " + string.Join(",", (List<object?>)r["negasite"]!));
         Assert.False(r.ContainsKey("pe_tip"));

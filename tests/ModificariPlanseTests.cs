@@ -6,13 +6,6 @@ namespace BriveTro.AutoCad.Tests;
 /// <summary>modifica: planșele, copiile și transformările, georeferința (Modificari.11.cs).</summary>
 public class ModificariPlanseTests
 {
-    /// <summary>Propune lista, apoi o aplică cu acordul din chat, cum o face executorul.</summary>
-    static Dictionary<string, object?> Aplica(string operatii)
-    {
-        string id = JsonCititor.Text(Proba.Json(Proba.Comenzi("modifica", "{\"operatii\":" + operatii + "}")), "propunere");
-        return Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
-    }
-
     static List<object?> L(object? o, string k) => (List<object?>)((Dictionary<string, object?>)o!)[k]!;
     static Dictionary<string, object?> O(object? o, string k) => (Dictionary<string, object?>)((Dictionary<string, object?>)o!)[k]!;
     static List<string> Handles(Dictionary<string, object?> r, int i) => L(L(r, "schimbari")[i], "handles").Cast<string>().ToList();
@@ -21,7 +14,7 @@ public class ModificariPlanseTests
     public void PlansaDesenSiCartusulSeCitescInPlanseDetalii()
     {
         Proba.Desen();
-        Aplica("""
+        Proba.Aplica("""
             [{"tip":"plansa","nume":"P1","format":"A3","titlu":"Plan parter","numar":"A01"},
              {"tip":"desen","plansa":"P1","scara":50,"fereastra":[[0,0],[10000,5000]]},
              {"tip":"cartus_completeaza","plansa":"P1","valori":{"Beneficiar":"Ion Pop"}}]
@@ -42,8 +35,8 @@ public class ModificariPlanseTests
     public void CopiazaMultiplicaRotesteCuSiFaraCopie()
     {
         Proba.Desen();
-        string h = Handles(Aplica("""[{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
-        var r = Aplica($$"""
+        string h = Handles(Proba.Aplica("""[{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
+        var r = Proba.Aplica($$"""
             [{"tip":"copiaza","handle":"{{h}}","dy":20},
              {"tip":"multiplica","handle":"{{h}}","numar":2,"dx":100},
              {"tip":"roteste","handle":"{{h}}","unghi":180,"x":0,"y":0,"copie":true},
@@ -67,7 +60,7 @@ public class ModificariPlanseTests
     public void GeorefSeteazaCeRaporteazaContext()
     {
         Proba.Desen();
-        Aplica("""[{"tip":"georef","cod":"STEREO70"}]""");
+        Proba.Aplica("""[{"tip":"georef","cod":"STEREO70"}]""");
         Assert.Equal("STEREO70", Proba.Json(Proba.Comenzi("context", "{}"))["cgeocs"]);
     }
 

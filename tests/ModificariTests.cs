@@ -13,8 +13,6 @@ public class ModificariTests
     internal static Dictionary<string, object?> Accepta(string id) =>
         Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
 
-    internal static Dictionary<string, object?> Aplica(string operatii) => Accepta(Propune(operatii));
-
     /// <summary>Handle-urile schimbării i.</summary>
     internal static List<string> H(Dictionary<string, object?> r, int i) => ((List<object?>)L(r, "schimbari")[i]["handles"]!).Cast<string>().ToList();
 
@@ -32,9 +30,9 @@ public class ModificariTests
     public void Straturi_NouStareSiMutarePeStrat()
     {
         Proba.Desen();
-        string h = H(Aplica("""[{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
+        string h = H(Proba.Aplica("""[{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
         // the layer made earlier in the same list, named in other case; handle in lower case
-        Aplica($$"""
+        Proba.Aplica($$"""
             [{"tip":"strat_nou","nume":"ZID","culoare":300},
              {"tip":"strat","handle":"{{h.ToLowerInvariant()}}","strat":"zid"},
              {"tip":"strat_stare","nume":"ZID","pornit":false,"blocat":true}]
@@ -46,7 +44,7 @@ public class ModificariTests
     public void Texte_TextAtributTextNouSiMText()
     {
         Deschide();
-        var r = Aplica("""
+        var r = Proba.Aplica("""
             [{"tip":"text","handle":"46","text":"CAMERA 2"},
              {"tip":"text","handle":"47","text":"a{b}\\c"},
              {"tip":"atribut","handle":"48","eticheta":"numar","valoare":"U2"},
@@ -66,7 +64,7 @@ public class ModificariTests
     public void Curbe_PoliliniiLiniiCercArcDreptunghiCotaParalelaHasura()
     {
         Proba.Desen();
-        var r = Aplica("""
+        var r = Proba.Aplica("""
             [{"tip":"polilinie","puncte":[[0,0],[10,0],[10,10]],"inchisa":false},
              {"tip":"linie","x1":0,"y1":20,"x2":"30","y2":20},
              {"tip":"cerc","x":50,"y":50,"raza":5},
@@ -75,7 +73,7 @@ public class ModificariTests
              {"tip":"cota","x1":0,"y1":0,"x2":30,"y2":40}]
             """);
         string drept = H(r, 4)[0];
-        var r2 = Aplica($$"""
+        var r2 = Proba.Aplica($$"""
             [{"tip":"paralela","handle":"{{H(r, 1)[0]}}","distanta":5,"parte":"stanga"},
              {"tip":"hasura","handle":"{{drept}}"}]
             """);
@@ -91,7 +89,7 @@ public class ModificariTests
     public void Blocuri_InsereazaMutaSiSterge()
     {
         Deschide();
-        var r = Aplica("""
+        var r = Proba.Aplica("""
             [{"tip":"bloc","nume":"USA","x":100,"y":200,"rotatie_grade":90,"atribute":{"numar":"U3"},"strat":"B"},
              {"tip":"muta","handle":"48","dx":10,"rotire_grade":90,"centru_x":3000,"centru_y":0},
              {"tip":"sterge","handles":["44","45"]}]
@@ -108,7 +106,7 @@ public class ModificariTests
     public void Schita_PeretiUsaFereastraIncapereScaraGolText()
     {
         Proba.Desen();   // mm: 1 m = 1000
-        Aplica("""
+        Proba.Aplica("""
             [{"tip":"pereti","puncte":[[0,0],[4,0],[4,3],[0,3]]},
              {"tip":"usa","punct":[2,0]},
              {"tip":"fereastra","punct":[4,1.5]},
@@ -127,7 +125,7 @@ public class ModificariTests
     public void Adnotari_LantCoteCotaNivelMLeaderTabel()
     {
         Proba.Desen();
-        Aplica("""
+        Proba.Aplica("""
             [{"tip":"lant_cote","puncte":[[0,0],[30,0],[30,40]]},
              {"tip":"cota_nivel","x":0,"y":50,"valoare":-0.5},
              {"tip":"mleader","text":"Beton","x":60,"y":60,"sageti":[[50,50],[55,40]]},
@@ -143,8 +141,8 @@ public class ModificariTests
     public void OglindesteCuCopie_ScaleazaPeLoc()
     {
         Proba.Desen();
-        string h = H(Aplica("""[{"tip":"linie","x1":1,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
-        var r = Aplica($$"""
+        string h = H(Proba.Aplica("""[{"tip":"linie","x1":1,"y1":0,"x2":10,"y2":0}]"""), 0)[0];
+        var r = Proba.Aplica($$"""
             [{"tip":"oglindeste","handle":"{{h}}","axa":[[0,0],[0,1]],"copie":true},
              {"tip":"scaleaza","handle":"{{h}}","factor":2,"centru":[[0,0]]}]
             """);
@@ -190,11 +188,11 @@ public class ModificariTests
     public void Aplicarea_CarePicaSauAtingeUnStratBlocat_NuFaceNimic()
     {
         Proba.Desen();
-        string h = H(Aplica("""[{"tip":"strat_nou","nume":"L"},{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0,"strat":"L"}]"""), 1)[0];
+        string h = H(Proba.Aplica("""[{"tip":"strat_nou","nume":"L"},{"tip":"linie","x1":0,"y1":0,"x2":10,"y2":0,"strat":"L"}]"""), 1)[0];
         // valid when proposed; the line is gone when muta reaches it
         string id = Propune($$"""[{"tip":"linie","x1":5,"y1":5,"x2":6,"y2":6},{"tip":"sterge","handle":"{{h}}"},{"tip":"muta","handle":"{{h}}","dx":1}]""");
         Assert.StartsWith("nu s-a facut nimic (o operatie a picat", Eroare(() => Accepta(id)));
-        Aplica("""[{"tip":"strat_stare","nume":"L","blocat":true}]""");
+        Proba.Aplica("""[{"tip":"strat_stare","nume":"L","blocat":true}]""");
         id = Propune($$"""[{"tip":"linie","x1":5,"y1":5,"x2":6,"y2":6},{"tip":"muta","handle":"{{h}}","dy":3}]""");
         Assert.Contains("strat BLOCAT", Eroare(() => Accepta(id)));
         Assert.Equal("linie 0 0 10 0", Assert.Single(Linii()).Value);

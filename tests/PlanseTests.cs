@@ -23,7 +23,7 @@ public class PlanseTests
     public void Pdf_UnFisierPePlansaCeruta_PeHartiaEi_SiModelulPeA3()
     {
         Proba.Desen();
-        ModificariTests.Aplica("""[{"tip":"plansa","nume":"P1","format":"A2"},{"tip":"linie","x1":0,"y1":0,"x2":100,"y2":50}]""");
+        Proba.Aplica("""[{"tip":"plansa","nume":"P1","format":"A2"},{"tip":"linie","x1":0,"y1":0,"x2":100,"y2":50}]""");
         var r = Proba.Json(Proba.Executa("ia_planse", """{"planse":["p1","Nu"]}"""));
         var f = Assert.Single(Fisiere(r));
         Assert.Equal("P1", f["nume"]);
@@ -42,7 +42,7 @@ public class PlanseTests
     public void DxfSiDwg_SeRedeschidCuEntitatileDesenului()
     {
         Proba.Desen();
-        ModificariTests.Aplica("""[{"tip":"linie","x1":1,"y1":2,"x2":30,"y2":40},{"tip":"text_nou","text":"CAMERA","x":5,"y":5,"inaltime":2}]""");
+        Proba.Aplica("""[{"tip":"linie","x1":1,"y1":2,"x2":30,"y2":40},{"tip":"text_nou","text":"CAMERA","x":5,"y":5,"inaltime":2}]""");
         foreach (var fmt in new[] { "DXF", "dwg" })
         {
             string cale = (string)Assert.Single(Fisiere(Proba.Json(Proba.Executa("ia_planse", "{\"format\":\"" + fmt + "\"}"))))["cale"]!;

@@ -35,6 +35,13 @@ internal static class Proba
     public static string Comenzi(string fel, string json) =>
         PeFir(() => global::BriveTro.AutoCad.Comenzi.Executa(fel, json));
 
+    /// <summary>Propune lista de operatii, apoi o aplica cu acordul din chat, cum o face executorul.</summary>
+    public static Dictionary<string, object?> Aplica(string operatii)
+    {
+        string id = JsonCititor.Text(Json(Comenzi("modifica", "{\"operatii\":" + operatii + "}")), "propunere");
+        return Json(Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
+    }
+
     public static void PeFir(Action a) => Gazda.PeFir(a);
 
     public static T PeFir<T>(Func<T> f) => Gazda.PeFir(f);

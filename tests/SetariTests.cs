@@ -17,11 +17,7 @@ public class SetariTests
     static string Lista(string[] ops) => "{\"operatii\":[" + string.Join(",", ops).Replace('\'', '"') + "]}";
 
     /// <summary>Propune lista, apoi o aplică cu acordul din chat.</summary>
-    static D Aplica(params string[] ops)
-    {
-        string id = JsonCititor.Text(Proba.Json(Proba.Comenzi("modifica", Lista(ops))), "propunere");
-        return Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
-    }
+    static D Aplica(params string[] ops) => Proba.Aplica("[" + string.Join(",", ops).Replace('\'', '"') + "]");
 
     static string Eroare(string fel, string json) => Assert.ThrowsAny<Exception>(() => Proba.Comenzi(fel, json)).Message;
     static string Refuzat(params string[] ops) => Eroare("modifica", Lista(ops));
