@@ -9,7 +9,7 @@ namespace BriveTro.AutoCad.Tests;
 /// <summary>Citirile desenului (Desen.cs, PlanseDetalii.cs) pe proba.dxf și pe entități făcute cu modifica.</summary>
 public class DesenTests
 {
-    static string Sursa([CallerFilePath] string f = "") => Path.Combine(Path.GetDirectoryName(f)!, "..", "stubs", "AutoCad", "proba.dxf");
+    internal static string Sursa([CallerFilePath] string f = "") => Path.Combine(Path.GetDirectoryName(f)!, "..", "stubs", "AutoCad", "proba.dxf");
 
     /// <summary>Deschide proba.dxf (sau alt fișier) ca desen activ.</summary>
     internal static void Deschide(string? cale = null) => Proba.PeFir(() => { AcApp.DocumentManager.Open(cale ?? Sursa()); });

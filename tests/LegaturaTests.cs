@@ -50,7 +50,16 @@ public class LegaturaTests
     public void FaraCheie() => Stare("http://127.0.0.1:" + PortLiber(), null, "fără cheie");
 
     [Fact]
-    public void FaraLegatura() => Stare("http://127.0.0.1:" + PortLiber(), "mx_proba_123456", "fără legătură");
+    public void FaraLegatura()
+    {
+        Stare("http://127.0.0.1:" + PortLiber(), "mx_proba_123456", "fără legătură");
+        CuMediu("http://127.0.0.1:" + PortLiber(), "mx_proba_123456", () =>
+        {
+            var r = Legatura.CereCuCheia("POST", "/archicad/jeton-asistent", "{}", 10_000);
+            Assert.Equal(0, r.Cod);
+            Assert.Equal("", r.Corp);
+        });
+    }
 
     [Fact]
     public async Task CheieRefuzata_DeServiciulDeProba()
@@ -65,6 +74,15 @@ public class LegaturaTests
             var pornit = p.StandardOutput.ReadLineAsync();   // prima linie: asculta
             Assert.Same(pornit, await Task.WhenAny(pornit, Task.Delay(10_000)));
             Stare("http://127.0.0.1:" + port, "mx_proba_123456", "refuzat cheia (401)");
+            // cererile paletei și ale actualizării: codul HTTP și corpul refuzului; fără cheie -1
+            CuMediu("http://127.0.0.1:" + port, "mx_proba_123456", () =>
+            {
+                var r = Legatura.CereCuCheia("POST", "/archicad/jeton-asistent", "{}", 10_000);
+                Assert.Equal(401, r.Cod);
+                Assert.Equal("cheie", JsonCititor.Text(Proba.Json(r.Corp), "eroare"));
+                Assert.Null(Legatura.DescarcaCuCheia("/archicad/actualizare", 10_000));
+            });
+            CuMediu("http://127.0.0.1:" + port, null, () => Assert.Equal(-1, Legatura.CereCuCheia("POST", "/archicad/jeton-asistent", "{}", 10_000).Cod));
         }
         finally { p.Kill(); }
     }
@@ -80,12 +98,8 @@ public class LegaturaTests
 
     /// <summary>Repornește legătura cu serverul și cheia de probă date, într-o casă (HOME) fără cheie
     /// salvată; așteaptă starea cel mult 10 s.</summary>
-    private static void Stare(string server, string? cheie, string asteptata)
+    private static void Stare(string server, string? cheie, string asteptata) => CuMediu(server, cheie, () =>
     {
-        string[] nume = { "HOME", "DALTELOR_SERVER", "DALTELOR_CHEIE_PROBA" };
-        string?[] vechi = nume.Select(Environment.GetEnvironmentVariable).ToArray();
-        string?[] noi = { Proba.Dosar(), server, cheie };
-        for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], noi[i]);
         try
         {
             Legatura.Opreste(curta: true);
@@ -94,9 +108,19 @@ public class LegaturaTests
                 Thread.Sleep(50);
             Assert.Contains(asteptata, Legatura.Stare);
         }
+        finally { Legatura.Opreste(curta: true); }
+    });
+
+    /// <summary>Rulează cu serverul și cheia de probă date, într-o casă (HOME) fără cheie salvată.</summary>
+    private static void CuMediu(string server, string? cheie, Action a)
+    {
+        string[] nume = { "HOME", "DALTELOR_SERVER", "DALTELOR_CHEIE_PROBA" };
+        string?[] vechi = nume.Select(Environment.GetEnvironmentVariable).ToArray();
+        string?[] noi = { Proba.Dosar(), server, cheie };
+        for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], noi[i]);
+        try { a(); }
         finally
         {
-            Legatura.Opreste(curta: true);
             for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], vechi[i]);
         }
     }
