@@ -9,7 +9,8 @@ namespace BriveTro.AutoCad;
 /// <summary>
 /// Legătura cu serviciul Brivetro, pe un fir de fundal (AutoCAD nu așteaptă): salutul cu cheia
 /// de licență (serviciul o acceptă sau o refuză), apoi comenzile serviciului
-/// {id, fel, parametri (text JSON)}, rulate prin Executor, cu rezultatul trimis înapoi.
+/// {id, fel, parametri (text JSON)}, rulate prin Executor, cu rezultatul trimis înapoi; șabloanele
+/// .dwt urcă în cont după sablon_urca și coboară din el înainte de _sablon_deschide.
 /// </summary>
 internal static class Legatura
 {
@@ -163,8 +164,16 @@ internal static class Legatura
             if (r.Cod == 204) continue;   // nicio comandă cât a ținut cererea
             if (r.Cod != 200) return r;
             var c = JsonCititor.Obiect(Encoding.UTF8.GetString(r.Date));
+            string fel = JsonCititor.Text(c, "fel"), parametri = JsonCititor.Text(c, "parametri");
             string? rezultat = null, eroare = null;
-            try { rezultat = await Executor.Ruleaza(JsonCititor.Text(c, "fel"), JsonCititor.Text(c, "parametri")); }
+            try
+            {
+                // coborârea: șablonul din cont ajunge întâi într-un fișier temporar
+                if (fel == "_sablon_deschide") parametri = await Coboara(parametri, ct);
+                rezultat = await Executor.Ruleaza(fel, parametri);
+                // urcarea: cu acordul omului, fișierul .dwt pleacă în cont
+                if (fel == "sablon_urca") rezultat = await Urca(sesiune, rezultat, parametri, ct);
+            }
             catch (Exception e) { eroare = e.Message; }
             var w = Cu(sesiune).Text("id", JsonCititor.Text(c, "id"));
             if (rezultat != null) w.Cheie("rezultat").Brut(rezultat); else w.Text("eroare", eroare);
@@ -172,8 +181,33 @@ internal static class Legatura
         }
     }
 
+    /// <summary>Descarcă șablonul de la `descarca` (o cale a serviciului) pentru _sablon_deschide, ca `temp`.</summary>
+    private static async Task<string> Coboara(string parametri, CancellationToken ct)
+    {
+        var p = JsonCititor.Obiect(parametri);
+        var (cod, date) = await Trimite("GET", JsonCititor.Text(p, "descarca"), null, 180_000, ct);
+        if (cod != 200 || date.Length == 0) throw new InvalidOperationException($"sablonul nu s-a descarcat (răspuns {cod})");
+        string temp = Path.Combine(Path.GetTempPath(), "BriveTro-sablon-" + Guid.NewGuid().ToString("N") + ".dwt");
+        File.WriteAllBytes(temp, date);
+        return new JsonScriitor().Obiect().Text("temp", temp).Text("nume", JsonCititor.Text(p, "nume")).GataObiect().ToString();
+    }
+
+    /// <summary>Cu `de_trimis` (omul a zis da), fișierul .dwt pleacă în cont; altfel răspunsul rămâne.</summary>
+    private static async Task<string> Urca(string sesiune, string rezultat, string parametri, CancellationToken ct)
+    {
+        var r = JsonCititor.Obiect(rezultat);
+        if (JsonCititor.Bool(r, "de_trimis") != true) return rezultat;
+        string nume = JsonCititor.Text(r, "nume_fisier");
+        byte[] date = SablonDwt.Citeste(JsonCititor.Text(r, "cale"));
+        var (cod, _) = await Trimite("POST", "/archicad/sablon?sesiune=" + Uri.EscapeDataString(sesiune) + "&nume=" +
+            Uri.EscapeDataString(nume) + "&eticheta=" + Uri.EscapeDataString(JsonCititor.Text(JsonCititor.Obiect(parametri), "nume")),
+            date, 600_000, ct);
+        if (cod != 200) throw new InvalidOperationException($"serviciul n-a primit sablonul (răspuns {cod})");
+        return new JsonScriitor().Obiect().Bool("trimis", true).Text("nume_fisier", nume).Intreg("octeti", date.Length).GataObiect().ToString();
+    }
+
     /// <summary>Cererea cu cheia în antet. Cod -1: nu e cheie; 0: fără legătură ori prea lent.</summary>
-    private static async Task<(int Cod, byte[] Date)> Trimite(string metoda, string cale, string? corp, int ms,
+    private static async Task<(int Cod, byte[] Date)> Trimite(string metoda, string cale, object? corp, int ms,
         CancellationToken ct = default)
     {
         string cheie = Cheie.Citeste();
@@ -184,7 +218,8 @@ internal static class Legatura
             cts.CancelAfter(ms);
             using var cerere = new HttpRequestMessage(new HttpMethod(metoda), Adresa + cale);
             cerere.Headers.Authorization = new AuthenticationHeaderValue("Bearer", cheie);
-            if (corp != null) cerere.Content = new StringContent(corp, Encoding.UTF8, "application/json");
+            if (corp is string json) cerere.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            else if (corp is byte[] octeti) cerere.Content = new ByteArrayContent(octeti);
             using var r = await Http.SendAsync(cerere, cts.Token).ConfigureAwait(false);
             return ((int)r.StatusCode, await r.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
         }
