@@ -33,8 +33,13 @@ public static class Gazda
                 // Forms is in use: its first control replaces the synchronization context).
                 new DispatcherTimer(TimeSpan.FromMilliseconds(50), DispatcherPriority.Background, (_, _) =>
                 {
-                    if (SynchronizationContext.Current is not Context || System.Windows.Forms.Application.OpenForms.Count > 0)
-                        System.Windows.Forms.Application.DoEvents();
+                    // an exception from a window's handler is reported; the pump goes on
+                    try
+                    {
+                        if (SynchronizationContext.Current is not Context || System.Windows.Forms.Application.OpenForms.Count > 0)
+                            System.Windows.Forms.Application.DoEvents();
+                    }
+                    catch (System.Exception e) { Raporteaza(e); }
                 }, fir).Start();
                 gata.Set();
                 // An exception from work the add-in posted is reported, as AutoCAD does, and the loop goes on
