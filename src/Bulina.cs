@@ -98,7 +98,7 @@ internal static class Bulina
     /// surfaces at the call, inside Aseaza's try.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static double? LingaPaleta() => Paleta.Vizibila ? Paleta.StingaPeEcran : null;
+    private static double? LingaPaleta() => Paleta.StingaPeEcran;
 
     /// <summary>Fereastră fără chenar, deasupra tuturor, care nu ia focusul lui AutoCAD.</summary>
     private sealed class Fereastra : Form

@@ -9,28 +9,25 @@ namespace BriveTro.AutoCad;
 /// </summary>
 internal static class Executor
 {
-    private static Dispatcher? _fir;
-    private static volatile bool _oprit;
+    /// <summary>null cât timp add-in-ul e oprit</summary>
+    private static volatile Dispatcher? _fir;
 
     /// <summary>Pe firul principal al lui AutoCAD, ca Actualizare.</summary>
-    public static void Initializeaza()
-    {
-        _fir = Dispatcher.CurrentDispatcher;
-        _oprit = false;
-    }
+    public static void Initializeaza() => _fir = Dispatcher.CurrentDispatcher;
 
-    public static void Opreste() => _oprit = true;
+    public static void Opreste() => _fir = null;
 
     /// <summary>Rezultatul JSON al comenzii, ori excepția ei (mesajul ajunge la serviciu).</summary>
     internal static Task<string> Ruleaza(string fel, string parametri)
     {
         var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        if (_fir == null || _oprit)
+        var fir = _fir;
+        if (fir == null)
         {
             tcs.SetException(new InvalidOperationException("add-in-ul AutoCAD nu primeste comenzi acum"));
             return tcs.Task;
         }
-        _fir.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+        fir.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
         {
             try
             {

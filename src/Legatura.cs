@@ -123,7 +123,7 @@ internal static class Legatura
     {
         while (!ct.IsCancellationRequested)
         {
-            (int Cod, byte[] Date) r = (0, new byte[0]);
+            (int Cod, byte[] Date) r;
             try
             {
                 r = await Trimite("POST", "/archicad/salut", Salut(), 15_000, ct);

@@ -11,8 +11,8 @@ public class AplicatiaTests
     public void ProiectulCurent_UrmeazaDesenulActivSiInchidereaUltimului()
     {
         string cale = Path.Combine(Proba.Dosar(), "Casa Pop.dxf");
-        File.Copy(DesenTests.Sursa(), cale);
-        DesenTests.Deschide(cale);
+        File.Copy(Proba.Sursa(), cale);
+        Proba.Deschide(cale);
         Assert.Equal("Casa Pop", Legatura.Proiect);
         Proba.Desen();
         Assert.Equal("(desen nesalvat)", Legatura.Proiect);
@@ -30,7 +30,7 @@ public class AplicatiaTests
         Gazda.Termina();
         try
         {
-            Assert.Contains("nu primeste comenzi", Assert.ThrowsAny<Exception>(() => Proba.Executa("context", "{}")).Message);
+            Assert.Contains("nu primeste comenzi", Proba.Eroare(() => Proba.Executa("context", "{}")));
             Assert.EndsWith(" oprire", File.ReadAllLines(Jurnal.Cale).Last());
             Assert.StartsWith("oprită", Legatura.Stare);
         }

@@ -1,25 +1,11 @@
 using Xunit;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
-// Issue 8: the key in the Credential Manager stand-in (stubs/credentiale), kept under a temp HOME.
+/// <summary>Cheia în stand-in-ul Credential Manager (stubs/credentiale), ținută într-o casă (HOME) temporară.</summary>
 public class CheieTests
 {
-    static void CuMediu(string? server, string? proba, Action a)
-    {
-        string?[] vechi = { Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("DALTELOR_SERVER"), Environment.GetEnvironmentVariable("DALTELOR_CHEIE_PROBA") };
-        Environment.SetEnvironmentVariable("HOME", Proba.Dosar());
-        Environment.SetEnvironmentVariable("DALTELOR_SERVER", server);
-        Environment.SetEnvironmentVariable("DALTELOR_CHEIE_PROBA", proba);
-        try { a(); }
-        finally
-        {
-            Environment.SetEnvironmentVariable("HOME", vechi[0]);
-            Environment.SetEnvironmentVariable("DALTELOR_SERVER", vechi[1]);
-            Environment.SetEnvironmentVariable("DALTELOR_CHEIE_PROBA", vechi[2]);
-        }
-    }
-
     [Fact]
     public void ScrieCitesteSterge() => CuMediu(null, null, () =>
     {

@@ -1,19 +1,13 @@
 using System.Reflection;
 using AutoCadGazda;
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
 /// <summary>biblioteca, șabloanele, parcela, Civil, actualizarea și comenzile AutoCAD ale add-in-ului.</summary>
 public class ComenziTests
 {
-    static string Eroare(string fel, string json) => Assert.ThrowsAny<Exception>(() => Proba.Comenzi(fel, json)).Message;
-
-    static string J(string cheie, string cale) => "{\"" + cheie + "\":\"" + cale.Replace("\\", "\\\\") + "\"}";
-
-    static Dictionary<string, object?> O(Dictionary<string, object?> o, string k) => (Dictionary<string, object?>)o[k]!;
-
     /// <summary>Indexul bibliotecii ține 10 minute: testul îl cere din nou.</summary>
     static void IndexNou() => typeof(BibliotecaBlocuri).GetField("_index", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 
@@ -37,7 +31,7 @@ public class ComenziTests
             r = Proba.Json(Proba.Executa("biblioteca", """{"cauta":["dubla","ușă"],"max":1}"""));
             Assert.Equal(3.0, r["total"]);
             Assert.Equal("Usa dubla", Assert.Single(L(r, "rezultate"))["nume"]);
-            r = Proba.Json(Proba.Executa("biblioteca", J("obiect", $"usr:{sub}/Fereastra dubla.dwg")));
+            r = Proba.Json(Proba.Executa("biblioteca", JsonCu("obiect", $"usr:{sub}/Fereastra dubla.dwg")));
             Assert.Equal("Fereastra dubla", Assert.Single(L(r, "rezultate"))["nume"]);
             Assert.Equal(3.0, O(Proba.Json(Proba.Executa("biblioteca", "{}")), "pe_fisiere")["usr:" + sub]);
         }
@@ -49,11 +43,11 @@ public class ComenziTests
     {
         string d = Proba.Dosar(), dwg = Path.Combine(d, "firma.dwg"), dwt = Path.Combine(d, "mare.DWT");
         File.WriteAllText(dwg, "x");
-        Assert.Contains("e un fisier .dwt", Eroare("sablon_urca", J("cale", dwg)));
+        Assert.Contains("e un fisier .dwt", Eroare("sablon_urca", JsonCu("cale", dwg)));
         using (var f = File.Create(dwt)) f.SetLength(SablonDwt.MaxOcteti + 1);
-        Assert.Equal("mare.DWT are 90.0 MB; un sablon poate avea cel mult 90 MB", Eroare("sablon_urca", J("cale", dwt)));
+        Assert.Equal("mare.DWT are 90.0 MB; un sablon poate avea cel mult 90 MB", Eroare("sablon_urca", JsonCu("cale", dwt)));
         File.Delete(dwt);
-        Assert.Contains("sablonul descarcat lipseste", Eroare("_sablon_deschide", J("temp", dwt)));
+        Assert.Contains("sablonul descarcat lipseste", Eroare("_sablon_deschide", JsonCu("temp", dwt)));
     }
 
     [Fact]
@@ -69,7 +63,7 @@ public class ComenziTests
             """);
         var r = Proba.Json(Proba.Executa("parcela", """{"numar":322783}"""));
         var g = Assert.Single(L(r, "gasite"));
-        Assert.Equal(((List<object?>)L(h, "schimbari")[1]["handles"]!)[0], g["id"]);
+        Assert.Equal(H(h, 1)[0], g["id"]);
         Assert.Equal("IMOBILE exacta 10000 400 4", $"{g["strat"]} {g["potrivire"]} {g["arie"]} {g["perimetru"]} {g["varfuri"]}");
         Assert.Equal(true, r["evidentiat"]);
         g = Assert.Single(L(Proba.Json(Proba.Executa("parcela", """{"numar":"NR. CAD. 1084 / 16","arata":false}""")), "gasite"));
@@ -145,12 +139,9 @@ public class ComenziTests
 
     static string Consola(string comanda)
     {
-        var vechi = Console.Out;
-        var s = new StringWriter();
-        Console.SetOut(s);
-        try { Gazda.Comanda(comanda); } finally { Console.SetOut(vechi); }
-        Assert.DoesNotContain("Unhandled", s.ToString());
-        return s.ToString();
+        string s = Proba.Consola(() => Gazda.Comanda(comanda));
+        Assert.DoesNotContain("Unhandled", s);
+        return s;
     }
 
     [Fact]
@@ -169,16 +160,13 @@ public class ComenziTests
         Consola("ARCHABULINA");
         Assert.Equal(ascunsa, Bulina.Ascunsa);
 
-        string? casa = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", Proba.Dosar());
-        try
+        CuMediu(Environment.GetEnvironmentVariable("DALTELOR_SERVER"), null, () =>
         {
             Assert.True(Cheie.Scrie("mx_proba_deconectare"));
             Legatura.Porneste();
             Assert.Contains("Deconectat. Cheia rămâne salvată", Consola("ARCHADECONECTARE"));
             Assert.StartsWith("oprită (ARCHACONECTARE", Legatura.Stare);
             Assert.Equal("mx_proba_deconectare", Cheie.Citeste());
-        }
-        finally { Environment.SetEnvironmentVariable("HOME", casa); }
+        });
     }
 }

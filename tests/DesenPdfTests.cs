@@ -1,5 +1,5 @@
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
@@ -11,7 +11,7 @@ public class DesenPdfTests
 
     static Dictionary<string, object?> Pdf(string json) => Proba.Json(Proba.Executa("desen_pdf", json));
 
-    static string Eroare(string json) => Assert.ThrowsAny<Exception>(() => Proba.Executa("desen_pdf", json)).Message;
+    static string Eroare(string json) => Proba.Eroare(() => Proba.Executa("desen_pdf", json));
 
     static Dictionary<string, object?>? Strat(string nume) => L(R("straturi"), "straturi").SingleOrDefault(s => (string)s["nume"]! == nume);
 

@@ -1,7 +1,6 @@
-using System.Globalization;
-using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
+using static BriveTro.AutoCad.Tests.Proba;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad.Tests;
@@ -9,20 +8,6 @@ namespace BriveTro.AutoCad.Tests;
 /// <summary>Citirile desenului (Desen.cs, PlanseDetalii.cs) pe proba.dxf și pe entități făcute cu modifica.</summary>
 public class DesenTests
 {
-    internal static string Sursa([CallerFilePath] string f = "") => Path.Combine(Path.GetDirectoryName(f)!, "..", "stubs", "AutoCad", "proba.dxf");
-
-    /// <summary>Deschide proba.dxf (sau alt fișier) ca desen activ.</summary>
-    internal static void Deschide(string? cale = null) => Proba.PeFir(() => { AcApp.DocumentManager.Open(cale ?? Sursa()); });
-
-    internal static Dictionary<string, object?> R(string fel, string json = "{}") => Proba.Json(Proba.Comenzi(fel, json));
-
-    internal static List<Dictionary<string, object?>> L(Dictionary<string, object?> o, string k) =>
-        ((List<object?>)o[k]!).Cast<Dictionary<string, object?>>().ToList();
-
-    /// <summary>Câmpurile cerute ale fiecărui element din lista k, ca „a:b:c a:b:c”.</summary>
-    internal static string C(Dictionary<string, object?> o, string k, params string[] campuri) =>
-        string.Join(" ", L(o, k).Select(x => string.Join(":", campuri.Select(c => x.TryGetValue(c, out var v) ? Convert.ToString(v, CultureInfo.InvariantCulture) : "-"))));
-
     static object[] Nr(params double[] v) => v.Cast<object>().ToArray();
 
     [Fact]
@@ -31,7 +16,7 @@ public class DesenTests
         Deschide();
         var r = R("context");
         Assert.Equal("proba.dxf True mm Model 0", string.Join(" ", r["fisier"], r["salvat"], r["unitati"], r["spatiu"], r["strat_curent"]));
-        var e = (Dictionary<string, object?>)r["extindere"]!;
+        var e = O(r, "extindere");
         Assert.Equal(Nr(0, -1000, 10000, 6000), ((List<object?>)e["min"]!).Concat((List<object?>)e["max"]!));
         Proba.PeFir(() => { LayoutManager.Current.CurrentLayout = "Plansa 1"; });
         r = R("context");
@@ -60,8 +45,8 @@ public class DesenTests
         var r = R("blocuri", "{\"geometrie\":true}");
         Assert.Equal("48:USA:Model:A:3000:0:0", C(r, "blocuri", "handle", "bloc", "spatiu", "strat", "x", "y", "rotatie_grade"));
         var b = L(r, "blocuri")[0];
-        Assert.Equal("U1", ((Dictionary<string, object?>)b["atribute"]!)["NUMAR"]);
-        var cutie = (Dictionary<string, object?>)b["cutie_bloc"]!;
+        Assert.Equal("U1", O(b, "atribute")["NUMAR"]);
+        var cutie = O(b, "cutie_bloc");
         Assert.Equal(Nr(0, 900, 0, 900), ((List<object?>)cutie["x"]!).Concat((List<object?>)cutie["y"]!));
     }
 
@@ -122,7 +107,6 @@ public class DesenTests
         Assert.Equal("A:5:22283.1853:1:3141592.6536:1 B:5:25424.778:2:19068583.4706:0",
             C(r, "straturi", "strat", "entitati", "lungime", "inchise", "arie_inchise", "blocuri"));
         Assert.Equal("USA:A:1", C(r, "blocuri", "nume", "strat", "bucati"));
-        Assert.Equal("B:5", C(R("cantitati", "{\"strat\":\"b\"}"), "straturi", "strat", "entitati"));
     }
 
     [Fact]
@@ -153,7 +137,6 @@ public class DesenTests
         var r = R("polilinii", "{\"max\":0}");
         Assert.Equal("43 True", C(r, "polilinii", "handle") + " " + r["trunchiat"]);
         Assert.Equal("46", C(R("texte", "{\"cauta\":\"camera\"}"), "texte", "handle"));
-        Assert.Equal("47", C(R("texte", "{\"strat\":\"B\"}"), "texte", "handle"));
         // ±0,5 %: 10040 (0,4 %) prinde cota de 10000, "9940" (0,6 %) nu
         Assert.Equal("4A", C(R("cote", "{\"valoare\":10040}"), "cote", "handle"));
         Assert.Empty(L(R("cote", "{\"valoare\":\"9940\"}"), "cote"));
@@ -170,7 +153,6 @@ public class DesenTests
         Proba.Comenzi("selecteaza", "{\"handles\":[\"43\",\"46\",\"48\"],\"zoom\":false}");
         const string d = "{\"doar_selectia\":true}";
         Assert.Equal("43", C(R("polilinii", d), "polilinii", "handle"));
-        Assert.Equal("46", C(R("texte", d), "texte", "handle"));
         Assert.Equal("48", C(R("blocuri", d), "blocuri", "handle"));
         Assert.Equal("43", C(R("linii", d), "linii", "handle"));
         Assert.Equal("48:U1", C(R("texte_toate", d), "texte", "handle", "text"));

@@ -1,11 +1,12 @@
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
+using static BriveTro.AutoCad.Tests.Proba;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad.Tests;
 
-// Issue 6: deschide, fisiere, harta_sub and Bulina.Anunta.
+/// <summary>deschide, fisiere, importa, harta_sub și Bulina.Anunta (Fisiere.cs, HartaSub.cs, Bulina.cs).</summary>
 public class FisiereTests
 {
     static string Salveaza(string dosar, string nume)
@@ -15,20 +16,18 @@ public class FisiereTests
         return cale;
     }
 
-    static string Cale(string cale) => "{\"cale\":\"" + cale.Replace("\\", "\\\\") + "\"}";
-
     [Fact]
     public void DeschideFaceDesenulActivSiNuIlDeschideDeDouaOri()
     {
         Proba.Desen();
         string cale = Salveaza(Proba.Dosar(), "al doilea.dwg");
-        var r = Proba.Json(Proba.Executa("deschide", Cale(cale)));
+        var r = Proba.Json(Proba.Executa("deschide", JsonCu("cale", cale)));
         Assert.Equal(true, r["deschis"]);
         Assert.Equal(false, r["era_deschis"]);
         Assert.Equal(cale, Proba.PeFir(() => AcApp.DocumentManager.MdiActiveDocument.Database.Filename));
         int n = Proba.PeFir(() => AcApp.DocumentManager.Count);
         Proba.Desen();
-        Assert.Equal(true, Proba.Json(Proba.Executa("deschide", Cale(cale)))["era_deschis"]);
+        Assert.Equal(true, Proba.Json(Proba.Executa("deschide", JsonCu("cale", cale)))["era_deschis"]);
         Assert.Equal(cale, Proba.PeFir(() => AcApp.DocumentManager.MdiActiveDocument.Database.Filename));
         Assert.Equal(n + 1, Proba.PeFir(() => AcApp.DocumentManager.Count));
     }
@@ -39,25 +38,34 @@ public class FisiereTests
         string dosar = Proba.Dosar();
         string curent = Salveaza(dosar, "curent.dwg");
         foreach (var f in new[] { "Plan parter.dxf", "plan etaj.pdf", "note.txt", "sablon.dwt" }) File.WriteAllText(Path.Combine(dosar, f), "x");
-        Proba.Executa("deschide", Cale(curent));
+        Proba.Executa("deschide", JsonCu("cale", curent));
         var r = Proba.Json(Proba.Executa("fisiere", "{}"));
         Assert.Equal(dosar, r["dosar"]);
-        var nume = ((List<object>)r["fisiere"]).Select(f => (string)((Dictionary<string, object>)f)["nume"]).ToList();
-        Assert.Equal(new[] { "curent.dwg", "plan etaj.pdf", "Plan parter.dxf", "sablon.dwt" }, nume);
+        Assert.Equal(new[] { "curent.dwg", "plan etaj.pdf", "Plan parter.dxf", "sablon.dwt" }, L(r, "fisiere").Select(f => (string)f["nume"]!));
         r = Proba.Json(Proba.Executa("fisiere", "{\"cauta\":\"PLAN\",\"max\":1}"));
-        Assert.Single((List<object>)r["fisiere"]);
+        Assert.Single(L(r, "fisiere"));
         Assert.Equal(true, r["trunchiat"]);
         Proba.Desen();
-        Assert.Contains("nu e salvat", Assert.ThrowsAny<Exception>(() => Proba.Executa("fisiere", "{}")).Message);
+        Assert.Contains("nu e salvat", Eroare(() => Proba.Executa("fisiere", "{}")));
+    }
+
+    [Fact]
+    public void ImportaRefuzaCeNuEDesenSiNumeleDeBlocGresit_FaraIntrebare()
+    {
+        Proba.Desen();
+        string dosar = Proba.Dosar(), txt = Path.Combine(dosar, "note.txt");
+        File.WriteAllText(txt, "x");
+        Assert.Contains("nu e un desen AutoCAD", Eroare(() => Proba.Executa("importa", JsonCu("cale", txt))));
+        string json = new JsonScriitor().Obiect().Text("cale", Salveaza(dosar, "usa.dwg")).Text("nume", "a<b").GataObiect().ToString();
+        Assert.Contains("nu e un nume de bloc valid", Eroare(() => Proba.Executa("importa", json)));
     }
 
     [Fact]
     public void HartaSubCereLocatieSiPuneGeomapmode()
     {
         var doc = Proba.Desen();
-        Assert.Contains("geolocatie", Assert.ThrowsAny<Exception>(() => Proba.Executa("harta_sub", "{\"mod\":\"aerian\"}")).Message);
-        var id = Proba.Json(Proba.Comenzi("modifica", "{\"operatii\":[{\"tip\":\"georef\",\"cod\":\"UTM84-35N\"}]}"))["propunere"];
-        Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}");
+        Assert.Contains("geolocatie", Eroare(() => Proba.Executa("harta_sub", "{\"mod\":\"aerian\"}")));
+        Proba.Aplica("[{\"tip\":\"georef\",\"cod\":\"UTM84-35N\"}]");
         var r = Proba.Json(Proba.Executa("harta_sub", "{\"mod\":\"hibrid\"}"));
         Assert.Equal("hibrid", r["harta"]);
         Assert.Equal(3, Convert.ToInt32(Proba.PeFir(() => AcApp.GetSystemVariable("GEOMAPMODE"))));

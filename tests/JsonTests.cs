@@ -8,8 +8,7 @@ public class JsonTests
     [Fact]
     public void ParametriiStricati_DauEroareaComenzii()
     {
-        var e = Assert.ThrowsAny<Exception>(() => Proba.Comenzi("straturi", "{\"a\":"));
-        Assert.Contains("nu sint JSON valid", e.Message);
+        Assert.Contains("nu sint JSON valid", Proba.Eroare("straturi", "{\"a\":"));
     }
 
     [Fact]

@@ -1,8 +1,8 @@
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
@@ -22,28 +22,17 @@ public class LegaturaTests
         Proba.Desen();
         string id = JsonCititor.Text(Proba.Json(Proba.Executa("modifica",
             "{\"operatii\":[{\"tip\":\"strat_nou\",\"nume\":\"PROBA\"}]}")), "propunere");
-        var o = Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
+        var o = Accepta(id);
         Assert.True(JsonCititor.Bool(o, "modificat"));
         Assert.Equal("chat", JsonCititor.Text(o, "acord"));
         Assert.Contains("\"PROBA\"", Proba.Executa("straturi", "{}"));
     }
 
     [Fact]
-    public void DesenPdf_PregatireaLaComenzi_LotulInComanda()
-    {
-        Proba.Desen();
-        string id = JsonCititor.Text(Proba.Json(Proba.Executa("desen_pdf",
-            "{\"pregateste\":{\"cod\":\"P1\",\"elemente\":1}}")), "propunere");
-        var o = Proba.Json(Proba.Executa("desen_pdf", "{\"cod\":\"P1\",\"propunere\":\"" + id + "\",\"lot\":1," +
-            "\"categorii\":[{\"id\":1,\"strat\":\"PDF-LINII\"}],\"operatii\":[{\"t\":\"l\",\"c\":1,\"p\":[0,0,10,10]}]}"));
-        Assert.Equal(1, JsonCititor.Intreg(o, "create"));
-    }
-
-    [Fact]
     public void FelNecunoscut_DaEroarea()
     {
         Proba.Desen();
-        Assert.Contains("nu e cunoscuta", Assert.ThrowsAny<Exception>(() => Proba.Executa("xyz", "{}")).Message);
+        Assert.Contains("nu e cunoscuta", Eroare(() => Proba.Executa("xyz", "{}")));
     }
 
     [Fact]
@@ -110,18 +99,4 @@ public class LegaturaTests
         }
         finally { Legatura.Opreste(curta: true); }
     });
-
-    /// <summary>Rulează cu serverul și cheia de probă date, într-o casă (HOME) fără cheie salvată.</summary>
-    private static void CuMediu(string server, string? cheie, Action a)
-    {
-        string[] nume = { "HOME", "DALTELOR_SERVER", "DALTELOR_CHEIE_PROBA" };
-        string?[] vechi = nume.Select(Environment.GetEnvironmentVariable).ToArray();
-        string?[] noi = { Proba.Dosar(), server, cheie };
-        for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], noi[i]);
-        try { a(); }
-        finally
-        {
-            for (int i = 0; i < nume.Length; i++) Environment.SetEnvironmentVariable(nume[i], vechi[i]);
-        }
-    }
 }

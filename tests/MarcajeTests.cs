@@ -2,7 +2,7 @@ using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
+using static BriveTro.AutoCad.Tests.Proba;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad.Tests;
@@ -25,7 +25,7 @@ public class MarcajeTests
         Deschide();
         var r = R("selecteaza", """{"handles":["40","ZZ"],"criteriu":{"strat":"B"}}""");
         Assert.Equal("6 ZZ True", r["selectate"] + " " + string.Join(",", (List<object?>)r["negasite"]!) + " " + r["zoom"]);
-        Assert.Equal("linie=1 polilinie=1 cerc=1 mtext=1 cota=1", string.Join(" ", ((Dictionary<string, object?>)r["pe_tip"]!).Select(k => k.Key + "=" + k.Value)));
+        Assert.Equal("linie=1 polilinie=1 cerc=1 mtext=1 cota=1", string.Join(" ", O(r, "pe_tip").Select(k => k.Key + "=" + k.Value)));
         Assert.Equal(6d, R("context")["selectie"]);
         // cutia 0..10000 × -1000..6000 încape pe înălțime (raport 1,6), cu 10 % margine
         var v = Vedere();
@@ -90,7 +90,7 @@ public class MarcajeTests
         R("arata", """{"handles":["41"]}""");
         Assert.Equal(1, Assert.IsType<Line>(Assert.Single(Ecran())).ColorIndex);
         foreach (var p in new[] { "{}", """{"handles":[" "]}""" })
-            Assert.Contains("da `handles`", Assert.ThrowsAny<Exception>(() => Proba.Comenzi("arata", p)).Message);
+            Assert.Contains("da `handles`", Eroare("arata", p));
         Proba.Comenzi("sterge_marcaje", "{}");
     }
 }

@@ -1,6 +1,5 @@
-using System.Globalization;
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
@@ -8,21 +7,6 @@ namespace BriveTro.AutoCad.Tests;
 /// comenzile de citire; apoi regulile propunerii și ale aplicării (Modificari.cs).</summary>
 public class ModificariTests
 {
-    internal static string Propune(string operatii) => JsonCititor.Text(R("modifica", "{\"operatii\":" + operatii + "}"), "propunere");
-
-    internal static Dictionary<string, object?> Accepta(string id) =>
-        Proba.Json(Proba.Executa("modifica", "{\"propunere\":\"" + id + "\",\"acord\":\"chat\"}"));
-
-    /// <summary>Handle-urile schimbării i.</summary>
-    internal static List<string> H(Dictionary<string, object?> r, int i) => ((List<object?>)L(r, "schimbari")[i]["handles"]!).Cast<string>().ToList();
-
-    static string Eroare(Action a) => Assert.ThrowsAny<Exception>(a).Message;
-
-    /// <summary>Liniile desenului, după handle: „tip x1 y1 x2 y2…” (rotunjite).</summary>
-    internal static Dictionary<string, string> Linii() => L(R("linii"), "linii").ToDictionary(l => (string)l["handle"]!,
-        l => l["tip"] + " " + string.Join(" ", ((List<object?>)l["puncte"]!).SelectMany(q => (List<object?>)q!)
-            .Select(v => (Math.Round(Convert.ToDouble(v, CultureInfo.InvariantCulture), 2) + 0.0).ToString(CultureInfo.InvariantCulture))));
-
     static string Straturi(string prefix) => string.Join(" ", L(R("straturi"), "straturi").Where(s => ((string)s["nume"]!).StartsWith(prefix))
         .Select(s => string.Join(":", s["nume"], s["pornit"], s["blocat"], s["culoare"], s["entitati"])));
 
@@ -57,7 +41,7 @@ public class ModificariTests
         Assert.Equal($"46:text:CAMERA 2:1500:2000:250:0 47:mtext:a{{b}}\\c:6000:5500:200:0 {nou}:text:NOU:5:6:2.5:90 {mt}:mtext:r1 r2:1:2:3:0",
             C(R("texte"), "texte", "handle", "tip", "text", "x", "y", "inaltime", "rotatie_grade").Replace("\r\n", " ").Replace("\n", " "));
         var b = Assert.Single(L(R("blocuri"), "blocuri"));
-        Assert.Equal("U2", ((Dictionary<string, object?>)b["atribute"]!)["NUMAR"]);
+        Assert.Equal("U2", O(b, "atribute")["NUMAR"]);
     }
 
     [Fact]
@@ -96,7 +80,7 @@ public class ModificariTests
             """);
         string nou = H(r, 0)[0];
         var b = L(R("blocuri"), "blocuri").ToDictionary(x => (string)x["handle"]!,
-            x => string.Join(":", x["bloc"], x["strat"], x["x"], x["y"], x["rotatie_grade"], x["scara_x"], ((Dictionary<string, object?>)x["atribute"]!)["NUMAR"]));
+            x => string.Join(":", x["bloc"], x["strat"], x["x"], x["y"], x["rotatie_grade"], x["scara_x"], O(x, "atribute")["NUMAR"]));
         Assert.Equal("USA:B:100:200:90:1:U3", b[nou]);
         Assert.Equal("USA:A:3010:0:90:1:U1", b["48"]);
         Assert.DoesNotContain(Linii().Values, v => v.StartsWith("cerc"));

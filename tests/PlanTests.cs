@@ -1,6 +1,5 @@
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
-using static BriveTro.AutoCad.Tests.ModificariTests;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
@@ -54,13 +53,12 @@ public class PlanTests
     public void Plan_Refuzuri_LaPropunereSiLaAprobare()
     {
         Proba.Desen();
-        Assert.Contains("`titlu`", Assert.ThrowsAny<Exception>(() => R("plan", "{}")).Message);
-        Assert.Contains("stergerea nu intra intr-un plan", Assert.ThrowsAny<Exception>(() =>
-            R("plan", Cerere.Replace("\"strat_nou\"", "\"sterge\""))).Message);
+        Assert.Contains("`titlu`", Eroare("plan", "{}"));
+        Assert.Contains("stergerea nu intra intr-un plan", Eroare("plan", Cerere.Replace("\"strat_nou\"", "\"sterge\"")));
         string id = JsonCititor.Text(R("plan", Cerere), "propunere");
-        Assert.Contains("doar in chat", Assert.ThrowsAny<Exception>(() => R("plan", "{\"propunere\":\"" + id + "\"}")).Message);
+        Assert.Contains("doar in chat", Eroare("plan", "{\"propunere\":\"" + id + "\"}"));
         Proba.Desen();
-        Assert.Contains("alt desen", Assert.ThrowsAny<Exception>(() => Aproba(id)).Message);
-        Assert.Contains("nu mai e valabila", Assert.ThrowsAny<Exception>(() => Aproba(id)).Message);
+        Assert.Contains("alt desen", Eroare(() => Aproba(id)));
+        Assert.Contains("nu mai e valabila", Eroare(() => Aproba(id)));
     }
 }

@@ -3,15 +3,13 @@ using System.Text.RegularExpressions;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.PlottingServices;
 using Xunit;
-using static BriveTro.AutoCad.Tests.DesenTests;
+using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
 /// <summary>ia_planse: planșele ca PDF (pe hârtia planșei), desenul ca DXF/DWG, și erorile.</summary>
 public class PlanseTests
 {
-    static List<Dictionary<string, object?>> Fisiere(Dictionary<string, object?> r) => L(r, "fisiere");
-
     /// <summary>Hârtia PDF-ului în mm (MediaBox e în puncte).</summary>
     static string Hartie(string pdf)
     {
@@ -25,7 +23,7 @@ public class PlanseTests
         Proba.Desen();
         Proba.Aplica("""[{"tip":"plansa","nume":"P1","format":"A2"},{"tip":"linie","x1":0,"y1":0,"x2":100,"y2":50}]""");
         var r = Proba.Json(Proba.Executa("ia_planse", """{"planse":["p1","Nu"]}"""));
-        var f = Assert.Single(Fisiere(r));
+        var f = Assert.Single(L(r, "fisiere"));
         Assert.Equal("P1", f["nume"]);
         string cale = (string)f["cale"]!;
         Assert.StartsWith("%PDF", File.ReadAllText(cale));
@@ -33,7 +31,7 @@ public class PlanseTests
         Assert.Equal(new object[] { "Nu: nu exista in desen" }, (List<object?>)r["erori"]!);
         Assert.Equal("Model", Proba.PeFir(() => LayoutManager.Current.CurrentLayout));
         // cu `model`, doar Modelul, pe A3
-        f = Assert.Single(Fisiere(Proba.Json(Proba.Executa("ia_planse", """{"format":"pdf","model":true,"planse":["P1"]}"""))));
+        f = Assert.Single(L(Proba.Json(Proba.Executa("ia_planse", """{"format":"pdf","model":true,"planse":["P1"]}""")), "fisiere"));
         Assert.Equal("Model", f["nume"]);
         Assert.Equal("420x297", Hartie((string)f["cale"]!));
     }
@@ -45,7 +43,7 @@ public class PlanseTests
         Proba.Aplica("""[{"tip":"linie","x1":1,"y1":2,"x2":30,"y2":40},{"tip":"text_nou","text":"CAMERA","x":5,"y":5,"inaltime":2}]""");
         foreach (var fmt in new[] { "DXF", "dwg" })
         {
-            string cale = (string)Assert.Single(Fisiere(Proba.Json(Proba.Executa("ia_planse", "{\"format\":\"" + fmt + "\"}"))))["cale"]!;
+            string cale = (string)Assert.Single(L(Proba.Json(Proba.Executa("ia_planse", "{\"format\":\"" + fmt + "\"}")), "fisiere"))["cale"]!;
             Assert.Equal("." + fmt.ToLowerInvariant(), Path.GetExtension(cale));
             Assert.Single(Directory.GetFiles(Path.GetDirectoryName(cale)!));
             string ce = Proba.PeFir(() =>
@@ -70,9 +68,9 @@ public class PlanseTests
     public void FormatNecunoscut_SiTiparireInCurs_DauEroare()
     {
         Proba.Desen();
-        Assert.Contains("pdf, dxf sau dwg", Assert.ThrowsAny<Exception>(() => Proba.Executa("ia_planse", """{"format":"xls"}""")).Message);
+        Assert.Contains("pdf, dxf sau dwg", Eroare(() => Proba.Executa("ia_planse", """{"format":"xls"}""")));
         using var eng = PlotFactory.CreatePublishEngine();
         eng.BeginPlot(null, null);
-        Assert.Contains("tipareste deja", Assert.ThrowsAny<Exception>(() => Proba.Executa("ia_planse", "{}")).Message);
+        Assert.Contains("tipareste deja", Eroare(() => Proba.Executa("ia_planse", "{}")));
     }
 }

@@ -1,8 +1,7 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using static BriveTro.AutoCad.Tests.Proba;
 using D = System.Collections.Generic.Dictionary<string, object?>;
 
 namespace BriveTro.AutoCad.Tests;
@@ -19,10 +18,9 @@ public class SetariTests
     /// <summary>Propune lista, apoi o aplică cu acordul din chat.</summary>
     static D Aplica(params string[] ops) => Proba.Aplica("[" + string.Join(",", ops).Replace('\'', '"') + "]");
 
-    static string Eroare(string fel, string json) => Assert.ThrowsAny<Exception>(() => Proba.Comenzi(fel, json)).Message;
     static string Refuzat(params string[] ops) => Eroare("modifica", Lista(ops));
 
-    static D S(string sectiune) => (D)Proba.Json(Proba.Comenzi("setari", "{\"sectiune\":\"" + sectiune + "\"}"))[sectiune]!;
+    static D S(string sectiune) => (D)R("setari", "{\"sectiune\":\"" + sectiune + "\"}")[sectiune]!;
     static List<object?> L(D o, string k) => (List<object?>)o[k]!;
     static D Din(D sec, string nume) => L(sec, "lista").Cast<D>().Single(x => (string)x["nume"]! == nume);
     static string Atentie(D r, int i) => JsonCititor.Text((D)L(r, "schimbari")[i]!, "atentie");
@@ -39,9 +37,9 @@ public class SetariTests
     public void SetariDaInventarulSectiuneaBateListaSiRefuzaNumeNecunoscute()
     {
         Proba.Desen();
-        Assert.Equal(9, ((D)Proba.Json(Proba.Comenzi("setari", "{}"))["sectiuni"]!).Count);
-        Assert.Equal(new[] { "curente" }, Proba.Json(Proba.Comenzi("setari", """{"sectiune":"curente","sectiuni":["unitati"]}""")).Keys);
-        var r = Proba.Json(Proba.Comenzi("setari", """{"sectiuni":["stiluri_adnotare","unitati","unitati",5]}"""));
+        Assert.Equal(9, ((D)R("setari")["sectiuni"]!).Count);
+        Assert.Equal(new[] { "curente" }, R("setari", """{"sectiune":"curente","sectiuni":["unitati"]}""").Keys);
+        var r = R("setari", """{"sectiuni":["stiluri_adnotare","unitati","unitati",5]}""");
         Assert.Equal(new[] { "stiluri_adnotare", "unitati" }, r.Keys);
         Assert.Equal(new object[] { "Standard" }, L((D)r["stiluri_adnotare"]!, "multileader"));
         Assert.Contains("secțiune necunoscută: xyz", Eroare("setari", """{"sectiuni":["unitati","xyz"]}"""));
@@ -54,7 +52,7 @@ public class SetariTests
         var r = Aplica(Op("unitati/modifica", "'lungime':'FT','format':'arhitectura','zecimale':3,'unghi':'radiani','zecimale_unghi':2"));
         Assert.Contains("NU redimensionează", Atentie(r, 0));
         Assert.Equal("ft arhitectura 3 radiani 2 imperial", J(S("unitati").Values.ToArray()));
-        var p = Proba.Json(Proba.Comenzi("preferinte", "{}"));
+        var p = R("preferinte");
         var v = (D)p["variabile"]!;
         Assert.Equal("2 4 3 3 0 arhitectură", J(v["insunits"], v["lunits"], v["luprec"], v["aunits"], v["measurement"], p["format_lungimi"]));
     }
@@ -62,30 +60,24 @@ public class SetariTests
     [Fact]
     public void AtributeListeazaBlocurileNumiteSiFiltreazaTabelele()
     {
-        Proba.PeFir(() => AcApp.DocumentManager.Open(Exemplu()));
-        var r = Proba.Json(Proba.Comenzi("atribute", "{}"));
+        Deschide();
+        var r = R("atribute");
         var bloc = (D)Assert.Single(L(r, "blocuri"))!;
         Assert.Equal("USA 1 False NUMAR", J(bloc["nume"], bloc["inserari"], bloc["dinamic"], string.Join(",", L(bloc, "atribute"))));
-        r = Proba.Json(Proba.Comenzi("atribute", "{\"cauta\":\"stand\"}"));
+        r = R("atribute", "{\"cauta\":\"stand\"}");
         Assert.Empty(L(r, "blocuri"));
         Assert.Equal(new object[] { "Standard" }, L(r, "stiluri_text"));
         Assert.Empty(L(r, "tipuri_linie"));
     }
 
-    static string Exemplu([CallerFilePath] string f = "") => Path.Combine(Path.GetDirectoryName(f)!, "..", "stubs", "AutoCad", "proba.dxf");
-
     [Fact]
     public void UnealtaTrimiteComandaEnglezaSiRefuzaNecunoscuteSiCivil()
     {
         Proba.Desen();
-        var vechi = Console.Out;
-        var scris = new StringWriter();
-        Console.SetOut(scris);
-        D r;
-        try { r = Proba.Json(Proba.Comenzi("unealta", "{\"unealta\":\" Zoom_Tot \"}")); }
-        finally { Console.SetOut(vechi); }
+        D r = null!;
+        string scris = Consola(() => r = R("unealta", "{\"unealta\":\" Zoom_Tot \"}"));
         Assert.Equal("zoom_tot ZOOM _E", r["unealta"] + " " + r["comanda"]);
-        Assert.Contains("Command: _ZOOM _E", scris.ToString());
+        Assert.Contains("Command: _ZOOM _E", scris);
         Assert.Contains("unealta necunoscuta „xyz”", Eroare("unealta", "{\"unealta\":\"xyz\"}"));
         Assert.Contains("doar in Civil 3D", Eroare("unealta", "{\"unealta\":\"parcela\"}"));
     }
@@ -166,8 +158,8 @@ public class SetariTests
         var c = Din(s, "C100");
         Assert.Equal("C100 100 0 _ArchTick 2.5 3", J(s["curent"], c["scara"], c["zecimale"], c["sageata_tip"], c["inaltime_text"], Din(s, "ISO-25")["inaltime_text"]));
         Assert.Equal(100.0, S("curente")["dimscale"]);
-        var ex = Assert.ThrowsAny<Exception>(() => Aplica(Op("straturi/creeaza", "'nume':'ROLL'"), Op("stiluri_cota/modifica", "'nume':'ISO-25','sageata_tip':'Nimic'")));
-        Assert.Contains("săgeata „_Nimic” nu există", ex.Message);
+        Assert.Contains("săgeata „_Nimic” nu există",
+            Eroare(() => Aplica(Op("straturi/creeaza", "'nume':'ROLL'"), Op("stiluri_cota/modifica", "'nume':'ISO-25','sageata_tip':'Nimic'"))));
         Assert.DoesNotContain("ROLL", Nume(S("straturi")));
     }
 
@@ -231,7 +223,7 @@ public class SetariTests
         var r = Aplica(Op("sablon/salveaza", sab), Op("straturi/creeaza", "'nume':'DIN-SABLON'"));
         Assert.Contains("Am salvat", Atentie(r, 0));
         Assert.Equal(cale, Proba.PeFir(() => doc.Name));
-        Proba.PeFir(() => AcApp.DocumentManager.Open(cale));
+        Deschide(cale);
         Assert.Contains("DIN-SABLON", Nume(S("straturi")));
         Assert.Contains("există deja", Refuzat(Op("sablon/salveaza", sab)));
         Assert.Contains("Am salvat", Atentie(Aplica(Op("sablon/salveaza", sab + ",'suprascrie':true")), 0));

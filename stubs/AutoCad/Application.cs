@@ -14,10 +14,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public static class Application
     {
         public static DocumentCollection DocumentManager { get; } = new();
-        public static Version Version { get; } = new(24, 3);
+        internal static Version Version { get; } = new(24, 3);
         public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
 
-        public static void ShowAlertDialog(string message) => Console.WriteLine(message);
+        internal static void ShowAlertDialog(string message) => Console.WriteLine(message);
         public static DialogResult ShowModalDialog(Form formToShow) => formToShow.ShowDialog();
 
         // Session-wide variables; per-drawing ones live in the active Database (its properties or Variabile).
@@ -63,7 +63,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 if (name.Equals("DIMBLK", StringComparison.OrdinalIgnoreCase)) nou = Sageata((string)nou);
                 (globale.ContainsKey(name) ? globale : Desen.Variabile)[name] = nou;
             }
-            if (!Equals(vechi, GetSystemVariable(name))) SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
+            if (!Equals(vechi, GetSystemVariable(name))) SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
         }
 
         // AutoCAD's arrowheads: DIMBLK "_Name" brings the block "_Name" into the drawing.
@@ -93,13 +93,17 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public class SystemVariableChangedEventArgs(string name, bool changed) : EventArgs
+    public class SystemVariableChangedEventArgs : EventArgs
     {
-        public string Name { get; } = name;
-        public bool Changed { get; } = changed;
+        internal SystemVariableChangedEventArgs(string name) { Name = name; }
+        public string Name { get; }
     }
-    public class DocumentCollectionEventArgs(Document document) : EventArgs { public Document Document { get; } = document; }
-    public class DocumentDestroyedEventArgs(string fileName) : EventArgs { public string FileName { get; } = fileName; }
+    public class DocumentCollectionEventArgs : EventArgs
+    {
+        internal DocumentCollectionEventArgs(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+    public class DocumentDestroyedEventArgs : EventArgs { internal DocumentDestroyedEventArgs() { } }
     public sealed class DocumentLock : IDisposable { public void Dispose() { } }
 
     public sealed class DocumentCollection : IEnumerable<Document>
@@ -161,7 +165,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             lock (docs) if (!docs.Remove(d)) return;
             if (ReferenceEquals(activ, d)) MdiActiveDocument = docs.LastOrDefault();
             if (activ == null) Database.Lucru = null;
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(d.Name));
+            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs());
             d.Database.Dispose();
         }
 
@@ -227,13 +231,12 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
+    public enum PromptStatus { OK = 5100, Error = -5001 }
 
     public sealed class SelectionSet
     {
         readonly ObjectId[] ids;
         internal SelectionSet(ObjectId[] ids) { this.ids = ids; }
-        public int Count => ids.Length;
         public ObjectId[] GetObjectIds() => (ObjectId[])ids.Clone();
     }
 

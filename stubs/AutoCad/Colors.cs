@@ -1,7 +1,7 @@
 // Stand-in for AutoCAD's Autodesk.AutoCAD.Colors API (AutoCAD itself can't be had here).
 namespace Autodesk.AutoCAD.Colors;
 
-public enum ColorMethod : byte { ByLayer = 0xC0, ByBlock = 0xC1, ByColor = 0xC2, ByAci = 0xC3, ByPen = 0xC4, Foreground = 0xC5, None = 0xC8 }
+public enum ColorMethod : byte { ByLayer = 0xC0, ByBlock = 0xC1, ByColor = 0xC2, ByAci = 0xC3 }
 
 public sealed class Color
 {
@@ -19,17 +19,15 @@ public sealed class Color
         return new(ColorMethod.ByAci, index, r, g, b);
     }
     public static Color FromRgb(byte red, byte green, byte blue) => new(ColorMethod.ByColor, Apropiat(red, green, blue), red, green, blue);
-    public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
 
     public short ColorIndex => aci;
     public bool IsByAci => ColorMethod == ColorMethod.ByAci;
     public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
     public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-    public bool IsByColor => ColorMethod == ColorMethod.ByColor;
+    internal bool IsByColor => ColorMethod == ColorMethod.ByColor;
     public byte Red => r;
     public byte Green => g;
     public byte Blue => b;
-    public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(r, g, b);
 
     public override string ToString() => ColorMethod switch
     {
@@ -39,7 +37,10 @@ public sealed class Color
         _ => $"{r},{g},{b}",
     };
     public override bool Equals(object? o) => o is Color c && c.ColorMethod == ColorMethod && c.aci == aci && c.r == r && c.g == g && c.b == b;
-    public override int GetHashCode() => ((int)ColorMethod << 24 | r << 16 | g << 8 | b) ^ aci;
+    public override int GetHashCode() => ((int)ColorMethod << 24 | Rgb24) ^ aci;
+    // 0xRRGGBB, as DXF group 420 holds it
+    internal int Rgb24 => r << 16 | g << 8 | b;
+    internal static Color DinRgb24(int v) => FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v);
 
     // AutoCAD colour index → RGB: 1-9 fixed, 10-249 24 hues × 5 shades × (full | half saturation), 250-255 greys.
     internal static (byte, byte, byte) Rgb(int i)
@@ -74,15 +75,10 @@ public sealed class Color
     }
 }
 
-public enum TransparencyMethod { ByLayer = 0, ByBlock = 1, ByAlpha = 2 }
-
+// by layer (the default) or by alpha
 public readonly struct Transparency
 {
-    public Transparency(byte alpha) { Alpha = alpha; TransparencyMethod = TransparencyMethod.ByAlpha; }
-    public Transparency(TransparencyMethod m) { TransparencyMethod = m; Alpha = 255; }
-    public byte Alpha { get; }
-    public TransparencyMethod TransparencyMethod { get; }
-    public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
-    public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
-    public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
+    public Transparency(byte alpha) { Alpha = alpha; IsByAlpha = true; }
+    internal byte Alpha { get; }
+    internal bool IsByAlpha { get; }
 }

@@ -11,11 +11,13 @@ internal static class EntGeo
 {
     internal const double Pi2 = 2 * Math.PI;
     internal static double Scara(Matrix3d m) => Vector3d.XAxis.TransformBy(m).Length;
+    // the unit vector at angle a in XY
+    internal static Vector3d Directie(double a) => new(Math.Cos(a), Math.Sin(a), 0);
     internal static double Norm(double a) { a %= Pi2; if (a < 0) a += Pi2; return a > Pi2 - 1e-12 ? 0 : a; }
     // direction angle `a` after m
     internal static double Unghi(Matrix3d m, double a)
     {
-        var d = new Vector3d(Math.Cos(a), Math.Sin(a), 0).TransformBy(m);
+        var d = Directie(a).TransformBy(m);
         return Norm(Math.Atan2(d.Y, d.X));
     }
     // points bounding c + u·cos t + v·sin t for t in [t0, t1]: the ends and the extremes per axis
@@ -29,7 +31,7 @@ internal static class EntGeo
     // box x0..x1 × y0..y1 in a frame at o turned by rot
     internal static Extents3d Caseta(Point3d o, double rot, double x0, double y0, double x1, double y1)
     {
-        var u = new Vector3d(Math.Cos(rot), Math.Sin(rot), 0); var v = new Vector3d(-u.Y, u.X, 0);
+        var u = Directie(rot); var v = new Vector3d(-u.Y, u.X, 0);
         return Extents3d.DinPuncte([o + u * x0 + v * y0, o + u * x1 + v * y0, o + u * x0 + v * y1, o + u * x1 + v * y1]);
     }
     internal static DBObjectCollection Col(DBObject? o) { var c = new DBObjectCollection(); if (o != null) c.Add(o); return c; }
@@ -61,7 +63,7 @@ internal sealed class Cale
     }
     double Lung(int i) => Arc(i, out _, out var r, out _, out var th) ? r * Math.Abs(th) : Q(i).DistanceTo(Q(i + 1));
     Point3d Pe(int i, double f) => Arc(i, out var c, out var r, out var a0, out var th)
-        ? c + new Vector3d(r * Math.Cos(a0 + th * f), r * Math.Sin(a0 + th * f), 0) : Q(i) + (Q(i + 1) - Q(i)) * f;
+        ? c + EntGeo.Directie(a0 + th * f) * r : Q(i) + (Q(i + 1) - Q(i)) * f;
     (int, double) Loc(double t)
     {
         if (P.Count == 0) throw new Exception(ErrorStatus.InvalidInput);
@@ -165,12 +167,12 @@ public abstract class Curve : Entity
     public virtual double Area => Math.Abs(Drum().Arie);
     public virtual double StartParam => 0;
     public virtual double EndParam => Drum().N;
-    public virtual Point3d StartPoint => GetPointAtParameter(StartParam);
-    public virtual Point3d EndPoint => GetPointAtParameter(EndParam);
+    internal Point3d StartPoint => GetPointAtParameter(StartParam);
+    internal Point3d EndPoint => GetPointAtParameter(EndParam);
     public virtual double GetDistanceAtParameter(double value) => Drum().Dist(value);
     public virtual Point3d GetPointAtParameter(double value) => Drum().Pct(value);
     public virtual Point3d GetPointAtDist(double value) => GetPointAtParameter(GetParameterAtDistance(value));
-    public virtual double GetParameterAtDistance(double dist)
+    internal double GetParameterAtDistance(double dist)
     {
         double a = StartParam, b = EndParam, l0 = GetDistanceAtParameter(a);
         if (dist < -1e-9 || dist > GetDistanceAtParameter(b) - l0 + 1e-9) throw new Exception(ErrorStatus.InvalidInput);
@@ -183,12 +185,11 @@ public abstract class Curve : Entity
 
 public class Line : Curve
 {
-    public Line() { }
     public Line(Point3d pointer1, Point3d pointer2) { StartPoint = pointer1; EndPoint = pointer2; }
     internal override string NumeDxf => "LINE";
     public new Point3d StartPoint { get; set; }
     public new Point3d EndPoint { get; set; }
-    public double Length => StartPoint.DistanceTo(EndPoint);
+    internal double Length => StartPoint.DistanceTo(EndPoint);
     internal override Cale Drum() => new Cale().Adauga(StartPoint).Adauga(EndPoint);
     public override double EndParam => Length;
     public override double GetDistanceAtParameter(double value) => value;
@@ -214,7 +215,6 @@ public class Polyline : Curve
     public new bool Closed { get; set; }
     internal override bool EsteInchisa => Closed;
     public double Elevation { get; set; }
-    public Vector3d Normal => Vector3d.ZAxis;
     public int NumberOfVertices => V.Count;
     public Point2d GetPoint2dAt(int index) => V[index].P;
     public Point3d GetPoint3dAt(int index) => new(V[index].P.X, V[index].P.Y, Elevation);
@@ -254,14 +254,13 @@ public enum Vertex2dType { SimpleVertex = 0, CurveFitVertex = 1, SplineFitVertex
 
 public class Vertex2d : Entity
 {
-    public Vertex2d() { }
-    public Vertex2d(Point3d position, double bulge, double startWidth, double endWidth, double tangent)
+    internal Vertex2d(Point3d position, double bulge, double startWidth, double endWidth)
     { Position = position; Bulge = bulge; StartWidth = startWidth; EndWidth = endWidth; }
     internal override string NumeDxf => "VERTEX";
     public Point3d Position { get; set; }
     public double Bulge { get; set; }
-    public double StartWidth { get; set; }
-    public double EndWidth { get; set; }
+    internal double StartWidth { get; set; }
+    internal double EndWidth { get; set; }
     public Vertex2dType VertexType { get; set; }
     public override Extents3d GeometricExtents => new(Position, Position);
     public override void TransformBy(Matrix3d m)
@@ -276,20 +275,12 @@ public class Vertex2d : Entity
 public class Polyline2d : Curve, IEnumerable
 {
     internal List<ObjectId> Varfuri = new();
-    public Polyline2d() { }
+    internal Polyline2d() { }
     internal override string NumeDxf => "POLYLINE";
     public new bool Closed { get; set; }
     internal override bool EsteInchisa => Closed;
     public double Elevation { get; set; }
     public IEnumerator GetEnumerator() => Varfuri.GetEnumerator();
-    // in a database the vertex joins it now, else when the polyline is added
-    public ObjectId AppendVertex(Vertex2d vertexToAppend)
-    {
-        Scrie();
-        var id = Db != null ? Db.Adauga(vertexToAppend, ObjectId) : new ObjectId(vertexToAppend);
-        Varfuri.Add(id);
-        return id;
-    }
     IEnumerable<Vertex2d> Vx => Varfuri.Select(i => i.O as Vertex2d).Where(v => v is { Sters: false })!;
     internal override Cale Drum()
     {
@@ -302,21 +293,13 @@ public class Polyline2d : Curve, IEnumerable
         foreach (var v in Vx) { v.Scrie(); v.TransformBy(m); }
         Elevation = new Point3d(0, 0, Elevation).TransformBy(m).Z;
     }
-    internal override void LaAdaugare() { base.LaAdaugare(); foreach (var id in Varfuri) if (id.O is { Db: null } v) Db!.Adauga(v, ObjectId); }
-    public override void Erase(bool erasing) { base.Erase(erasing); foreach (var v in Varfuri) if (v.O is { Db: not null } o) o.Erase(erasing); }
-    // the copy gets its own (not yet added) vertices
-    public override object Clone()
-    {
-        var c = (Polyline2d)base.Clone();
-        c.Varfuri = Vx.Select(v => new ObjectId((DBObject)v.Clone())).ToList();
-        return c;
-    }
+    internal override List<ObjectId>? Copii { get => Varfuri; set => Varfuri = value!; }
 }
 
 public class Polyline3d : Curve
 {
     internal List<Point3d> Puncte = new();
-    public Polyline3d() { }
+    internal Polyline3d() { }
     internal override string NumeDxf => "POLYLINE";
     public new bool Closed { get; set; }
     internal override bool EsteInchisa => Closed;
@@ -326,18 +309,17 @@ public class Polyline3d : Curve
 
 public class Circle : Curve
 {
-    public Circle() { }
+    internal Circle() { }
     public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
     internal override string NumeDxf => "CIRCLE";
     public Point3d Center { get; set; }
     public double Radius { get; set; }
-    public Vector3d Normal => Vector3d.ZAxis;
     internal override bool EsteInchisa => true;
     internal override Cale Drum() => new Cale { Inchisa = true }.Adauga(Center + new Vector3d(Radius, 0, 0), 1).Adauga(Center - new Vector3d(Radius, 0, 0), 1);
     public override double Area => Math.PI * Radius * Radius;
     public override double EndParam => EntGeo.Pi2;
     public override double GetDistanceAtParameter(double value) => Radius * value;
-    public override Point3d GetPointAtParameter(double value) => Center + new Vector3d(Radius * Math.Cos(value), Radius * Math.Sin(value), 0);
+    public override Point3d GetPointAtParameter(double value) => Center + EntGeo.Directie(value) * Radius;
     public override Extents3d GeometricExtents => new(Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0));
     public override void TransformBy(Matrix3d m) { Center = Center.TransformBy(m); Radius *= EntGeo.Scara(m); }
     public override DBObjectCollection GetOffsetCurves(double offsetDist)
@@ -351,20 +333,17 @@ public class Circle : Curve
 // Angles in radians, counter-clockwise from StartAngle to EndAngle; parameters are angles.
 public class Arc : Curve
 {
-    public Arc() { }
     public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
     internal override string NumeDxf => "ARC";
-    public Point3d Center { get; set; }
-    public double Radius { get; set; }
-    public double StartAngle { get; set; }
-    public double EndAngle { get; set; }
-    public Vector3d Normal => Vector3d.ZAxis;
-    public double TotalAngle { get { var s = EntGeo.Norm(EndAngle - StartAngle); return s < 1e-12 ? EntGeo.Pi2 : s; } }
-    public double Length => Radius * TotalAngle;
+    internal Point3d Center { get; set; }
+    internal double Radius { get; set; }
+    internal double StartAngle { get; set; }
+    internal double EndAngle { get; set; }
+    internal double TotalAngle { get { var s = EntGeo.Norm(EndAngle - StartAngle); return s < 1e-12 ? EntGeo.Pi2 : s; } }
     public override double StartParam => StartAngle;
     public override double EndParam => StartAngle + TotalAngle;
     public override double GetDistanceAtParameter(double value) => Radius * (value - StartAngle);
-    public override Point3d GetPointAtParameter(double value) => Center + new Vector3d(Radius * Math.Cos(value), Radius * Math.Sin(value), 0);
+    public override Point3d GetPointAtParameter(double value) => Center + EntGeo.Directie(value) * Radius;
     internal override Cale Drum() => new Cale().Adauga(StartPoint, Math.Tan(TotalAngle / 4)).Adauga(EndPoint);
     public override Extents3d GeometricExtents => Extents3d.DinPuncte(EntGeo.ArcExt(Center, new Vector3d(Radius, 0, 0), new Vector3d(0, Radius, 0), StartParam, EndParam));
     public override void TransformBy(Matrix3d m)
@@ -387,20 +366,12 @@ public class Arc : Curve
 public class Ellipse : Curve
 {
     internal double P0, P1 = EntGeo.Pi2;
-    public Ellipse() { }
-    public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
-    {
-        Center = center; MajorAxis = majorAxis; RadiusRatio = radiusRatio;
-        double Par(double a) => EntGeo.Norm(Math.Atan2(Math.Sin(a), radiusRatio * Math.Cos(a)));
-        P0 = Par(startAngle); P1 = Par(endAngle);
-        if (P1 <= P0 + 1e-12) P1 += EntGeo.Pi2;
-    }
+    internal Ellipse() { }
     internal override string NumeDxf => "ELLIPSE";
-    public Point3d Center { get; set; }
-    public Vector3d MajorAxis { get; set; } = Vector3d.XAxis;
-    public double RadiusRatio { get; set; } = 1;
-    public Vector3d MinorAxis => new Vector3d(-MajorAxis.Y, MajorAxis.X, 0) * RadiusRatio;
-    public Vector3d Normal => Vector3d.ZAxis;
+    internal Point3d Center { get; set; }
+    internal Vector3d MajorAxis { get; set; } = Vector3d.XAxis;
+    internal double RadiusRatio { get; set; } = 1;
+    internal Vector3d MinorAxis => new Vector3d(-MajorAxis.Y, MajorAxis.X, 0) * RadiusRatio;
     internal override bool EsteInchisa => Math.Abs(P1 - P0 - EntGeo.Pi2) < 1e-9;
     public override double StartParam => P0;
     public override double EndParam => P1;
@@ -436,9 +407,9 @@ public class Spline : Curve
     internal List<Point3d> Control = new(), Fit = new();
     internal List<double> Noduri = new(), Ponderi = new();
     internal bool Inchis;
-    public Spline() { }
+    internal Spline() { }
     internal override string NumeDxf => "SPLINE";
-    public int Degree { get; internal set; } = 3;
+    internal int Degree { get; set; } = 3;
     internal override bool EsteInchisa => Inchis;
     internal override Cale Drum() { var c = new Cale { Inchisa = Inchis }; foreach (var p in Fit.Count > 1 ? Fit : Control) c.Adauga(p); return c; }
     public override void TransformBy(Matrix3d m)
@@ -451,24 +422,19 @@ public class Spline : Curve
 public class Leader : Curve
 {
     internal List<Point3d> Varfuri = new();
-    public Leader() { }
+    internal Leader() { }
     internal override string NumeDxf => "LEADER";
     public ObjectId Annotation { get; set; }
-    public bool HasArrowHead { get; set; } = true;
+    internal bool HasArrowHead { get; set; } = true;
     public int NumVertices => Varfuri.Count;
     public Point3d VertexAt(int index) => Varfuri[index];
-    public bool AppendVertex(Point3d vertex) { Varfuri.Add(vertex); return true; }
     internal override Cale Drum() { var c = new Cale(); foreach (var p in Varfuri) c.Adauga(p); return c; }
     public override void TransformBy(Matrix3d m) => Varfuri = Varfuri.Select(p => p.TransformBy(m)).ToList();
 }
 
-public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+public enum HatchPatternType { PreDefined = 1 }
 [Flags]
-public enum HatchLoopTypes
-{
-    Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32,
-    SelfIntersecting = 64, TextIsland = 128, Duplicate = 256,
-}
+public enum HatchLoopTypes { External = 1, Polyline = 2, Outermost = 16 }
 
 // A hatch boundary loop: kind, closed geometry and the curves it came from. Never changed once made.
 internal sealed class Bucla(HatchLoopTypes tip, Cale drum, List<ObjectId> ids)
@@ -484,15 +450,14 @@ public class Hatch : Entity
     internal List<Bucla> Bucle = new();
     public Hatch() { }
     internal override string NumeDxf => "HATCH";
-    public HatchPatternType PatternType { get; internal set; } = HatchPatternType.PreDefined;
-    public string PatternName { get; internal set; } = "";
-    public bool IsSolidFill => string.Equals(PatternName, "SOLID", StringComparison.OrdinalIgnoreCase);
+    internal HatchPatternType PatternType { get; set; } = HatchPatternType.PreDefined;
+    internal string PatternName { get; set; } = "";
+    internal bool IsSolidFill => string.Equals(PatternName, "SOLID", StringComparison.OrdinalIgnoreCase);
     public double PatternScale { get; set; } = 1;
-    public double PatternAngle { get; set; }
+    internal double PatternAngle { get; set; }
     public bool Associative { get; set; }
     public Vector3d Normal { get; set; } = Vector3d.ZAxis;
     public double Elevation { get; set; }
-    public int NumberOfLoops => Bucle.Count;
     public void SetHatchPattern(HatchPatternType patType, string patName) { PatternType = patType; PatternName = patName; }
     // the loop takes the curves' geometry as it is now (joined end to end)
     public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds)

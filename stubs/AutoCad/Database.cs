@@ -17,35 +17,23 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
-    public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
-    public enum DuplicateRecordCloning { NotApplicable = 0, Ignore = 1, Replace = 2, XrefMangleName = 3, MangleName = 4 }
-    public enum DwgVersion { AC1015 = 23, AC1018 = 25, AC1021 = 27, AC1024 = 29, AC1027 = 31, AC1032 = 33, Current = AC1032, Newest = AC1032 }
-    public enum UnitsValue
-    {
-        Undefined = 0, Inches = 1, Feet = 2, Miles = 3, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7,
-        MicroInches = 8, Mils = 9, Yards = 10, Angstroms = 11, Nanometers = 12, Microns = 13, Decimeters = 14,
-        Dekameters = 15, Hectometers = 16, Gigameters = 17, Astronomical = 18, LightYears = 19, Parsecs = 20, UsSurveyFeet = 21,
-    }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
+    public enum FileOpenMode { OpenForReadAndAllShare = 3 }
+    public enum DuplicateRecordCloning { Ignore = 1, Replace = 2 }
+    public enum DwgVersion { AC1032 = 33 }
+    // a drawing file may hold the other INSUNITS values (3, 8-13, 15-21) too
+    public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7, Decimeters = 14 }
     public enum MeasurementValue { English = 0, Metric = 1 }
-    public enum LineWeight
-    {
-        ByLineWeightDefault = -3, ByBlock = -2, ByLayer = -1, LineWeight000 = 0, LineWeight005 = 5, LineWeight009 = 9,
-        LineWeight013 = 13, LineWeight015 = 15, LineWeight018 = 18, LineWeight020 = 20, LineWeight025 = 25, LineWeight030 = 30,
-        LineWeight035 = 35, LineWeight040 = 40, LineWeight050 = 50, LineWeight053 = 53, LineWeight060 = 60, LineWeight070 = 70,
-        LineWeight080 = 80, LineWeight090 = 90, LineWeight100 = 100, LineWeight106 = 106, LineWeight120 = 120, LineWeight140 = 140,
-        LineWeight158 = 158, LineWeight200 = 200, LineWeight211 = 211,
-    }
-    public enum AnnotativeStates { NotApplicable = 0, False = 1, True = 2 }
+    // hundredths of a millimetre; the add-in casts the other standard weights from their numbers
+    public enum LineWeight { ByLineWeightDefault = -3, ByLayer = -1, LineWeight100 = 100 }
+    public enum AnnotativeStates { False = 1, True = 2 }
 
     public readonly struct Handle(long value) : IEquatable<Handle>
     {
-        public long Value { get; } = value;
+        internal long Value { get; } = value;
         public bool Equals(Handle h) => h.Value == Value;
         public override bool Equals(object? o) => o is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
         public override string ToString() => Value.ToString("X");
     }
 
@@ -57,9 +45,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull => O == null;
         public bool IsErased => O?.Sters ?? false;
         public bool IsValid => O?.Db != null;
-        public bool IsEffectivelyErased => IsErased;
         public Database? Database => O?.Db;
-        public Handle Handle => new(O?.H ?? 0);
         public RXClass? ObjectClass => O?.GetRXClass();
         public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.O, b.O);
         public static bool operator !=(ObjectId a, ObjectId b) => !ReferenceEquals(a.O, b.O);
@@ -83,23 +69,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class IdMapping : IDisposable
     {
         internal readonly Dictionary<ObjectId, ObjectId> Perechi = new();
-        public IdPair this[ObjectId sursa] => new(sursa, Perechi[sursa]);
+        public IdPair this[ObjectId sursa] => new(Perechi[sursa]);
         public void Dispose() { }
     }
 
-    public readonly struct IdPair(ObjectId key, ObjectId value)
+    public readonly struct IdPair
     {
-        public ObjectId Key => key;
-        public ObjectId Value => value;
+        internal IdPair(ObjectId value) { Value = value; }
+        public ObjectId Value { get; }
     }
 
     public struct Extents3d
     {
         bool plin;
-        public Extents3d(Point3d min, Point3d max) { MinPoint = min; MaxPoint = max; plin = true; }
+        internal Extents3d(Point3d min, Point3d max) { MinPoint = min; MaxPoint = max; plin = true; }
         public Point3d MinPoint { get; private set; }
         public Point3d MaxPoint { get; private set; }
-        public void AddPoint(Point3d p)
+        internal void AddPoint(Point3d p)
         {
             if (!plin) { MinPoint = MaxPoint = p; plin = true; return; }
             MinPoint = new(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z));
@@ -107,7 +93,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void AddExtents(Extents3d e) { if (!e.plin) return; AddPoint(e.MinPoint); AddPoint(e.MaxPoint); }
         // the box of the 8 transformed corners
-        public void TransformBy(Matrix3d m)
+        internal void TransformBy(Matrix3d m)
         {
             if (!plin) return;
             Point3d a = MinPoint, b = MaxPoint; plin = false;
@@ -123,12 +109,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => $"({MinPoint},{MaxPoint})";
     }
 
-    public class ObjectEventArgs(DBObject o) : EventArgs { public DBObject DBObject { get; } = o; }
-    public class ObjectErasedEventArgs(DBObject o, bool erased) : EventArgs
+    public class ObjectEventArgs : EventArgs
     {
-        public DBObject DBObject { get; } = o;
-        public bool Erased { get; } = erased;
+        internal ObjectEventArgs(DBObject o) { DBObject = o; }
+        public DBObject DBObject { get; }
     }
+    public class ObjectErasedEventArgs : ObjectEventArgs { internal ObjectErasedEventArgs(DBObject o) : base(o) { } }
 
     public abstract class DBObject : Drawable
     {
@@ -141,25 +127,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new(this);
         public Handle Handle => new(H);
         public ObjectId OwnerId => Proprietar;
-        public Database? Database => Db;
         public bool IsErased => Sters;
         public bool IsWriteEnabled => Db == null || Scriere;
-        public bool IsReadEnabled => true;
 
         public void UpgradeOpen()
         {
             if (Db == null || Scriere) return;
             (Db.TranzactieCurenta ?? throw new Exception(ErrorStatus.NoActiveTransactions)).Deschide(this, false);
         }
-        public void DowngradeOpen() { }
         public void Erase() => Erase(true);
-        public virtual void Erase(bool erasing)
+        internal virtual void Erase(bool erasing)
         {
             if (Db == null) throw new Exception(ErrorStatus.NotInDatabase);
             if (Sters == erasing) return;
             Scrie();
             Sters = erasing;
-            Db.AnuntaStergere(this, erasing);
+            Db.AnuntaStergere(this);
         }
         // a non-db deep copy (lists/dictionaries copied, non-db child objects cloned)
         public virtual object Clone()
@@ -190,32 +173,28 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer
         {
             get => stratId.O is SymbolTableRecord r ? r.Name : stratNume ?? "0";
-            set
-            {
-                var id = (Db ?? Database.Lucru)?.Cauta(d => d.LayerTableId, value) ?? default;
-                if (id.IsNull && Db != null) throw new Exception(ErrorStatus.KeyNotFound, "stratul " + value);
-                stratId = id; stratNume = id.IsNull ? value : null;
-            }
+            set => (stratId, stratNume) = DupaNume(d => d.LayerTableId, value, "stratul ");
         }
         public ObjectId LayerId { get => stratId; set { stratId = value; stratNume = null; } }
         public string Linetype
         {
             get => tipLinieId.O is SymbolTableRecord r ? r.Name : tipLinieNume ?? "ByLayer";
-            set
-            {
-                var id = (Db ?? Database.Lucru)?.Cauta(d => d.LinetypeTableId, value) ?? default;
-                if (id.IsNull && Db != null) throw new Exception(ErrorStatus.KeyNotFound, "tipul de linie " + value);
-                tipLinieId = id; tipLinieNume = id.IsNull ? value : null;
-            }
+            set => (tipLinieId, tipLinieNume) = DupaNume(d => d.LinetypeTableId, value, "tipul de linie ");
         }
-        public ObjectId LinetypeId { get => tipLinieId; set { tipLinieId = value; tipLinieNume = null; } }
+        // a record named in the entity's (else the working) drawing; outside a drawing an unknown name is kept for later
+        (ObjectId, string?) DupaNume(Func<Database, ObjectId> tabel, string nume, string ce)
+        {
+            var id = (Db ?? Database.Lucru)?.Cauta(tabel, nume) ?? default;
+            if (id.IsNull && Db != null) throw new Exception(ErrorStatus.KeyNotFound, ce + nume);
+            return (id, id.IsNull ? nume : null);
+        }
+        internal ObjectId LinetypeId { set { tipLinieId = value; tipLinieNume = null; } }
         public Color Color { get => culoare; set => culoare = value ?? culoare; }
         public int ColorIndex { get => culoare.ColorIndex; set => culoare = Color.FromColorIndex(ColorMethod.ByAci, (short)value); }
         public LineWeight LineWeight { get => grosime; set => grosime = value; }
         public double LinetypeScale { get => scaraTipLinie; set => scaraTipLinie = value; }
         public Transparency Transparency { get => transparenta; set => transparenta = value; }
-        public bool Visible { get => vizibil; set => vizibil = value; }
-        public ObjectId BlockId => Proprietar;
+        internal bool Visible { get => vizibil; set => vizibil = value; }
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(Database.Lucru ?? Db ?? throw new Exception(ErrorStatus.NoDatabase, "nu e niciun desen de lucru"));
         public virtual void SetDatabaseDefaults(Database db)
@@ -236,6 +215,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (stratId.O?.Db != Db) { var id = Db!.Cauta(d => d.LayerTableId, Layer); LayerId = id.IsNull ? Db.Clayer : id; }
             if (tipLinieId.O?.Db != Db) LinetypeId = Db!.Cauta(d => d.LinetypeTableId, Linetype) is { IsNull: false } t ? t : Db.Cauta(d => d.LinetypeTableId, "ByLayer");
+            foreach (var id in Copii ?? []) if (id.O is { Db: null } c) Db.Adauga(c, ObjectId);
+        }
+        // the entities it owns (a 2D polyline's vertices, a block reference's attributes): they join the database,
+        // are erased and copied with it
+        internal virtual List<ObjectId>? Copii { get => null; set { } }
+        internal override void Erase(bool erasing) { base.Erase(erasing); foreach (var id in Copii ?? []) if (id.O is { Db: not null } o) o.Erase(erasing); }
+        // the copy gets its own (not yet added) children
+        public override object Clone()
+        {
+            var c = (Entity)base.Clone();
+            if (Copii is { } l) c.Copii = l.Where(i => i.O is { Sters: false }).Select(i => new ObjectId((DBObject)i.O!.Clone())).ToList();
+            return c;
         }
     }
 
@@ -247,8 +238,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction StartTransaction() => Porneste(new Transaction(db));
         public OpenCloseTransaction StartOpenCloseTransaction() => Porneste(new OpenCloseTransaction(db));
         T Porneste<T>(T t) where T : Transaction { Stiva.Add(t); return t; }
-        public Transaction? TopTransaction => Stiva.Count == 0 ? null : Stiva[^1];
-        public int NumberOfActiveTransactions => Stiva.Count;
+        internal Transaction? TopTransaction => Stiva.Count == 0 ? null : Stiva[^1];
     }
 
     public class Transaction : RXObject
@@ -262,7 +252,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        internal DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
             var o = id.O ?? throw new Exception(ErrorStatus.NullObjectId);
             if (o.Db == null) throw new Exception(ErrorStatus.NotInDatabase);
@@ -298,7 +288,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             foreach (var o in Adaugate) o.Scriere = false;
         }
-        public virtual void Abort()
+        internal void Abort()
         {
             if (gata) return;
             gata = true;
@@ -312,7 +302,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 Instantanee.Pune(o, kv.Value);
                 if (exterior) o.Scriere = false;
                 if (noi.Contains(o)) continue;
-                if (eraSters != o.Sters) db.AnuntaStergere(o, o.Sters);
+                if (eraSters != o.Sters) db.AnuntaStergere(o);
                 else db.AnuntaModificare(o);
             }
             for (int i = Adaugate.Count - 1; i >= 0; i--) db.Retrage(Adaugate[i]);
@@ -390,7 +380,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayoutDictionaryId => Dictionar("ACAD_LAYOUT");
         public ObjectId MLeaderStyleDictionaryId => Dictionar("ACAD_MLEADERSTYLE");
         public ObjectId TableStyleDictionaryId => Dictionar("ACAD_TABLESTYLE");
-        public ObjectId GroupDictionaryId => Dictionar("ACAD_GROUP");
         internal ObjectId ModelSpaceId { get; set; }
         internal ObjectId PaperSpaceId { get; set; }
         public ObjectId CurrentSpaceId { get => spatiuCurent.IsNull ? ModelSpaceId : spatiuCurent; internal set => spatiuCurent = value; }
@@ -414,7 +403,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Celtscale { get; set; } = 1;
         public double Dimscale { get; set; } = 1;
         public double Textsize { get; set; } = 2.5;
-        public AnnotationScale Cannoscale { get; set; } = new("1:1", 1, 1);
+        public AnnotationScale Cannoscale { get; set; } = new("1:1");
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new();
         public LayerStateManager LayerStateManager => stari ??= new LayerStateManager(this);
         LayerStateManager? stari;
@@ -438,7 +427,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event EventHandler<ObjectErasedEventArgs>? ObjectErased;
         public event EventHandler? DatabaseToBeDestroyed;
         internal void AnuntaModificare(DBObject o) => ObjectModified?.Invoke(this, new ObjectEventArgs(o));
-        internal void AnuntaStergere(DBObject o, bool sters) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(o, sters));
+        internal void AnuntaStergere(DBObject o) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(o));
 
         // Adds an object: handle (keeps a free preset H, e.g. from a file), database, owner.
         internal ObjectId Adauga(DBObject o, ObjectId proprietar)
@@ -471,8 +460,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             id = DupaHandle(handle.Value) is { } o ? new ObjectId(o) : default;
             return !id.IsNull;
         }
-        public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier) =>
-            TryGetObjectId(objHandle, out var id) ? id : throw new Exception(ErrorStatus.KeyNotFound);
 
         // Drops from `ids` every object still referenced by an ObjectId field of a live object or of the header,
         // and the records AutoCAD never purges.

@@ -274,11 +274,10 @@ sealed class ScriitorDxf(Database db, int prec)
         foreach (var kv in db.Variabile)
             Var(kv.Key.ToUpperInvariant(), kv.Value switch { string => 1, double => 40, Point3d => 10, bool => 290, short or byte => 70, _ => 90 }, kv.Value);
     }
-    static int Rgb(Color c) => c.Red << 16 | c.Green << 8 | c.Blue;
     void Culoare(Color c, bool stins)
     {
         I(62, c.IsByLayer ? 256 : stins ? -c.ColorIndex : c.ColorIndex);
-        if (c.IsByColor) I(420, Rgb(c));
+        if (c.IsByColor) I(420, c.Rgb24);
     }
 
     void Tabele()
@@ -445,11 +444,11 @@ sealed class ScriitorDxf(Database db, int prec)
             case DBText t: Text(t); break;
             case MText t:
                 Comun(e); T(100, "AcDbMText"); P(10, t.Location); N(40, t.TextHeight); N(41, t.Width); I(71, (int)t.Attachment); I(72, 1);
-                Lung(t.Contents ?? ""); T(7, Nume(t.TextStyleId, "Standard")); V(11, new Vector3d(Math.Cos(t.Rotation), Math.Sin(t.Rotation), 0));
+                Lung(t.Contents ?? ""); T(7, Nume(t.TextStyleId, "Standard")); V(11, EntGeo.Directie(t.Rotation));
                 break;
             case Table t:
                 Comun(e); T(100, "AcDbBlockReference"); T(2, t.Name); P(10, t.Position); T(100, "AcDbTable"); I(280, 0);
-                H(342, t.TableStyle); H(343, t.BlockTableRecord); V(11, new Vector3d(Math.Cos(t.Rotation), Math.Sin(t.Rotation), 0));
+                H(342, t.TableStyle); H(343, t.BlockTableRecord); V(11, EntGeo.Directie(t.Rotation));
                 I(90, 22); I(91, t.Inaltimi.Count); I(92, t.Latimi.Count);
                 foreach (var x in t.Inaltimi) N(141, x);
                 foreach (var x in t.Latimi) N(142, x);

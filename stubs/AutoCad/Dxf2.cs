@@ -154,7 +154,7 @@ sealed class CititorDxf(Database db)
     }
     static Color Culoare(Rec r, int implicita)
     {
-        if (r.S(420) != null) { int v = r.I(420); return Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v); }
+        if (r.S(420) != null) return Color.DinRgb24(r.I(420));
         return Color.FromColorIndex(ColorMethod.ByAci, (short)Math.Min(Math.Abs(r.I(62, implicita)), 256));
     }
 
@@ -356,7 +356,7 @@ sealed class CititorDxf(Database db)
         foreach (var x in v)
         {
             int t = x.I(70);
-            var vx = new Vertex2d(x.P(10), x.D(42), x.D(40), x.D(41), 0)
+            var vx = new Vertex2d(x.P(10), x.D(42), x.D(40), x.D(41))
             {
                 VertexType = (t & 16) != 0 ? Vertex2dType.SplineControlVertex : (t & 8) != 0 ? Vertex2dType.SplineFitVertex
                     : (t & 1) != 0 ? Vertex2dType.CurveFitVertex : Vertex2dType.SimpleVertex,
@@ -611,8 +611,8 @@ sealed class CititorDxf(Database db)
         if (curente.TryGetValue("CANNOSCALE", out var sc))
         {
             var p = sc.Split(':');
-            if (p.Length == 2 && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var a) && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var b))
-                db.Cannoscale = new AnnotationScale(sc, a, b);
+            if (p.Length == 2 && double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _) && double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                db.Cannoscale = new AnnotationScale(sc);
         }
     }
 }

@@ -2,7 +2,7 @@
 // coordinate system, which CGEOCS reads back.
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum TypeOfCoordinates { CoordinateTypeUnknown, CoordinateTypeLocal, CoordinateTypeGrid, CoordinateTypeGeographic }
+public enum TypeOfCoordinates { CoordinateTypeGrid = 2 }
 
 public class GeoLocationData : DBObject
 {

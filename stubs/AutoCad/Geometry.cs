@@ -8,15 +8,10 @@ public readonly struct Point2d(double x, double y) : IEquatable<Point2d>
 {
     public double X { get; } = x;
     public double Y { get; } = y;
-    public static Point2d Origin => default;
     public double GetDistanceTo(Point2d p) => (p - this).Length;
-    public Vector2d GetVectorTo(Point2d p) => p - this;
-    public bool IsEqualTo(Point2d p) => GetDistanceTo(p) <= 1e-10;
     public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
     public static Point2d operator +(Point2d a, Vector2d v) => new(a.X + v.X, a.Y + v.Y);
     public static Point2d operator -(Point2d a, Vector2d v) => new(a.X - v.X, a.Y - v.Y);
-    public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-    public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
     public bool Equals(Point2d p) => X == p.X && Y == p.Y;
     public override bool Equals(object? o) => o is Point2d p && Equals(p);
     public override int GetHashCode() => (X, Y).GetHashCode();
@@ -30,10 +25,7 @@ public readonly struct Point3d(double x, double y, double z) : IEquatable<Point3
     public double Z { get; } = z;
     public static Point3d Origin => default;
     public double DistanceTo(Point3d p) => (p - this).Length;
-    public Vector3d GetVectorTo(Point3d p) => p - this;
-    public Vector3d GetAsVector() => new(X, Y, Z);
-    public bool IsEqualTo(Point3d p) => DistanceTo(p) <= 1e-10;
-    public Point3d Add(Vector3d v) => this + v;
+    internal Vector3d GetAsVector() => new(X, Y, Z);
     public Point3d TransformBy(Matrix3d m) => new(
         m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z + m[0, 3],
         m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z + m[1, 3],
@@ -41,29 +33,20 @@ public readonly struct Point3d(double x, double y, double z) : IEquatable<Point3
     public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Point3d operator +(Point3d a, Vector3d v) => new(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
     public static Point3d operator -(Point3d a, Vector3d v) => new(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
-    public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
-    public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
     public bool Equals(Point3d p) => X == p.X && Y == p.Y && Z == p.Z;
     public override bool Equals(object? o) => o is Point3d p && Equals(p);
     public override int GetHashCode() => (X, Y, Z).GetHashCode();
-    public override string ToString() => ToString(CultureInfo.InvariantCulture);
-    public string ToString(IFormatProvider f) => string.Format(f, "({0},{1},{2})", X, Y, Z);
+    public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
 }
 
 public readonly struct Vector2d(double x, double y) : IEquatable<Vector2d>
 {
     public double X { get; } = x;
     public double Y { get; } = y;
-    public double Length => Math.Sqrt(X * X + Y * Y);
-    // angle from the X axis, 0..2π
-    public double Angle { get { var a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
+    internal double Length => Math.Sqrt(X * X + Y * Y);
     public Vector2d GetNormal() { var l = Length; return l == 0 ? this : new(X / l, Y / l); }
     public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
     public static Vector2d operator *(Vector2d v, double s) => new(v.X * s, v.Y * s);
-    public static Vector2d operator *(double s, Vector2d v) => v * s;
-    public static Vector2d operator +(Vector2d a, Vector2d b) => new(a.X + b.X, a.Y + b.Y);
-    public static Vector2d operator -(Vector2d a, Vector2d b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2d operator -(Vector2d v) => new(-v.X, -v.Y);
     public bool Equals(Vector2d v) => X == v.X && Y == v.Y;
     public override bool Equals(object? o) => o is Vector2d v && Equals(v);
     public override int GetHashCode() => (X, Y).GetHashCode();
@@ -74,27 +57,21 @@ public readonly struct Vector3d(double x, double y, double z) : IEquatable<Vecto
 {
     public double X { get; } = x;
     public double Y { get; } = y;
-    public double Z { get; } = z;
-    public static Vector3d XAxis => new(1, 0, 0);
-    public static Vector3d YAxis => new(0, 1, 0);
+    internal double Z { get; } = z;
+    internal static Vector3d XAxis => new(1, 0, 0);
+    internal static Vector3d YAxis => new(0, 1, 0);
     public static Vector3d ZAxis => new(0, 0, 1);
-    public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public bool IsZeroLength() => Length <= 1e-12;
-    public Vector3d GetNormal() { var l = Length; return l == 0 ? this : this / l; }
+    internal double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
+    internal bool IsZeroLength() => Length <= 1e-12;
+    public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new(X / l, Y / l, Z / l); }
     public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-    public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
+    internal Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
     public bool IsParallelTo(Vector3d v) => !IsZeroLength() && !v.IsZeroLength() && CrossProduct(v).Length <= 1e-9 * Length * v.Length;
-    public double GetAngleTo(Vector3d v) => Math.Atan2(CrossProduct(v).Length, DotProduct(v));
-    public Vector3d TransformBy(Matrix3d m) => new(
+    internal Vector3d TransformBy(Matrix3d m) => new(
         m[0, 0] * X + m[0, 1] * Y + m[0, 2] * Z, m[1, 0] * X + m[1, 1] * Y + m[1, 2] * Z, m[2, 0] * X + m[2, 1] * Y + m[2, 2] * Z);
     public static Vector3d operator *(Vector3d v, double s) => new(v.X * s, v.Y * s, v.Z * s);
-    public static Vector3d operator *(double s, Vector3d v) => v * s;
-    public static Vector3d operator /(Vector3d v, double s) => new(v.X / s, v.Y / s, v.Z / s);
-    public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3d operator -(Vector3d v) => new(-v.X, -v.Y, -v.Z);
-    public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-    public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
     public bool Equals(Vector3d v) => X == v.X && Y == v.Y && Z == v.Z;
     public override bool Equals(object? o) => o is Vector3d v && Equals(v);
     public override int GetHashCode() => (X, Y, Z).GetHashCode();
@@ -105,12 +82,10 @@ public readonly struct Vector3d(double x, double y, double z) : IEquatable<Vecto
 public readonly struct Matrix3d
 {
     readonly double[]? m;
-    public Matrix3d(double[] data) { if (data.Length != 16) throw new ArgumentException("16 elemente"); m = (double[])data.Clone(); }
-    public static Matrix3d Identity => default;
-    public double this[int row, int column] => m == null ? (row == column ? 1 : 0) : m[row * 4 + column];
-    public double[] ToArray() { var r = new double[16]; for (int i = 0; i < 16; i++) r[i] = this[i / 4, i % 4]; return r; }
-    public Vector3d Translation => new(this[0, 3], this[1, 3], this[2, 3]);
-    public bool IsUniscaledOrtho() { var x = new Vector3d(this[0, 0], this[1, 0], this[2, 0]); return Math.Abs(x.Length - new Vector3d(this[0, 1], this[1, 1], this[2, 1]).Length) < 1e-9; }
+    internal Matrix3d(double[] data) { if (data.Length != 16) throw new ArgumentException("16 elemente"); m = (double[])data.Clone(); }
+    internal double this[int row, int column] => m == null ? (row == column ? 1 : 0) : m[row * 4 + column];
+    internal double[] ToArray() { var r = new double[16]; for (int i = 0; i < 16; i++) r[i] = this[i / 4, i % 4]; return r; }
+    internal bool IsUniscaledOrtho() { var x = new Vector3d(this[0, 0], this[1, 0], this[2, 0]); return Math.Abs(x.Length - new Vector3d(this[0, 1], this[1, 1], this[2, 1]).Length) < 1e-9; }
     // determinant of the 3x3 linear part (negative for mirrorings)
     internal double Det3 => this[0, 0] * (this[1, 1] * this[2, 2] - this[1, 2] * this[2, 1])
         - this[0, 1] * (this[1, 0] * this[2, 2] - this[1, 2] * this[2, 0]) + this[0, 2] * (this[1, 0] * this[2, 1] - this[1, 1] * this[2, 0]);
@@ -125,23 +100,6 @@ public readonly struct Matrix3d
     }
     Matrix3d(double[] r, int _) { m = r; }
     public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-    public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-
-    public Matrix3d Inverse()
-    {
-        double d = Det3;
-        if (Math.Abs(d) < 1e-300) throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "matrice singulară");
-        var r = new double[16];
-        for (int i = 0; i < 3; i++)
-            for (int j = 0; j < 3; j++)
-            {   // cofactor of (j,i) / det
-                int a = (j + 1) % 3, b = (j + 2) % 3, c = (i + 1) % 3, e = (i + 2) % 3;
-                r[i * 4 + j] = (this[a, c] * this[b, e] - this[a, e] * this[b, c]) / d;
-            }
-        for (int i = 0; i < 3; i++) r[i * 4 + 3] = -(r[i * 4] * this[0, 3] + r[i * 4 + 1] * this[1, 3] + r[i * 4 + 2] * this[2, 3]);
-        r[15] = 1;
-        return new Matrix3d(r, 0);
-    }
 
     public static Matrix3d Displacement(Vector3d v) => new([1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1], 0);
     public static Matrix3d Scaling(double s, Point3d c) =>
@@ -173,31 +131,22 @@ public readonly struct Matrix3d
     public override string ToString() => string.Join(",", ToArray().Select(v => v.ToString(CultureInfo.InvariantCulture)));
 }
 
-public readonly struct Scale3d(double x, double y, double z)
+public readonly struct Scale3d
 {
     public Scale3d(double s) : this(s, s, s) { }
-    public double X { get; } = x;
-    public double Y { get; } = y;
-    public double Z { get; } = z;
+    internal Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+    public double X { get; }
+    public double Y { get; }
+    internal double Z { get; }
     public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
 }
 
 public class Line3d(Point3d start, Point3d end)
 {
-    public Point3d StartPoint { get; } = start;
-    public Point3d EndPoint { get; } = end;
-    public Vector3d Direction => (EndPoint - StartPoint).GetNormal();
+    internal Point3d StartPoint { get; } = start;
+    internal Point3d EndPoint { get; } = end;
 }
 
-public class Point2dCollection : Collection<Point2d>
-{
-    public Point2dCollection() { }
-    public Point2dCollection(Point2d[] a) : base(new List<Point2d>(a)) { }
-}
-public class Point3dCollection : Collection<Point3d>
-{
-    public Point3dCollection() { }
-    public Point3dCollection(Point3d[] a) : base(new List<Point3d>(a)) { }
-}
+public class Point2dCollection : Collection<Point2d> { }
 public class DoubleCollection : Collection<double> { }
 public class IntegerCollection : Collection<int> { }

@@ -25,11 +25,6 @@ public class PlotSettings : DBObject
     public string CanonicalMediaName => Hartie;
     public Point2d PlotPaperSize => Dimensiune;
     public PlotRotation PlotRotation => Rotatie;
-    public PlotType PlotType => Tip;
-    public bool UseStandardScale => ScaraStandard;
-    public StdScaleType StdScaleType => TipScara;
-    public bool PlotCentered => Centrat;
-    public PlotPaperUnit PlotPaperUnits => Unitati;
 
     // copies the plot settings only (not the layout's own data)
     public override void CopyFrom(RXObject other) =>
@@ -38,7 +33,6 @@ public class PlotSettings : DBObject
 
 public class Layout : PlotSettings
 {
-    public Layout() : this(false) { }
     internal Layout(bool modelType) : base(modelType) { }
     public string LayoutName { get; internal set; } = "";
     public int TabOrder { get; internal set; }

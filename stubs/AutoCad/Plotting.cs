@@ -10,8 +10,8 @@ using ErrorStatus = Autodesk.AutoCAD.Runtime.ErrorStatus;
 
 namespace Autodesk.AutoCAD.PlottingServices;
 
-public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1, BackgroundPlotting = 2 }
-public enum MatchingPolicy { MatchDisabled = 1, MatchEnabled = 2, MatchEnabledCustom = 3, MatchEnabledTmpCustom = 4 }
+public enum ProcessPlotState { NotPlotting = 0, ForegroundPlotting = 1 }
+public enum MatchingPolicy { MatchEnabled = 2 }
 
 public static class PlotFactory
 {
@@ -27,7 +27,7 @@ public sealed class PlotInfo
 {
     public ObjectId Layout { get; set; }
     public PlotSettings OverrideSettings { get; set; }
-    public PlotSettings ValidatedSettings { get; internal set; }
+    internal PlotSettings ValidatedSettings { get; set; }
 }
 
 public sealed class PlotInfoValidator
@@ -66,7 +66,7 @@ public sealed class PlotEngine : IDisposable
     {
         var ps = info.ValidatedSettings ?? info.OverrideSettings ?? (PlotSettings)info.Layout.O!;
         var layout = info.Layout.O as Layout ?? throw new AcEx(ErrorStatus.InvalidPlotInfo);
-        var db = layout.Database!;
+        var db = layout.Db!;
         double w = ps.PlotPaperSize.X, h = ps.PlotPaperSize.Y;
         if (w <= 0 || h <= 0) (w, h) = (420, 297);
         if (ps.PlotRotation is PlotRotation.Degrees090 or PlotRotation.Degrees270) (w, h) = (h, w);

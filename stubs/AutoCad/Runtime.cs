@@ -6,30 +6,30 @@ using Autodesk.AutoCAD.DatabaseServices;
 namespace Autodesk.AutoCAD.Runtime;
 
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-public sealed class ExtensionApplicationAttribute(Type type) : Attribute { public Type Type { get; } = type; }
+public sealed class ExtensionApplicationAttribute(Type type) : Attribute { internal Type Type { get; } = type; }
 
 public interface IExtensionApplication { void Initialize(); void Terminate(); }
 
-[Flags] public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoMultiple = 0x10, Session = 0x20000 }
+[Flags] public enum CommandFlags { Modal = 0, Session = 0x20000 }
 
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-public sealed class CommandMethodAttribute(string globalName, CommandFlags flags = CommandFlags.Modal) : Attribute
+public sealed class CommandMethodAttribute : Attribute
 {
-    public string GlobalName { get; } = globalName;
-    public CommandFlags Flags { get; } = flags;
+    public CommandMethodAttribute(string globalName, CommandFlags flags = CommandFlags.Modal) { GlobalName = globalName; }
+    internal string GlobalName { get; }
 }
 
 public enum ErrorStatus
 {
-    OK = 0, NotImplementedYet, InvalidInput, KeyNotFound, DuplicateKey, WasErased, NotOpenForWrite, OnLockedLayer,
-    InvalidExtents, NotApplicable, FileNotFound, BadDxfFile, InvalidLayer, CannotBeErasedByCaller, InvalidPlotInfo,
-    NullObjectId, NotInDatabase, AlreadyInDb, InvalidSymbolTableName, WrongObjectType, NoActiveTransactions,
-    InvalidIndex, FilerError, InvalidDwgVersion, NoDatabase,
+    InvalidInput, KeyNotFound, DuplicateKey, WasErased, OnLockedLayer, InvalidExtents, NotApplicable, FileNotFound,
+    BadDxfFile, CannotBeErasedByCaller, InvalidPlotInfo, NullObjectId, NotInDatabase, AlreadyInDb, InvalidSymbolTableName,
+    WrongObjectType, NoActiveTransactions, InvalidIndex, NoDatabase,
 }
 
-public class Exception(ErrorStatus es, string? mesaj = null) : System.Exception(mesaj ?? "e" + es)
+public class Exception : System.Exception
 {
-    public ErrorStatus ErrorStatus { get; } = es;
+    internal Exception(ErrorStatus es, string? mesaj = null) : base(mesaj ?? "e" + es) { ErrorStatus = es; }
+    public ErrorStatus ErrorStatus { get; }
 }
 
 public abstract class RXObject : IDisposable
@@ -51,8 +51,6 @@ public sealed class RXClass : RXObject
     internal readonly Type Tip;
     string? dxf; bool aflat;
     internal RXClass(Type t) { Tip = t; }
-    public string Name => "AcDb" + Tip.Name;
-    public RXClass? MyParent => Tip.BaseType is { } b && typeof(RXObject).IsAssignableFrom(b) ? GetClass(b) : null;
     // DXF name of an entity kind, read from an uninitialised instance (NumeDxf is a constant per type).
     public string? DxfName
     {
@@ -65,5 +63,5 @@ public sealed class RXClass : RXObject
         }
     }
     public bool IsDerivedFrom(RXClass other) => other.Tip.IsAssignableFrom(Tip);
-    public override string ToString() => Name;
+    public override string ToString() => "AcDb" + Tip.Name;
 }

@@ -16,7 +16,6 @@ public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
     internal ObjectId Cauta(string nume) =>
         Ids.FirstOrDefault(i => !i.IsErased && string.Equals(((SymbolTableRecord)i.O!).Name, nume, StringComparison.OrdinalIgnoreCase));
     public bool Has(string key) => !Cauta(key).IsNull;
-    public bool Has(ObjectId id) => !id.IsErased && Ids.Contains(id);
     public ObjectId this[string key] => Cauta(key) is { IsNull: false } id ? id : throw new Exception(ErrorStatus.KeyNotFound, key);
     public ObjectId Add(SymbolTableRecord value)
     {
@@ -46,13 +45,13 @@ public abstract class SymbolTableRecord : DBObject
 public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 {
     public const string ModelSpace = "*Model_Space";
-    public const string PaperSpace = "*Paper_Space";
+    internal const string PaperSpace = "*Paper_Space";
     internal List<ObjectId> Entitati = new();
     internal bool Dinamic;
-    public ObjectId LayoutId { get; internal set; }
+    internal ObjectId LayoutId { get; set; }
     public Point3d Origin { get; set; }
     public UnitsValue Units { get; set; }
-    public string Comments { get; set; } = "";
+    internal string Comments { get; set; } = "";
     public string PathName { get; internal set; } = "";
     public bool IsLayout => !LayoutId.IsNull || Name.StartsWith(ModelSpace, StringComparison.OrdinalIgnoreCase)
         || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase);
@@ -86,9 +85,8 @@ public sealed class LayerTableRecord : SymbolTableRecord
     public bool IsOff { get; set; }
     public bool IsFrozen { get; set; }
     public bool IsLocked { get; set; }
-    public bool IsHidden { get; set; }
     public string Description { get; set; } = "";
-    public Transparency Transparency { get; set; }
+    internal Transparency Transparency { get; set; }
 
     internal override void LaAdaugare()
     {
@@ -96,7 +94,7 @@ public sealed class LayerTableRecord : SymbolTableRecord
         var n = LinetypeObjectId.O is SymbolTableRecord r ? r.Name : "Continuous";
         LinetypeObjectId = Db!.Cauta(d => d.LinetypeTableId, n) is { IsNull: false } id ? id : Db.Cauta(d => d.LinetypeTableId, "Continuous");
     }
-    public override void Erase(bool erasing)
+    internal override void Erase(bool erasing)
     {
         if (erasing && Db != null && (Name == "0" || ObjectId == Db.Clayer)) throw new Exception(ErrorStatus.CannotBeErasedByCaller, "stratul " + Name);
         base.Erase(erasing);
@@ -107,23 +105,14 @@ public sealed class LinetypeTableRecord : SymbolTableRecord
 {
     internal List<double> Liniute = new();
     public string AsciiDescription { get; set; } = "";
-    public string Comments { get; set; } = "";
     public double PatternLength { get; set; }
-    public bool IsScaledToFit { get; set; }
-    public int NumDashes
-    {
-        get => Liniute.Count;
-        set { while (Liniute.Count < value) Liniute.Add(0); Liniute.RemoveRange(value, Liniute.Count - value); }
-    }
-    public double DashLengthAt(int index) => Liniute[index];
-    public void SetDashLengthAt(int index, double value) => Liniute[index] = value;
 }
 
 public sealed class TextStyleTableRecord : SymbolTableRecord
 {
     public FontDescriptor Font { get; set; }
     public string FileName { get; set; } = "";
-    public string BigFontFileName { get; set; } = "";
+    internal string BigFontFileName { get; set; } = "";
     public bool IsShapeFile { get; set; }
     public double TextSize { get; set; }
     public double XScale { get; set; } = 1;
@@ -156,20 +145,14 @@ public sealed class ViewTableRecord : SymbolTableRecord
     public double Width { get; set; }
     public double Height { get; set; }
     public Point2d CenterPoint { get; set; }
-    public Point3d Target { get; set; }
-    public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-    public double ViewTwist { get; set; }
 }
 
 public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
 {
     internal List<(string Cheie, ObjectId Id)> Intrari = new();
     int Index(string cheie) => Intrari.FindIndex(e => !e.Id.IsErased && string.Equals(e.Cheie, cheie, StringComparison.OrdinalIgnoreCase));
-    public int Count => Intrari.Count(e => !e.Id.IsErased);
     public bool Contains(string searchKey) => Index(searchKey) >= 0;
-    public bool Contains(ObjectId id) => !id.IsErased && Intrari.Any(e => e.Id == id);
     public ObjectId GetAt(string entryName) => Index(entryName) is var i && i >= 0 ? Intrari[i].Id : throw new Exception(ErrorStatus.KeyNotFound, entryName);
-    public string NameAt(ObjectId id) => Intrari.FirstOrDefault(e => e.Id == id).Cheie ?? throw new Exception(ErrorStatus.KeyNotFound);
     // adds (or replaces, erasing the old object) an entry; a new object joins the database owned by this dictionary
     public ObjectId SetAt(string searchKey, DBObject newValue)
     {
@@ -185,7 +168,7 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         if (vechi != id) vechi.O!.Erase();
         return id;
     }
-    public ObjectId Remove(string key)
+    internal ObjectId Remove(string key)
     {
         int i = Index(key);
         if (i < 0) throw new Exception(ErrorStatus.KeyNotFound, key);
@@ -199,10 +182,11 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public readonly struct DBDictionaryEntry(string key, ObjectId value)
+public readonly struct DBDictionaryEntry
 {
-    public string Key { get; } = key;
-    public ObjectId Value { get; } = value;
+    internal DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
+    public string Key { get; }
+    public ObjectId Value { get; }
 }
 
 public class Xrecord : DBObject
@@ -218,9 +202,7 @@ public class Xrecord : DBObject
 public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
 {
     readonly List<TypedValue> valori;
-    public ResultBuffer() { valori = new(); }
     public ResultBuffer(params TypedValue[] values) { valori = new(values); }
-    public void Add(TypedValue value) => valori.Add(value);
     public TypedValue[] AsArray() => valori.ToArray();
     public IEnumerator<TypedValue> GetEnumerator() => valori.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -229,25 +211,15 @@ public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
 
 public readonly struct TypedValue(int typeCode, object value)
 {
-    public short TypeCode { get; } = (short)typeCode;
+    internal short TypeCode { get; } = (short)typeCode;
     public object Value { get; } = value;
     public override string ToString() => $"({TypeCode},{Value})";
 }
 
-public enum DxfCode
-{
-    Start = 0, Text = 1, XTextString = 2, LinetypeName = 6, TextStyleName = 7, LayerName = 8, Handle = 5,
-    XCoordinate = 10, Real = 40, Int16 = 70, Int32 = 90, Color = 62, Int8 = 280, Bool = 290, SoftPointerId = 330,
-    HardPointerId = 340, LineWeight = 370, Int64 = 160, Comment = 999, ExtendedDataAsciiString = 1000,
-    ExtendedDataRegAppName = 1001, ExtendedDataReal = 1040, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071,
-}
+public enum DxfCode { Text = 1, Real = 40 }
 
 [Flags]
-public enum LayerStateMasks
-{
-    None = 0, On = 1, Frozen = 2, Locked = 4, Plot = 8, NewViewport = 0x10, Color = 0x20, LineType = 0x40,
-    LineWeight = 0x80, PlotStyle = 0x100, CurrentViewport = 0x200, Transparency = 0x400, All = 0x7FF,
-}
+public enum LayerStateMasks { On = 1, Frozen = 2, Locked = 4, Plot = 8, Color = 0x20, LineType = 0x40, LineWeight = 0x80 }
 
 // Layer states are Xrecords in the named-objects dictionary entry ACAD_LAYERSTATES:
 // (90 mask), then per layer (8 name) (90 flags off/frozen/locked/plot = 1/2/4/8) (62 aci | 420 rgb) (6 linetype) (370 lineweight).
@@ -277,7 +249,7 @@ public sealed class LayerStateManager
             var l = (LayerTableRecord)id.O!;
             v.Add(new(8, l.Name));
             v.Add(new(90, (l.IsOff ? 1 : 0) | (l.IsFrozen ? 2 : 0) | (l.IsLocked ? 4 : 0) | (l.IsPlottable ? 8 : 0)));
-            v.Add(l.Color.IsByColor ? new(420, l.Color.Red << 16 | l.Color.Green << 8 | l.Color.Blue) : new TypedValue(62, l.Color.ColorIndex));
+            v.Add(l.Color.IsByColor ? new(420, l.Color.Rgb24) : new TypedValue(62, l.Color.ColorIndex));
             v.Add(new(6, l.LinetypeObjectId.O is SymbolTableRecord t ? t.Name : "Continuous"));
             v.Add(new(370, (int)l.LineWeight));
         }
@@ -312,10 +284,7 @@ public sealed class LayerStateManager
                     if (M(LayerStateMasks.Plot)) l.IsPlottable = (f & 8) != 0;
                     break;
                 case 62 when M(LayerStateMasks.Color): l.Color = Color.FromColorIndex(ColorMethod.ByAci, Convert.ToInt16(t.Value)); break;
-                case 420 when M(LayerStateMasks.Color):
-                    int c = (int)t.Value;
-                    l.Color = Color.FromRgb((byte)(c >> 16), (byte)(c >> 8), (byte)c);
-                    break;
+                case 420 when M(LayerStateMasks.Color): l.Color = Color.DinRgb24((int)t.Value); break;
                 case 6 when M(LayerStateMasks.LineType):
                     var lt = db.Cauta(x => x.LinetypeTableId, (string)t.Value);
                     if (!lt.IsNull) l.LinetypeObjectId = lt;
@@ -345,7 +314,6 @@ public sealed class DatabaseSummaryInfo
     public string RevisionNumber { get; internal set; } = "";
     public string HyperlinkBase { get; internal set; } = "";
     internal OrderedDictionary Proprii = new();
-    public int NumCustomInfo => Proprii.Count;
     public IDictionaryEnumerator CustomProperties => Copie(Proprii).GetEnumerator();
     internal static OrderedDictionary Copie(IDictionary d) { var r = new OrderedDictionary(); foreach (DictionaryEntry e in d) r.Add(e.Key, e.Value); return r; }
 }
@@ -353,7 +321,6 @@ public sealed class DatabaseSummaryInfo
 public sealed class DatabaseSummaryInfoBuilder
 {
     readonly OrderedDictionary proprii;
-    public DatabaseSummaryInfoBuilder() : this(new DatabaseSummaryInfo()) { }
     public DatabaseSummaryInfoBuilder(DatabaseSummaryInfo info)
     {
         (Title, Subject, Author, Keywords, Comments, LastSavedBy, RevisionNumber, HyperlinkBase) =
@@ -365,9 +332,9 @@ public sealed class DatabaseSummaryInfoBuilder
     public string Author { get; set; }
     public string Keywords { get; set; }
     public string Comments { get; set; }
-    public string LastSavedBy { get; set; }
-    public string RevisionNumber { get; set; }
-    public string HyperlinkBase { get; set; }
+    internal string LastSavedBy { get; set; }
+    internal string RevisionNumber { get; set; }
+    internal string HyperlinkBase { get; set; }
     public IDictionary CustomPropertyTable => proprii;
     public DatabaseSummaryInfo ToDatabaseSummaryInfo() => new()
     {
@@ -379,19 +346,13 @@ public sealed class DatabaseSummaryInfoBuilder
 
 public sealed class AnnotationScale
 {
-    internal AnnotationScale(string name, double paperUnits, double drawingUnits) { Name = name; PaperUnits = paperUnits; DrawingUnits = drawingUnits; }
+    internal AnnotationScale(string name) { Name = name; }
     public string Name { get; }
-    public double PaperUnits { get; }
-    public double DrawingUnits { get; }
-    public double Scale => PaperUnits / DrawingUnits;
 }
 
 public static class SymbolUtilityServices
 {
-    public const string BlockModelSpaceName = BlockTableRecord.ModelSpace;
-    public const string BlockPaperSpaceName = BlockTableRecord.PaperSpace;
     public static ObjectId GetBlockModelSpaceId(Database db) => db.ModelSpaceId;
-    public static ObjectId GetBlockPaperSpaceId(Database db) => db.PaperSpaceId;
     public static void ValidateSymbolName(string name, bool allowVerticalBar)
     {
         var interzise = allowVerticalBar ? "<>/\\\":;?*,=`" : "<>/\\\":;?*|,=`";

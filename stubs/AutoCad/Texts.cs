@@ -10,10 +10,10 @@ using Btr = Autodesk.AutoCAD.DatabaseServices.BlockTableRecord;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextMid = 4 }
 public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
-public enum AttachmentPoint { TopLeft = 1, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
-public enum ContentType { NoneContent = 0, BlockContent = 1, MTextContent = 2, ToleranceContent = 3 }
+public enum AttachmentPoint { TopLeft = 1, BottomLeft = 7 }
+public enum ContentType { BlockContent = 1, MTextContent = 2 }
 
 public class DBText : Entity
 {
@@ -24,12 +24,12 @@ public class DBText : Entity
     public Point3d AlignmentPoint { get; set; }
     public double Height { get; set; }
     public double Rotation { get; set; }
-    public double WidthFactor { get; set; } = 1;
-    public double Oblique { get; set; }
+    internal double WidthFactor { get; set; } = 1;
+    internal double Oblique { get; set; }
     public TextHorizontalMode HorizontalMode { get; set; }
     public TextVerticalMode VerticalMode { get; set; }
     public ObjectId TextStyleId { get; set; }
-    public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
+    internal bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
     internal double Lat => (TextString ?? "").Length * Height * 0.6 * WidthFactor;
     public override void SetDatabaseDefaults(Database db)
     {
@@ -44,14 +44,14 @@ public class DBText : Entity
         double x = HorizontalMode switch { TextHorizontalMode.TextLeft => 0, TextHorizontalMode.TextCenter or TextHorizontalMode.TextMid => Lat / 2, _ => Lat };
         double y = HorizontalMode == TextHorizontalMode.TextMid ? Height / 2
             : VerticalMode switch { TextVerticalMode.TextVerticalMid => Height / 2, TextVerticalMode.TextTop => Height, TextVerticalMode.TextBottom => -Height / 3, _ => 0 };
-        var u = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
+        var u = EntGeo.Directie(Rotation);
         Position = AlignmentPoint - u * x - new Vector3d(-u.Y, u.X, 0) * y;
     }
     public override Extents3d GeometricExtents => Lat > 0 ? EntGeo.Caseta(Position, Rotation, 0, 0, Lat, Height) : throw new Exception(ErrorStatus.InvalidExtents);
     // mirrored text stays readable (MIRRTEXT 0)
     public override void TransformBy(Matrix3d m)
     {
-        var u = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0); var p = Position;
+        var u = EntGeo.Directie(Rotation); var p = Position;
         if (m.Det3 < 0 && u.TransformBy(m).X < -1e-9) { p += u * Lat; u = -u; }
         Position = p.TransformBy(m); AlignmentPoint = AlignmentPoint.TransformBy(m);
         Rotation = EntGeo.Unghi(m, Math.Atan2(u.Y, u.X)); Height *= EntGeo.Scara(m);
@@ -65,7 +65,7 @@ public class AttributeDefinition : DBText
     public string Tag { get; set; } = "";
     public string Prompt { get; set; } = "";
     public bool Constant { get; set; }
-    public bool Invisible { get; set; }
+    internal bool Invisible { get; set; }
 }
 
 public class AttributeReference : DBText
@@ -97,7 +97,7 @@ public class MText : Entity
     public double Width { get; set; }
     public double Rotation { get; set; }
     public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
-    public ObjectId TextStyleId { get; set; }
+    internal ObjectId TextStyleId { get; set; }
     public override void SetDatabaseDefaults(Database db)
     {
         base.SetDatabaseDefaults(db);
@@ -141,7 +141,7 @@ public class MText : Entity
     }
     public override void TransformBy(Matrix3d m)
     {
-        var u = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
+        var u = EntGeo.Directie(Rotation);
         if (m.Det3 < 0 && u.TransformBy(m).X < -1e-9) u = -u;
         double s = EntGeo.Scara(m);
         Location = Location.TransformBy(m); Rotation = EntGeo.Unghi(m, Math.Atan2(u.Y, u.X)); TextHeight *= s; Width *= s;
@@ -151,20 +151,18 @@ public class MText : Entity
 public class BlockReference : Entity
 {
     internal List<ObjectId> Atribute = new();
-    internal List<DynamicBlockReferenceProperty> Dinamice = new();
     internal ObjectId Dinamic; // the dynamic block definition when it differs from BlockTableRecord
     public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
     internal override string NumeDxf => "INSERT";
     public Point3d Position { get; set; }
     public double Rotation { get; set; }
     public Scale3d ScaleFactors { get; set; } = new(1);
-    public Vector3d Normal => Vector3d.ZAxis;
     public ObjectId BlockTableRecord { get; set; }
     public ObjectId DynamicBlockTableRecord => Dinamic.IsNull ? BlockTableRecord : Dinamic;
     public bool IsDynamicBlock => !Dinamic.IsNull || DynamicBlockTableRecord.O is Btr { IsDynamicBlock: true };
     public string Name => (BlockTableRecord.O as Btr)?.Name ?? "";
     public AttributeCollection AttributeCollection => new(this);
-    public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new(Dinamice);
+    public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new();
     public Matrix3d BlockTransform
     {
         get
@@ -198,22 +196,14 @@ public class BlockReference : Entity
     public override void TransformBy(Matrix3d m)
     {
         var s = ScaleFactors;
-        var cx = new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0).TransformBy(m) * s.X;
+        var cx = EntGeo.Directie(Rotation).TransformBy(m) * s.X;
         var cy = new Vector3d(-Math.Sin(Rotation), Math.Cos(Rotation), 0).TransformBy(m) * s.Y;
         double sy = (s.Y < 0 ? -1 : 1) * cy.Length, r = Math.Atan2(cy.Y / sy, cy.X / sy) - Math.PI / 2;
         ScaleFactors = new Scale3d(cx.X * Math.Cos(r) + cx.Y * Math.Sin(r), sy, s.Z * Vector3d.ZAxis.TransformBy(m).Z);
         Rotation = EntGeo.Norm(r); Position = Position.TransformBy(m);
         foreach (var id in Atribute) if (id.O is Entity a) { a.Scrie(); a.TransformBy(m); }
     }
-    internal override void LaAdaugare() { base.LaAdaugare(); foreach (var id in Atribute) if (id.O is { Db: null } a) Db!.Adauga(a, ObjectId); }
-    public override void Erase(bool erasing) { base.Erase(erasing); foreach (var a in Atribute) if (a.O is { Db: not null } o) o.Erase(erasing); }
-    // the copy gets its own (not yet added) attributes
-    public override object Clone()
-    {
-        var c = (BlockReference)base.Clone();
-        c.Atribute = Atribute.Where(i => i.O is { Sters: false }).Select(i => new ObjectId((DBObject)i.O!.Clone())).ToList();
-        return c;
-    }
+    internal override List<ObjectId>? Copii { get => Atribute; set => Atribute = value!; }
 }
 
 public sealed class AttributeCollection : IEnumerable
@@ -221,7 +211,6 @@ public sealed class AttributeCollection : IEnumerable
     readonly BlockReference br;
     internal AttributeCollection(BlockReference br) { this.br = br; }
     public int Count => br.Atribute.Count;
-    public ObjectId this[int index] => br.Atribute[index];
     public IEnumerator GetEnumerator() => br.Atribute.GetEnumerator();
     // owned by the reference; joins the database with it
     public ObjectId AppendAttribute(AttributeReference attributeToAdd)
@@ -233,28 +222,26 @@ public sealed class AttributeCollection : IEnumerable
     }
 }
 
+// the stand-in's references carry no dynamic properties
 public sealed class DynamicBlockReferenceProperty
 {
-    internal DynamicBlockReferenceProperty(string name, object value) { PropertyName = name; Value = value; }
+    DynamicBlockReferenceProperty() { }
     public string PropertyName { get; }
     public object Value { get; }
 }
 
 public sealed class DynamicBlockReferencePropertyCollection : IEnumerable
 {
-    readonly List<DynamicBlockReferenceProperty> l;
-    internal DynamicBlockReferencePropertyCollection(List<DynamicBlockReferenceProperty> l) { this.l = l; }
-    public int Count => l.Count;
-    public DynamicBlockReferenceProperty this[int index] => l[index];
-    public IEnumerator GetEnumerator() => l.GetEnumerator();
+    internal DynamicBlockReferencePropertyCollection() { }
+    public IEnumerator GetEnumerator() => Enumerable.Empty<DynamicBlockReferenceProperty>().GetEnumerator();
 }
 
 public abstract class Dimension : Entity
 {
     internal override string NumeDxf => "DIMENSION";
     public string DimensionText { get; set; } = "";
-    public ObjectId DimensionStyle { get; set; }
-    public Point3d TextPosition { get; set; }
+    internal ObjectId DimensionStyle { get; set; }
+    internal Point3d TextPosition { get; set; }
     public abstract double Measurement { get; }
     internal abstract IEnumerable<Point3d> Puncte();
     public override Extents3d GeometricExtents => Extents3d.DinPuncte(Puncte());
@@ -262,7 +249,7 @@ public abstract class Dimension : Entity
 
 public class AlignedDimension : Dimension
 {
-    public AlignedDimension() { }
+    internal AlignedDimension() { }
     public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
     {
         XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle;
@@ -270,7 +257,7 @@ public class AlignedDimension : Dimension
     }
     public Point3d XLine1Point { get; set; }
     public Point3d XLine2Point { get; set; }
-    public Point3d DimLinePoint { get; set; }
+    internal Point3d DimLinePoint { get; set; }
     public override double Measurement => XLine1Point.DistanceTo(XLine2Point);
     internal override IEnumerable<Point3d> Puncte()
     {
@@ -287,17 +274,12 @@ public class AlignedDimension : Dimension
 // measures along its Rotation
 public class RotatedDimension : Dimension
 {
-    public RotatedDimension() { }
-    public RotatedDimension(double rotation, Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
-    {
-        Rotation = rotation; XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle;
-        var p = Puncte().ToList(); TextPosition = p[2] + (p[3] - p[2]) * 0.5;
-    }
+    internal RotatedDimension() { }
     public double Rotation { get; set; }
     public Point3d XLine1Point { get; set; }
     public Point3d XLine2Point { get; set; }
-    public Point3d DimLinePoint { get; set; }
-    Vector3d U => new(Math.Cos(Rotation), Math.Sin(Rotation), 0);
+    internal Point3d DimLinePoint { get; set; }
+    Vector3d U => EntGeo.Directie(Rotation);
     public override double Measurement => Math.Abs((XLine2Point - XLine1Point).DotProduct(U));
     internal override IEnumerable<Point3d> Puncte() =>
         [XLine1Point, XLine2Point, DimLinePoint + U * (XLine1Point - DimLinePoint).DotProduct(U), DimLinePoint + U * (XLine2Point - DimLinePoint).DotProduct(U)];
@@ -326,9 +308,7 @@ public class MLeader : Entity
     public ArrayList GetLeaderIndexes() => new(Enumerable.Range(0, Linii.Count).ToList());
     public ArrayList GetLeaderLineIndexes(int leaderIndex) => new() { leaderIndex };
     public Point3d GetFirstVertex(int leaderLineIndex) => Linii[leaderLineIndex][0];
-    public Point3d GetLastVertex(int leaderLineIndex) => Linii[leaderLineIndex][Linii[leaderLineIndex].Length - 1];
     public int AddLeaderLine(Point3d point) { Scrie(); Linii.Add([point]); return Linii.Count - 1; }
-    public void SetBlockAttribute(ObjectId attDefId, AttributeReference att) { Scrie(); ValoriBloc[attDefId] = att.TextString; }
     public AttributeReference GetBlockAttribute(ObjectId attDefId)
     {
         var a = new AttributeReference();
@@ -425,10 +405,10 @@ public sealed class CellRange
     readonly Table t;
     internal CellRange(Table t, int r0, int c0, int r1, int c1) { this.t = t; TopRow = r0; LeftColumn = c0; BottomRow = r1; RightColumn = c1; }
     public static CellRange Create(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn) => new(table, topRow, leftColumn, bottomRow, rightColumn);
-    public int TopRow { get; }
-    public int LeftColumn { get; }
-    public int BottomRow { get; }
-    public int RightColumn { get; }
+    internal int TopRow { get; }
+    internal int LeftColumn { get; }
+    internal int BottomRow { get; }
+    internal int RightColumn { get; }
     public Cell this[int row, int column] => row < 0 || column < 0 || row >= t.Inaltimi.Count || column >= t.Latimi.Count
         ? throw new Exception(ErrorStatus.InvalidIndex) : new(t, row, column);
 }

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public enum TransientDrawingMode { DirectShortTerm, Highlight, DirectTopmost, Main, Contrast }
+    public enum TransientDrawingMode { DirectTopmost, Main }
 
     /// <summary>Keeps the transients shown (nothing is drawn: no screen).</summary>
     public sealed class TransientManager
@@ -22,23 +22,22 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public struct FontDescriptor(string typeface, bool bold, bool italic, int characterSet, int pitchAndFamily)
     {
         public string TypeFace { get; } = typeface;
-        public bool Bold { get; } = bold;
-        public bool Italic { get; } = italic;
-        public int CharacterSet { get; } = characterSet;
-        public int PitchAndFamily { get; } = pitchAndFamily;
+        internal bool Bold { get; } = bold;
+        internal bool Italic { get; } = italic;
+        internal int CharacterSet { get; } = characterSet;
+        internal int PitchAndFamily { get; } = pitchAndFamily;
     }
 }
 
 namespace Autodesk.AutoCAD.Windows
 {
-    [Flags] public enum PaletteSetStyles { NameEditable = 1, ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, Snappable = 32 }
-    [Flags] public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000, Top = 0x4000, Bottom = 0x8000 }
+    [Flags] public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8 }
+    [Flags] public enum DockSides { None = 0, Left = 0x1000, Right = 0x2000 }
 
     /// <summary>A palette set keeps its properties and visuals (WPF content does not run under Mono).</summary>
-    public class PaletteSet(string name, Guid toolId)
+    public class PaletteSet
     {
-        public string Name { get; set; } = name;
-        public Guid Id { get; } = toolId;
+        public PaletteSet(string name, Guid toolId) { }
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
         public DockSides DockEnabled { get; set; }
@@ -51,7 +50,8 @@ namespace Autodesk.AutoCAD.Windows
 
 namespace Autodesk.AutoCAD.Windows.ToolPalette
 {
-    public sealed class ToolPaletteManager { }
+    // the add-in imports this namespace and uses nothing in it
+    internal sealed class ToolPaletteManager { }
 }
 
 namespace Autodesk.Windows
@@ -65,7 +65,7 @@ namespace Autodesk.Windows
 #pragma warning restore CS0067
     }
 
-    public class RibbonItemEventArgs : EventArgs { public RibbonItem Item { get; internal set; } }
+    public class RibbonItemEventArgs : EventArgs { }
 
     public class RibbonControl
     {
@@ -92,7 +92,6 @@ namespace Autodesk.Windows
 
     public class RibbonItem
     {
-        public string Id { get; set; }
         public string Text { get; set; }
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }

@@ -9,10 +9,10 @@ using ErrorStatus = Autodesk.AutoCAD.Runtime.ErrorStatus;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }
+public enum PlotType { Extents = 1, Layout = 5 }
 public enum StdScaleType { ScaleToFit = 0, StdScale1To1 = 16 }
-public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
-public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
+public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees270 = 3 }
+public enum PlotPaperUnit { Millimeters = 1 }
 
 /// <summary>A window on model space placed on a layout's paper.</summary>
 public class Viewport : Entity
