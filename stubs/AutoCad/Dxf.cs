@@ -225,7 +225,11 @@ sealed class ScriitorDxf(Database db, int prec)
         Sectiune("TABLES", Tabele);
         Sectiune("BLOCKS", Blocuri);
         Sectiune("ENTITIES", () => { Entitati(db.ModelSpaceId); Entitati(db.PaperSpaceId); });
-        Sectiune("OBJECTS", () => Obiect(db.NamedObjectsDictionaryId.O!));
+        Sectiune("OBJECTS", () =>
+        {
+            Obiect(db.NamedObjectsDictionaryId.O!);
+            foreach (var geo in db.Toate.OfType<GeoLocationData>().ToList()) Obiect(geo);
+        });
         G(0, "EOF");
         var corp = s.ToString();
         s.Clear();
@@ -529,6 +533,10 @@ sealed class ScriitorDxf(Database db, int prec)
                 I(76, 0); H(330, y.BlockTableRecordId);
                 break;
             case PlotSettings p: Cap("PLOTSETTINGS"); Plot(p); break;
+            case GeoLocationData geo:
+                Cap("GEODATA"); T(100, "AcDbGeoData"); I(90, 3); H(330, geo.BlockTableRecordId); I(70, (int)geo.TypeOfCoordinates);
+                I(91, (int)geo.HorizontalUnits); T(303, geo.CoordinateSystem);
+                break;
             case Xrecord x:
                 Cap("XRECORD"); T(100, "AcDbXrecord"); I(280, 1);
                 foreach (var v in x.Data?.AsArray() ?? []) Val(v.TypeCode, v.Value);

@@ -518,10 +518,11 @@ sealed class CititorDxf(Database db)
                 "MLEADERSTYLE" or "TABLESTYLE" => new Xrecord(), // the stand-in's styles are plain named entries
                 "LAYOUT" => Plot(r, new Layout((r.Sub("AcDbPlotSettings").I(70) & 1024) != 0)),
                 "PLOTSETTINGS" => Plot(r, new PlotSettings((r.I(70) & 1024) != 0)),
+                "GEODATA" => Geo(r),
                 _ => null,
             };
             if (o == null) continue;
-            Nou(o, r.H(5), null);
+            Nou(o, r.H(5), o is GeoLocationData && dupaH.TryGetValue(r.H(330), out var spatiu) ? spatiu : null);
             if (db.NamedObjectsDictionaryId.IsNull && o is DBDictionary) db.NamedObjectsDictionaryId = new ObjectId(o); // the first is the root
         }
     }
@@ -533,6 +534,14 @@ sealed class CititorDxf(Database db)
             if (c == 3) k = ScriitorDxf.Decod(v);
             else if (c is 350 or 360 && k != null) { var key = k; Ref(Rec.Hx(v), x => { d.Intrari.Add((key, x)); prop[x.O!] = d; }); }
         return d;
+    }
+    // the drawing's geolocation, owned by model space
+    GeoLocationData Geo(Rec r)
+    {
+        var s = r.Sub("AcDbGeoData");
+        var geo = new GeoLocationData { TypeOfCoordinates = (TypeOfCoordinates)s.I(70), HorizontalUnits = (UnitsValue)s.I(91), CoordinateSystem = s.T(303) };
+        Ref(r.H(330), x => geo.BlockTableRecordId = x);
+        return geo;
     }
     Xrecord Xrec(Rec r0)
     {
