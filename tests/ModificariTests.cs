@@ -58,15 +58,19 @@ public class ModificariTests
             """);
         string drept = H(r, 4)[0];
         var r2 = Proba.Aplica($$"""
-            [{"tip":"paralela","handle":"{{H(r, 1)[0]}}","distanta":5,"parte":"stanga"},
+            [{"tip":"strat_nou","nume":"ZID"},
+             {"tip":"strat","handle":"{{H(r, 1)[0]}}","strat":"ZID"},
+             {"tip":"paralela","handle":"{{H(r, 1)[0]}}","distanta":5,"parte":"stanga"},
              {"tip":"hasura","handle":"{{drept}}"}]
             """);
         var lin = L(R("linii"), "linii").ToDictionary(x => (string)x["handle"]!, x => x["tip"] + ":" + x["lungime"] + ":" + (x.TryGetValue("arie", out var a) ? a : "-"));
         Assert.Equal(new[] { "polilinie:20:-", "linie:30:-", "cerc:31.4159:78.5398", "arc:15.708:-", "polilinie:60:200" },
             new[] { 0, 1, 2, 3, 4 }.Select(i => lin[H(r, i)[0]]));
-        Assert.Equal("linie 0 25 30 25", Linii()[H(r2, 0).Single()]);
+        Assert.Equal("linie 0 25 30 25", Linii()[H(r2, 2).Single()]);
+        // fără `strat`, paralela rămâne pe stratul curbei din care a ieșit, nu pe cel curent
+        Assert.Equal("ZID", L(R("linii"), "linii").Single(x => (string)x["handle"]! == H(r2, 2)[0])["strat"]);
         Assert.Equal("50", C(R("cote"), "cote", "valoare"));
-        Assert.Equal("0:1:200", C(R("cantitati"), "straturi", "strat", "hasuri", "arie_hasuri"));
+        Assert.Equal("0:1:200 ZID:0:0", C(R("cantitati"), "straturi", "strat", "hasuri", "arie_hasuri"));
     }
 
     [Fact]
@@ -151,6 +155,7 @@ public class ModificariTests
             """));
         Assert.StartsWith("nu propun nimic, sint operatii gresite: operatia 2 (strat_stare): stratul curent nu se poate ingheta; " +
                           "operatia 3 (xyz): operatie necunoscuta „xyz” (strat, strat_nou,", m);
+        Assert.Contains("cartus_completeaza; georef: georef; desen:", m);
         Assert.Contains("adnotari: lant_cote, cota_nivel, mleader, mtext, tabel); operatia 4 (linie): stratul „LIPSA” nu exista", m);
     }
 
