@@ -42,7 +42,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             ["TEXTSTYLE"] = (d => Nume(d.Textstyle), null),
             ["DIMSTYLE"] = (d => Nume(d.Dimstyle), null),
             ["CANNOSCALE"] = (d => d.Cannoscale.Name, null),
-            ["CGEOCS"] = (d => d.Toate.OfType<GeoLocationData>().FirstOrDefault()?.CoordinateSystem ?? "", null),
+            ["CGEOCS"] = (d => d.Geo?.CoordinateSystem ?? "", null),
         };
         static Database Desen => DocumentManager.MdiActiveDocument?.Database ?? throw new AcEx(ErrorStatus.InvalidInput, "niciun desen deschis");
 

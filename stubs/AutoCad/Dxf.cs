@@ -228,7 +228,7 @@ sealed class ScriitorDxf(Database db, int prec)
         Sectiune("OBJECTS", () =>
         {
             Obiect(db.NamedObjectsDictionaryId.O!);
-            foreach (var geo in db.Toate.OfType<GeoLocationData>().ToList()) Obiect(geo);
+            if (db.Geo is { } geo) Obiect(geo);
         });
         G(0, "EOF");
         var corp = s.ToString();

@@ -18,6 +18,7 @@ public class GeoLocationData : DBObject
 public partial class Database
 {
     /// <summary>The drawing's geolocation data; throws when it has none.</summary>
-    public ObjectId GeoDataObject =>
-        Toate.OfType<GeoLocationData>().FirstOrDefault()?.ObjectId ?? throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
+    public ObjectId GeoDataObject => Geo?.ObjectId ?? throw new Runtime.Exception(Runtime.ErrorStatus.KeyNotFound);
+
+    internal GeoLocationData? Geo => Toate.OfType<GeoLocationData>().FirstOrDefault();
 }
