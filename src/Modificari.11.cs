@@ -164,8 +164,12 @@ internal static partial class Modificari
         return (new Point3d(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), 0), new Point3d(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), 0));
     }
 
-    /// <summary>Milimetri pe unitatea desenului (1 la mm, 1000 la m), cu nota lui PeMetru pentru un desen fără unități.</summary>
-    private static double MmPeUnitate(Database db, out string? atentie) => 1000 / PeMetru(db, out atentie);
+    /// <summary>Milimetri pe unitatea desenului după regula cititorului de planșe (fără unități: 1 mm), cu o notă pentru un desen fără unități.</summary>
+    private static double MmPeUnitate(Database db, out string? atentie)
+    {
+        atentie = db.Insunits == UnitsValue.Undefined ? "Desenul n-are unitățile spuse (INSUNITS): l-am luat în milimetri." : null;
+        return PlanseDetalii.MmPeUnitate(db);
+    }
 
     /// <summary>Scara cum se scrie în cartuș: 50 → „1:50”.</summary>
     private static string Scara(double n) => "1:" + Nr(n);

@@ -27,7 +27,7 @@ namespace BriveTro.AutoCad
 
         // un desen exportat din alta platforma n-are mereu unitati de masura AutoCAD; fara unitati
         // cunoscute se ia milimetrul
-        static double MmPeUnitate(Database db)
+        internal static double MmPeUnitate(Database db)
         {
             // Unitless and any unit not listed fall back to 1, so the drawing is read as
             // millimetres.

@@ -1,3 +1,4 @@
+using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 using static BriveTro.AutoCad.Tests.Proba;
 
@@ -7,9 +8,10 @@ namespace BriveTro.AutoCad.Tests;
 public class ModificariPlanseTests
 {
     [Fact]
-    public void PlansaDesenSiCartusulSeCitescInPlanseDetalii()
+    public void PlansaDesenSiCartusulSeCitescInPlanseDetalii_FaraUnitatiInMilimetri()
     {
-        Proba.Desen();
+        var doc = Proba.Desen();
+        Proba.PeFir(() => doc.Database.Insunits = UnitsValue.Undefined);
         Proba.Aplica("""
             [{"tip":"plansa","nume":"P1","format":"A3","titlu":"Plan parter","numar":"A01"},
              {"tip":"desen","plansa":"P1","scara":50,"fereastra":[[0,0],[10000,5000]]},
