@@ -306,7 +306,7 @@ internal static partial class Modificari
     /// Factorul dintre unitățile DEFINIȚIEI și unitățile desenului (1 dacă nu se știu sau
     /// sînt aceleași).
     /// </summary>
-    private static double FactorUnitati(BlockTableRecord def, Database db)
+    internal static double FactorUnitati(BlockTableRecord def, Database db)
     {
         try
         {
