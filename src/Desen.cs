@@ -894,8 +894,9 @@ internal static class Desen
     /// blocului de continut (fara cele constante).</summary>
     private static (string? text, Point3d pos, double h) TextMLeader(Transaction tr, MLeader ml)
     {
-        if (ml.ContentType == ContentType.MTextContent && ml.MText is not null)
-            return (ml.MText.Text, ml.MText.Location, ml.MText.TextHeight);
+        // Each read of MText makes a new copy, so it is read once and disposed.
+        if (ml.ContentType == ContentType.MTextContent && ml.MText is MText mt)
+            using (mt) return (mt.Text, mt.Location, mt.TextHeight);
         if (ml.ContentType == ContentType.BlockContent && !ml.BlockContentId.IsNull)
         {
             List<string> val = new List<string>();

@@ -432,8 +432,8 @@ internal static class DesenPdf
                 var col = Culoare(JsonCititor.Text(d, "culoare")) ?? Color.FromRgb(0, 0, 0);
                 ObjectId id;
                 // An existing layer is reused as it is. Its colour, weight and linetype are not
-                // changed.
-                if (lt.Has(nume)) id = lt[nume];
+                // changed; its colour is the one ByLayer shows.
+                if (lt.Has(nume)) { id = lt[nume]; col = ((LayerTableRecord)tr.GetObject(id, OpenMode.ForRead)).Color; }
                 else
                 {
                     var rec = new LayerTableRecord { Name = nume, Color = col };
@@ -516,13 +516,13 @@ internal static class DesenPdf
             {
                 var lr = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
                 // AutoCAD layer names are case-insensitive, so the comparison is too.
-                if (noi.Contains(lr.Name) || lr.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) toate.Add(id);
+                if (noi.Contains(lr.Name) || (lr.Name + " ").StartsWith(prefix + " ", StringComparison.OrdinalIgnoreCase)) toate.Add(id);
             }
             // entitatile create de refacere, plus tot ce sta pe straturile-tinta
             // (resturile unei refaceri intrerupte)
             var urma = new HashSet<ObjectId>();
             { lock (Rulari) if (Rulari.TryGetValue(cod, out var rr2))
-                foreach (var cr in rr2.Create) { if (cr.IsValid && !cr.IsErased) urma.Add(cr); } }
+                foreach (var cr in rr2.Create) { if (cr.IsValid && !cr.IsErased && cr.Database == db) urma.Add(cr); } }
             // Model space is scanned only when target layers exist. Other blocks and layouts are
             // not searched.
             if (toate.Count > 0)

@@ -230,9 +230,9 @@ namespace BriveTro.AutoCad
                     int randuri = JsonCititor.Intreg(p, "randuri") ?? 1;
                     double pasR = D(p, "pas_randuri") ?? 0;
                     if (o.Tip == "multiplica" && (n < 1 || n > MaxOperatii)) throw new ArgumentException("`numar` = câte copii, între 1 și 200");
-                    // The product of copies, rows and entities is capped. For example, 50 × 4 × 20
-                    // = 4000 passes.
-                    if (randuri < 1 || randuri > 100 || n * randuri * o.Handles.Count > 5000)
+                    // The new copies, (n + 1) per row less the originals, times the entities, are
+                    // capped. For example, (50 + 1) × 4 − 1 = 203 copies × 20 = 4060 passes.
+                    if (randuri < 1 || randuri > 100 || ((n + 1) * randuri - 1) * o.Handles.Count > 5000)
                         throw new ArgumentException("prea multe copii (cel mult 5000 de entități noi)");
                     // With a zero step and no row spacing, every copy would land on the original.
                     if (dx == 0 && dy == 0 && (randuri == 1 || pasR == 0)) throw new ArgumentException("dă `dx` / `dy` (pasul)");
@@ -353,6 +353,7 @@ namespace BriveTro.AutoCad
                         var afara = Arie(stanga) > aria ? stanga : dreapta;         // cea care iese din contur
                         var interior = ReferenceEquals(afara, stanga) ? dreapta : stanga;
                         rez = parte == "exterior" ? afara : interior;
+                        foreach (DBObject x in parte == "exterior" ? interior : afara) x.Dispose();   // partea nefolosită
                     }
                     else
                     {

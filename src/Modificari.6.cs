@@ -46,11 +46,11 @@ internal static partial class Modificari
             case "ax": dA = grosime / 2; dB = -grosime / 2; break;
             case "interior":
                 if (!inchis) { atentie = "„interior” cere un contur închis: am pus peretele pe ax."; dA = grosime / 2; dB = -grosime / 2; }
-                else { dA = 0; dB = -sens * grosime; }
+                else { dA = 0; dB = sens * grosime; }
                 break;
             case "exterior":
                 if (!inchis) { atentie = "„exterior” cere un contur închis: am pus peretele pe ax."; dA = grosime / 2; dB = -grosime / 2; }
-                else { dA = 0; dB = sens * grosime; }
+                else { dA = 0; dB = -sens * grosime; }
                 break;
             case "stanga": dA = 0; dB = grosime; break;
             case "dreapta": dA = 0; dB = -grosime; break;
@@ -294,7 +294,7 @@ internal static partial class Modificari
         foreach (var kv in StraturiSchita)
         {
             if (lt.Has(kv.Key)) continue;
-            lt.UpgradeOpen();
+            if (!lt.IsWriteEnabled) lt.UpgradeOpen();
             var r = new LayerTableRecord { Name = kv.Key, Color = Color.FromColorIndex(ColorMethod.ByAci, kv.Value) };
             lt.Add(r);
             tr.AddNewlyCreatedDBObject(r, true);

@@ -363,8 +363,10 @@ internal static partial class Modificari {
                 .IndexOf("accoreconsole", StringComparison.OrdinalIgnoreCase) >= 0)
                 throw new InvalidOperationException("AutoCAD fără interfață (Core Console) n-are Save As prin COM");
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            // An existing template is deleted only when suprascrie is true.
+            // An existing template is deleted only when suprascrie is true; otherwise it stays and
+            // nothing is saved.
             if (File.Exists(dest) && (JsonCititor.Bool(o.P, "suprascrie") ?? false)) File.Delete(dest);
+            else if (File.Exists(dest)) throw new IOException($"există deja „{dest}”");
             var acad = doc.GetAcadDocument();
             // 66 = ac2018_Template, „AutoCAD Drawing Template"
             acad.GetType().InvokeMember(

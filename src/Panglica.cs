@@ -114,7 +114,7 @@ internal static class Panglica
     {
         try
         {
-            var s = typeof(Panglica).Assembly.GetManifestResourceStream("BriveTro.AutoCad.Resurse." + nume);
+            using var s = typeof(Panglica).Assembly.GetManifestResourceStream("BriveTro.AutoCad.Resurse." + nume);
             if (s == null) return null;
             var img = new System.Windows.Media.Imaging.BitmapImage();
             img.BeginInit();

@@ -151,6 +151,7 @@ internal static class Planse
                     var info = new PlotInfo { Layout = li.Id, OverrideSettings = settings };
                     new PlotInfoValidator { MediaMatchingPolicy = MatchingPolicy.MatchEnabled }.Validate(info);
 
+                    using (settings)
                     using (var eng = PlotFactory.CreatePublishEngine())
                     {
                         eng.BeginPlot(null, null);

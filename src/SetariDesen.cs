@@ -232,11 +232,11 @@ internal static class SetariDesen
             {
                 continue;
             }
-            // Dependent layers are skipped before counting and do not use up the 1000 limit. When
-            // the list is cut, "numar" is written as 1001 while 1000 entries are listed.
+            // Dependent layers are skipped before counting and do not use up the 1000 limit. Past
+            // 1000 the layers are only counted, so "numar" is the true count.
             if (++n > 1000)
             {
-                break;
+                continue;
             }
             j.Obiect()
                 .Text("nume", str.Name)

@@ -20,7 +20,7 @@ public class DesenPdfTests
     {
         Proba.Desen();
         Proba.Aplica("""
-            [{"tip":"strat_nou","nume":"DALTELOR-PDF S1 rest"},{"tip":"strat_nou","nume":"ALTUL"},
+            [{"tip":"strat_nou","nume":"DALTELOR-PDF S1 rest"},{"tip":"strat_nou","nume":"ALTUL"},{"tip":"strat_nou","nume":"DALTELOR-PDF S10 rest"},
              {"tip":"linie","x1":0,"y1":0,"x2":5,"y2":5,"strat":"DALTELOR-PDF S1 rest"},
              {"tip":"linie","x1":0,"y1":0,"x2":5,"y2":5,"strat":"ALTUL"}]
             """);
@@ -38,6 +38,7 @@ public class DesenPdfTests
         foreach (var s in new[] { "PDF LINII", "PDF TEXT", "DALTELOR-PDF S1 rest" }) Assert.Null(Strat(s));
         Assert.Equal(1.0, Strat("PDF BLOCAT")!["entitati"]);
         Assert.Equal(1.0, Strat("ALTUL")!["entitati"]);
+        Assert.NotNull(Strat("DALTELOR-PDF S10 rest"));   // al refacerii S10, nu al lui S1
         // refacerea e uitată: propunerea folosită nu mai deschide alta
         Assert.Contains("nu mai e valabil", Eroare("{\"cod\":\"S1\",\"propunere\":\"" + id + "\",\"lot\":2,\"operatii\":[]}"));
     }

@@ -107,6 +107,9 @@ public class ModificariTests
         Assert.Equal("A-FERESTRE:True:False:4:3 A-GOLURI:True:False:1:2 A-INCAPERI:True:False:2:2 A-PERETI:True:False:7:12 " +
                      "A-SCARI:True:False:6:13 A-TEXT:True:False:7:1 A-USI:True:False:3:2", Straturi("A-"));
         Assert.Equal("A-INCAPERI:Living (1) A-INCAPERI:S = 12,00 m² A-TEXT:PARTER", C(R("texte"), "texte", "strat", "text"));
+        // „interior”: pereții stau în conturul 4 × 3 m
+        var bb = L(R("linii", """{"straturi":["A-PERETI"]}"""), "linii").Select(l => (List<object?>)l["bbox"]!).ToList();
+        Assert.Equal("0 0 4000 3000", $"{bb.Min(b => b[0])} {bb.Min(b => b[1])} {bb.Max(b => b[2])} {bb.Max(b => b[3])}");
     }
 
     [Fact]

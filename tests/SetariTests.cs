@@ -227,5 +227,7 @@ public class SetariTests
         Assert.Contains("DIN-SABLON", Nume(S("straturi")));
         Assert.Contains("există deja", Refuzat(Op("sablon/salveaza", sab)));
         Assert.Contains("Am salvat", Atentie(Aplica(Op("sablon/salveaza", sab + ",'suprascrie':true")), 0));
+        sab = sab.Replace("Birou", "Birou2");
+        Assert.Contains("NU s-a salvat", Atentie(Aplica(Op("sablon/salveaza", sab), Op("sablon/salveaza", sab)), 1));
     }
 }
