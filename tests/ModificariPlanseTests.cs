@@ -4,7 +4,7 @@ using static BriveTro.AutoCad.Tests.Proba;
 
 namespace BriveTro.AutoCad.Tests;
 
-/// <summary>modifica: planșele, copiile și transformările, georeferința (Modificari.11.cs).</summary>
+/// <summary>modifica: planșele, copiile și transformările, georeferința (Modificari.PlanseGeoref.cs).</summary>
 public class ModificariPlanseTests
 {
     [Fact]

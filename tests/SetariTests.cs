@@ -6,7 +6,7 @@ using D = System.Collections.Generic.Dictionary<string, object?>;
 
 namespace BriveTro.AutoCad.Tests;
 
-/// <summary>setari, preferinte, atribute, unealta și grupul `setare` din modifica (Modificari.8/9.cs).</summary>
+/// <summary>setari, preferinte, atribute, unealta și grupul `setare` din modifica (Modificari.SetariDescriere.cs, Modificari.SetariAplicare.cs).</summary>
 public class SetariTests
 {
     /// <summary>O operație `setare`: "sectiune/actiune" și restul cheilor cu apostrof în loc de ghilimele.</summary>
