@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using AAS = Autodesk.AutoCAD.ApplicationServices;
-using ADB = Autodesk.AutoCAD.DatabaseServices;
-using ADG = Autodesk.AutoCAD.Geometry;
-using AEG = Autodesk.AutoCAD.GraphicsInterface;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Gi = Autodesk.AutoCAD.GraphicsInterface;
 
 namespace BriveTro.AutoCad
 {
@@ -20,7 +20,7 @@ namespace BriveTro.AutoCad
         /// Every drawable shown by this class, kept so that Sterge can erase and dispose all of
         /// them. Access is locked.
         /// </summary>
-        static readonly List<AEG.Drawable> Puse = new List<AEG.Drawable>();
+        static readonly List<Gi.Drawable> Puse = new List<Gi.Drawable>();
 
         static short Culoare(string nivel)
         {
@@ -36,14 +36,14 @@ namespace BriveTro.AutoCad
 
         public static void Sterge()
         {
-            var tm = AEG.TransientManager.CurrentTransientManager;
+            var tm = Gi.TransientManager.CurrentTransientManager;
             lock (Puse)
             {
                 foreach (var d in Puse)
                 {
                     // Erasing can throw for a drawable that is no longer shown. Each one is still
                     // disposed, and the list always ends empty.
-                    try { tm.EraseTransient(d, new ADG.IntegerCollection()); } catch { }
+                    try { tm.EraseTransient(d, new IntegerCollection()); } catch { }
                     d.Dispose();
                 }
                 Puse.Clear();
@@ -55,12 +55,12 @@ namespace BriveTro.AutoCad
         /// extinderii lor, cu o rază minimă proporțională cu vederea curentă. Handle-urile care nu
         /// se găsesc sunt adăugate în „negasite". Întoarce câte au fost marcate.
         /// </summary>
-        public static int Pune(AAS.Document doc, IEnumerable<(string handle, string nivel)> elemente,
+        public static int Pune(Document doc, IEnumerable<(string handle, string nivel)> elemente,
             bool adauga, List<string> negasite)
         {
             if (!adauga) Sterge();
             var db = doc.Database;
-            var tm = AEG.TransientManager.CurrentTransientManager;
+            var tm = Gi.TransientManager.CurrentTransientManager;
             var gasite = 0;
             // raza minimă: o fracțiune din înălțimea vederii curente
             double pernaMin;
@@ -75,21 +75,21 @@ namespace BriveTro.AutoCad
             {
                 foreach (var (handle, nivel) in elemente)
                 {
-                    ADB.Entity ent = null;
+                    Entity ent = null;
                     try
                     {
                         // Handles are hexadecimal text. Text that does not parse throws, is caught
                         // here, and the handle is reported as not found.
-                        if (db.TryGetObjectId(new ADB.Handle(Convert.ToInt64(handle, 16)), out var oid)
+                        if (db.TryGetObjectId(new Handle(Convert.ToInt64(handle, 16)), out var oid)
                             && !oid.IsErased)
-                            ent = tr.GetObject(oid, ADB.OpenMode.ForRead, false) as ADB.Entity;
+                            ent = tr.GetObject(oid, OpenMode.ForRead, false) as Entity;
                     }
                     catch { }
                     if (ent == null) { negasite?.Add(handle); continue; }
-                    ADB.Extents3d ext;
+                    Extents3d ext;
                     try { ext = ent.GeometricExtents; }
                     catch { negasite?.Add(handle); continue; }
-                    var centru = new ADG.Point3d((ext.MinPoint.X + ext.MaxPoint.X) / 2.0,
+                    var centru = new Point3d((ext.MinPoint.X + ext.MaxPoint.X) / 2.0,
                         (ext.MinPoint.Y + ext.MaxPoint.Y) / 2.0, 0);
                     // raza: 0.6 din latura cea mai lungă a extinderii, dar cel puțin raza minimă
                     var raza = Math.Max(pernaMin, 0.6 * Math.Max(ext.MaxPoint.X - ext.MinPoint.X,
@@ -101,10 +101,10 @@ namespace BriveTro.AutoCad
                     // 6 and 6.24.
                     foreach (var r in new[] { raza, raza * 1.04 })
                     {
-                        var cerc = new ADB.Circle(centru, ADG.Vector3d.ZAxis, r)
+                        var cerc = new Circle(centru, Vector3d.ZAxis, r)
                         { ColorIndex = Culoare(nivel) };
-                        tm.AddTransient(cerc, AEG.TransientDrawingMode.DirectTopmost, 128,
-                            new ADG.IntegerCollection());
+                        tm.AddTransient(cerc, Gi.TransientDrawingMode.DirectTopmost, 128,
+                            new IntegerCollection());
                         lock (Puse) Puse.Add(cerc);
                     }
                     gasite++;
@@ -120,39 +120,39 @@ namespace BriveTro.AutoCad
         /// Contur temporar identic cu obiectul ales, în locul marcajului circular. Nu scrie nimic în
         /// baza de date.
         /// </summary>
-        public static int Evidentiaza(AAS.Document doc, IEnumerable<string> handles,
+        public static int Evidentiaza(Document doc, IEnumerable<string> handles,
             string culoare, List<string> negasite)
         {
             // This method always clears earlier marks, unlike Pune and Umple.
             Sterge();
             var db = doc.Database;
-            var tm = AEG.TransientManager.CurrentTransientManager;
+            var tm = Gi.TransientManager.CurrentTransientManager;
             var gasite = 0;
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 foreach (var handle in handles)
                 {
-                    ADB.Entity ent = null;
+                    Entity ent = null;
                     try
                     {
-                        if (db.TryGetObjectId(new ADB.Handle(Convert.ToInt64(handle, 16)), out var oid)
+                        if (db.TryGetObjectId(new Handle(Convert.ToInt64(handle, 16)), out var oid)
                             && !oid.IsErased)
-                            ent = tr.GetObject(oid, ADB.OpenMode.ForRead, false) as ADB.Entity;
+                            ent = tr.GetObject(oid, OpenMode.ForRead, false) as Entity;
                     }
                     catch { }
                     if (ent == null) { negasite?.Add(handle); continue; }
 
-                    ADB.Entity copie;
+                    Entity copie;
                     // The clone belongs to no database, so changing its color and line weight
                     // leaves the drawing untouched.
-                    try { copie = (ADB.Entity)ent.Clone(); }
+                    try { copie = (Entity)ent.Clone(); }
                     catch { negasite?.Add(handle); continue; }
                     // With no color given, "rosu" is used.
                     copie.ColorIndex = Culoare(string.IsNullOrEmpty(culoare) ? "rosu" : culoare);
                     // If setting the line weight fails, the copy is shown with its own.
-                    try { copie.LineWeight = ADB.LineWeight.LineWeight100; } catch { }
-                    tm.AddTransient(copie, AEG.TransientDrawingMode.DirectTopmost, 128,
-                        new ADG.IntegerCollection());
+                    try { copie.LineWeight = LineWeight.LineWeight100; } catch { }
+                    tm.AddTransient(copie, Gi.TransientDrawingMode.DirectTopmost, 128,
+                        new IntegerCollection());
                     lock (Puse) Puse.Add(copie);
                     gasite++;
                 }
@@ -166,11 +166,11 @@ namespace BriveTro.AutoCad
         /// Umple polilinia aleasă cu un hatch solid transient, semitransparent, fără bordură.
         /// Se șterge odată cu celelalte evidențieri (Sterge()).
         /// </summary>
-        public static int Umple(AAS.Document doc, IEnumerable<string> handles, string culoare)
+        public static int Umple(Document doc, IEnumerable<string> handles, string culoare)
         {
-            AEG.TransientManager tm;
+            Gi.TransientManager tm;
             // Without a transient manager nothing can be shown, so 0 is returned.
-            try { tm = AEG.TransientManager.CurrentTransientManager; } catch { return 0; }
+            try { tm = Gi.TransientManager.CurrentTransientManager; } catch { return 0; }
             if (tm == null) return 0;
             var db = doc.Database;
             var gasite = 0;
@@ -178,17 +178,17 @@ namespace BriveTro.AutoCad
             {
                 foreach (var handle in handles)
                 {
-                    ADG.Point2dCollection pct = new ADG.Point2dCollection();
-                    ADG.DoubleCollection bulg = new ADG.DoubleCollection();
+                    Point2dCollection pct = new Point2dCollection();
+                    DoubleCollection bulg = new DoubleCollection();
                     double elevatie = 0;
                     try
                     {
                         // Unlike the other methods, handles that are missing or erased are skipped
                         // without being reported.
-                        if (!db.TryGetObjectId(new ADB.Handle(Convert.ToInt64(handle, 16)), out var oid)
+                        if (!db.TryGetObjectId(new Handle(Convert.ToInt64(handle, 16)), out var oid)
                             || oid.IsErased) continue;
-                        var ob = tr.GetObject(oid, ADB.OpenMode.ForRead, false);
-                        if (ob is ADB.Polyline pl)
+                        var ob = tr.GetObject(oid, OpenMode.ForRead, false);
+                        if (ob is Polyline pl)
                         {
                             elevatie = pl.Elevation;
                             for (var i = 0; i < pl.NumberOfVertices; i++)
@@ -197,17 +197,17 @@ namespace BriveTro.AutoCad
                                 bulg.Add(pl.GetBulgeAt(i));
                             }
                         }
-                        else if (ob is ADB.Polyline2d p2)
+                        else if (ob is Polyline2d p2)
                         {
                             elevatie = p2.Elevation;
-                            foreach (ADB.ObjectId v in p2)
+                            foreach (ObjectId v in p2)
                             {
                                 // Spline control vertices are not on the drawn curve, so only the
                                 // other vertices shape the fill.
-                                if (tr.GetObject(v, ADB.OpenMode.ForRead, false) is ADB.Vertex2d vx
-                                    && vx.VertexType != ADB.Vertex2dType.SplineControlVertex)
+                                if (tr.GetObject(v, OpenMode.ForRead, false) is Vertex2d vx
+                                    && vx.VertexType != Vertex2dType.SplineControlVertex)
                                 {
-                                    pct.Add(new ADG.Point2d(vx.Position.X, vx.Position.Y));
+                                    pct.Add(new Point2d(vx.Position.X, vx.Position.Y));
                                     bulg.Add(vx.Bulge);
                                 }
                             }
@@ -224,19 +224,19 @@ namespace BriveTro.AutoCad
                         pct.Add(pct[0]);
                         bulg.Add(0);
                     }
-                    var h = new ADB.Hatch();
+                    var h = new Hatch();
                     try
                     {
                         h.SetDatabaseDefaults(db);
-                        h.Normal = ADG.Vector3d.ZAxis;
+                        h.Normal = Vector3d.ZAxis;
                         h.Elevation = elevatie;
-                        h.SetHatchPattern(ADB.HatchPatternType.PreDefined, "SOLID");
+                        h.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                         h.ColorIndex = Culoare(string.IsNullOrEmpty(culoare) ? "galben" : culoare);
                         // Alpha 128 out of 255.
                         h.Transparency = new Autodesk.AutoCAD.Colors.Transparency(128); // semitransparent
-                        h.AppendLoop(ADB.HatchLoopTypes.External | ADB.HatchLoopTypes.Polyline, pct, bulg);
+                        h.AppendLoop(HatchLoopTypes.External | HatchLoopTypes.Polyline, pct, bulg);
                         h.EvaluateHatch(true);
-                        tm.AddTransient(h, AEG.TransientDrawingMode.Main, 128, new ADG.IntegerCollection());
+                        tm.AddTransient(h, Gi.TransientDrawingMode.Main, 128, new IntegerCollection());
                         lock (Puse) Puse.Add(h);
                         gasite++;
                     }
@@ -256,7 +256,7 @@ namespace BriveTro.AutoCad
         /// <summary>
         /// param.elemente = [{handle, nivel}]; param.adauga (false → șterge marcajele anterioare).
         /// </summary>
-        public static string Marcheaza(AAS.Document doc, Dictionary<string, object> p)
+        public static string Marcheaza(Document doc, Dictionary<string, object> p)
         {
             var elemente = new List<(string, string)>();
             // Only a list of dictionaries is read. Other entries and empty handles are dropped.

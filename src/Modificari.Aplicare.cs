@@ -1,7 +1,6 @@
 using System.Globalization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using JS = BriveTro.AutoCad.JsonCititor;
 
 namespace BriveTro.AutoCad;
 
@@ -42,9 +41,9 @@ internal static partial class Modificari
                 var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
                 var lay = (LayerTableRecord)tr.GetObject(lt[T(p, "nume")], OpenMode.ForWrite);
                 // Each state changes only when it is given. `pornit` is inverted into IsOff.
-                if (JS.Bool(p, "pornit") is bool pornit) lay.IsOff = !pornit;
-                if (JS.Bool(p, "inghetat") is bool inghetat) lay.IsFrozen = inghetat;
-                if (JS.Bool(p, "blocat") is bool blocat) lay.IsLocked = blocat;
+                if (JsonCititor.Bool(p, "pornit") is bool pornit) lay.IsOff = !pornit;
+                if (JsonCititor.Bool(p, "inghetat") is bool inghetat) lay.IsFrozen = inghetat;
+                if (JsonCititor.Bool(p, "blocat") is bool blocat) lay.IsLocked = blocat;
                 break;
             }
             case "text":
@@ -60,7 +59,7 @@ internal static partial class Modificari
                 t.SetDatabaseDefaults(db);
                 t.Height = Cere(p, "inaltime");
                 if (D(p, "rotatie_grade") is double rg) t.Rotation = rg * Math.PI / 180.0;
-                bool centrat = JS.Bool(p, "centrat") == true;
+                bool centrat = JsonCititor.Bool(p, "centrat") == true;
                 if (centrat)
                 {
                     t.HorizontalMode = TextHorizontalMode.TextCenter;
@@ -89,7 +88,7 @@ internal static partial class Modificari
                 var pl = new Polyline();
                 for (int i = 0; i < pts.Count; i++) pl.AddVertexAt(i, pts[i], 0, 0, 0);
                 // A polyline is closed unless `inchisa` is explicitly false.
-                pl.Closed = JS.Bool(p, "inchisa") ?? true;
+                pl.Closed = JsonCititor.Bool(p, "inchisa") ?? true;
                 o.Handles.Add(Adauga(db, tr, pl, p));
                 break;
             }
@@ -271,7 +270,7 @@ internal static partial class Modificari
             var varfuri = Enumerable.Range(0, pl.NumberOfVertices).Select(pl.GetPoint2dAt).ToList();
             return (pl.Closed, varfuri);
         }
-        return (JS.Bool(p, "inchis") ?? false, Puncte(p, 2));
+        return (JsonCititor.Bool(p, "inchis") ?? false, Puncte(p, 2));
     }
 
     /// <summary>Normala unui segment: spre exteriorul conturului inchis, ori spre partea ceruta.</summary>

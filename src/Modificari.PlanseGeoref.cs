@@ -2,7 +2,7 @@ using System.Globalization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using AcRtEx = Autodesk.AutoCAD.Runtime.Exception;
-using CoreApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad;
 
@@ -205,7 +205,7 @@ internal static partial class Modificari
         string cod = T(o.P, "cod").Trim();
         if (cod.Length == 0) throw new ArgumentException("lipseste `cod` (codul sistemului de coordonate, de ex. cel al Stereo 70)");
         string vechi = "";
-        try { vechi = Convert.ToString(CoreApp.GetSystemVariable("CGEOCS")) ?? ""; } catch { }
+        try { vechi = Convert.ToString(AcApp.GetSystemVariable("CGEOCS")) ?? ""; } catch { }
         o.Descriere = $"Sistemul de coordonate geografic al desenului devine „{cod}”" + (vechi.Length > 0 ? $" (era „{vechi}”)" : "");
     }
 

@@ -7,9 +7,6 @@ using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.GraphicsInterface;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using CadTransaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
-using AcadDocument = Autodesk.AutoCAD.ApplicationServices.Document;
 
 namespace BriveTro.AutoCad;
 
@@ -17,7 +14,7 @@ namespace BriveTro.AutoCad;
 /// proprietăți, valori curente, importul din alt desen și salvarea ca șablon.
 internal static partial class Modificari {
     /// aplică o setare după secțiune și acțiune
-    private static void AplicaSetare(Database db, CadTransaction tr, Op o) {
+    private static void AplicaSetare(Database db, Transaction tr, Op o) {
         var p = o.P;
         string act = Act(o);
         switch (Sec(o)) {
@@ -226,7 +223,7 @@ internal static partial class Modificari {
         }
     }
 
-    private static void SchimbaStrat(Database db, CadTransaction tr, LayerTableRecord l, Dictionary<string, object?> p) {
+    private static void SchimbaStrat(Database db, Transaction tr, LayerTableRecord l, Dictionary<string, object?> p) {
         // Each property changes only when its key is present; absent keys leave the layer as it
         // is.
         if (CuloareDin(p) is { } cul) l.Color = cul;
@@ -248,11 +245,11 @@ internal static partial class Modificari {
         if (!nume.StartsWith("_")) nume = "_" + nume;
         // The previous DIMBLK is kept so the finally block can put it back. An empty value is
         // restored as ".", which resets DIMBLK to the default arrow.
-        var formularul = AcadApp.GetSystemVariable("DIMBLK") as string;
+        var formularul = Application.GetSystemVariable("DIMBLK") as string;
         try {
             // Setting DIMBLK is what brings the arrow block into the drawing. A name AutoCAD does
             // not know makes this throw, and the error is reported with the arrow name.
-            AcadApp.SetSystemVariable("DIMBLK", nume);
+            Application.SetSystemVariable("DIMBLK", nume);
         }
         catch (Exception ex) {
             throw new InvalidOperationException($"săgeata „{nume}” nu există ({ex.Message})");
@@ -261,7 +258,7 @@ internal static partial class Modificari {
             // A failure while restoring DIMBLK is swallowed, so it cannot hide the exception from
             // the set or the block found after it.
             try {
-                AcadApp.SetSystemVariable("DIMBLK", string.IsNullOrEmpty(formularul) ? "." : formularul);
+                Application.SetSystemVariable("DIMBLK", string.IsNullOrEmpty(formularul) ? "." : formularul);
             }
             catch { }
         }
@@ -275,7 +272,7 @@ internal static partial class Modificari {
 
     /// aduce din alt dwg straturi, tipuri de linie, stiluri și blocuri, cu tot cu ce e atârnat
     /// de ele (WblockCloneObjects).
-    private static string Importa(Database db, CadTransaction tr, Dictionary<string, object?> p) {
+    private static string Importa(Database db, Transaction tr, Dictionary<string, object?> p) {
         var tipuri = Texte(p, "tipuri");
         // An empty "tipuri" list means every kind in TipuriImport.
         if (tipuri.Count == 0) tipuri = TipuriImport.ToList();
@@ -326,14 +323,14 @@ internal static partial class Modificari {
         return $"Din „{Path.GetFileName(T(p, "sursa"))}”: {string.Join("; ", note)}.";
     }
 
-    private static HashSet<string> Nume(CadTransaction tr, ObjectId tabel) {
+    private static HashSet<string> Nume(Transaction tr, ObjectId tabel) {
         var s = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (n, _) in Intrari(tr, tabel, blocuri: false)) s.Add(n);
         return s;
     }
 
     /// `blocuri` = sare peste layout-uri, blocuri anonime și xref-uri, care nu sunt de refolosit
-    private static IEnumerable<(string Nume, ObjectId Id)> Intrari(CadTransaction tr, ObjectId tabel, bool blocuri) {
+    private static IEnumerable<(string Nume, ObjectId Id)> Intrari(Transaction tr, ObjectId tabel, bool blocuri) {
         // stilurile de multileader și de tabel stau într-un DBDictionary, nu într-un SymbolTable
         if (tr.GetObject(tabel, OpenMode.ForRead) is DBDictionary dict) {
             // Dictionary entries are returned without the name filters used for symbol tables.
@@ -355,7 +352,7 @@ internal static partial class Modificari {
         }
     }
 
-    private static void SalveazaSablon(AcadDocument doc, Op o) {
+    private static void SalveazaSablon(Document doc, Op o) {
         var dest = CaleSablon(o.P);
         try {
             // accoreconsole nu are interfață, deci nici Save As prin COM

@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.PlottingServices;
 using Autodesk.AutoCAD.Runtime;
-using Core = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad;
 
@@ -95,14 +95,14 @@ internal static class Planse
 
         // Tipărirea în fundal se oprește pe durata exportului, ca PDF-ul să fie gata când
         // se verifică. La sfârșit se pun la loc planșa curentă și setarea.
-        var fundalVechi = Core.GetSystemVariable("BACKGROUNDPLOT");
+        var fundalVechi = AcApp.GetSystemVariable("BACKGROUNDPLOT");
         // These values are saved before anything is changed, so the finally block can restore
         // them.
         var layoutVechi = LayoutManager.Current.CurrentLayout;
         try
         {
             // With background plotting off, the plot finishes before the file check below.
-            Core.SetSystemVariable("BACKGROUNDPLOT", 0);
+            AcApp.SetSystemVariable("BACKGROUNDPLOT", 0);
 
             foreach (var li in fac)
             {
@@ -182,7 +182,7 @@ internal static class Planse
         {
             // The nested finally restores BACKGROUNDPLOT even if restoring the layout throws.
             try { LayoutManager.Current.CurrentLayout = layoutVechi; }
-            finally { Core.SetSystemVariable("BACKGROUNDPLOT", fundalVechi); }
+            finally { AcApp.SetSystemVariable("BACKGROUNDPLOT", fundalVechi); }
         }
 
         var sw = new JsonScriitor().Obiect().Cheie("fisiere").Lista();
