@@ -181,7 +181,7 @@ internal static class Desen
                         atribute.Add(new KeyValuePair<string, string>(ar.Tag, ar.TextString));
                 if (doarCuAtribute && atribute.Count == 0) continue;
                 // The limit is checked only after all filters, so it counts listed inserts only.
-                // The break sets trunchiat, and 188 then stops the outer loop.
+                // The break sets trunchiat, and the check after this loop then stops the outer loop.
                 if (inserari >= max) { trunchiat = true; break; }
 
                 JsonScriitor it = j.Obiect()
@@ -211,7 +211,7 @@ internal static class Desen
         {
             item.Cheie("dinamice").Obiect();
             // A failure while reading dynamic properties leaves a partial "dinamice" object, which
-            // is still closed at 211.
+            // is still closed below.
             try
             {
                 foreach (DynamicBlockReferenceProperty dp in br.DynamicBlockReferencePropertyCollection)
@@ -621,7 +621,7 @@ internal static class Desen
                     // or the DXF class name.
                     if (tipCer!.Length > 0 && !Are(eTip, tipCer) && !Are(e.GetRXClass().DxfName, tipCer)) continue;
                     // Layers are counted after the type filter but before the layer, color and
-                    // block filters. This gives the suggestions at 634 when nothing matches.
+                    // block filters. This gives the suggestions below when nothing matches.
                     straturi_in_desen[e.Layer] = straturi_in_desen.TryGetValue(e.Layer, out int nls) ? nls + 1 : 1;
                     if (!Are(e.Layer, stratCer!)) continue;
                     if (culoareCer is not null && e.ColorIndex != culoareCer.Value) continue;
@@ -675,8 +675,8 @@ internal static class Desen
                 {
                     Point3d min = ext.Value.MinPoint, max = ext.Value.MaxPoint;
                     using ViewTableRecord v = doc.Editor.GetCurrentView(); // copie a vederii active, aplicata apoi cu SetCurrentView
-                    // A zero or negative view height or ratio falls back to 1, so the division at
-                    // 609 always has a positive divisor.
+                    // A zero or negative view height or ratio falls back to 1, so the division
+                    // below always has a positive divisor.
                     double ar = v.Height > 0 ? v.Width / v.Height : 1;
                     if (ar <= 0) ar = 1;
                     // The view width is chosen so the extents fit in both directions for the
@@ -845,7 +845,7 @@ internal static class Desen
         j.GataLista().Cheie("blocuri").Lista();
         int nrBlocuri = 0;
         // Block rows are sorted by count before the 2000 cap, so the most frequent ones are kept.
-        // trunchiat at 754 reflects that cap.
+        // The trunchiat written below reflects that cap.
         foreach (KeyValuePair<(string nume, string stratInst), int> kv in blocuri.OrderByDescending(x => x.Value))
         {
             if (nrBlocuri++ >= 2000) break;
@@ -983,7 +983,7 @@ internal static class Desen
                         var (txt, pos, h) = TextMLeader(tr, ml);
                         if (Accept(txt))
                         {
-                            // This break leaves the entity loop; 846 then stops the following
+                            // This break leaves the entity loop; the check at its top then stops the following
                             // spaces too.
                             if (nr >= max) { trunchiat = true; break; }
                             ScrieText(j, ml, spatiu, "mleader", txt!, pos, h, SagetiMLeader(ml));

@@ -17,7 +17,7 @@ namespace BriveTro.AutoCad;
 
 // Refacerea unei planse PDF ca desen in spatiul model: straturi DALTELOR-PDF <cod>,
 // linii, polilinii, cercuri, hasuri SOLID si texte DBText, cu culoare, grosime
-// si contururi intrerupte (liniatype DASHED).
+// si contururi intrerupte (linetype DASHED).
 //
 // desen_pdf PREGATESTE raspunde imediat cu o propunere (textul pentru om,
 // valabila 10 minute); desen_pdf LOT („propunere" + „lot" + „operatii")
@@ -192,7 +192,7 @@ internal static class DesenPdf
         if (p.TryGetValue("georef", out var g) && g is Dictionary<string, object> gr
             && gr.TryGetValue("origine_est_nord", out var o) && o is List<object> o2
             && o2.Count == 2 && o2[0] is double est && o2[1] is double nord) { e0 = est; n0 = nord; }
-        // scara liniatype-ului DASHED, in unitatile desenului (ca LinetypeScale).
+        // scara linetype-ului DASHED, in unitatile desenului (ca LinetypeScale).
         var scara = Numar(p, "scara") ?? 0;
         // Dash scale example: scara 500 with fp 1 on a metric drawing gives 500 / 1000 / 1 = 0.5.
         // On an imperial drawing the same input gives 12.7, which matches the acad.lin pattern
@@ -326,7 +326,7 @@ internal static class DesenPdf
         // Defaults are applied first so the layer, scale and colour set below override them.
         e.SetDatabaseDefaults();
         e.LayerId = cat.Strat;
-        // Contururile intrerupte: liniatype-ul DASHED e pus pe strat; aici doar
+        // Contururile intrerupte: linetype-ul DASHED e pus pe strat; aici doar
         // scara lui (nu la hasuri si texte).
         if (cat.Intrerupt && e is not Hatch && e is not DBText) e.LinetypeScale = ltScara;
         // A colour equal to the category's falls back to ByLayer, so it follows later changes of

@@ -14,7 +14,7 @@ namespace BriveTro.AutoCad;
 internal static class SetariDesen
 {
     /// <summary>
-    /// Setările desenului organizate pe secțiuni (P3.8). Fără `sectiune` sau
+    /// Setările desenului organizate pe secțiuni. Fără `sectiune` sau
     /// `sectiuni` dă un înventar al secțiunilor disponibile; cu ele dă numai
     /// datele cerute, ca să nu se arunce peste agent tot desenul.
     /// </summary>
@@ -89,7 +89,7 @@ internal static class SetariDesen
                 Scrie(db, tr, nume, sj);
                 j.Cheie(nume).Brut(sj.ToString());
             }
-            // Marcaj de divergență, nu maschare (P3.2).
+            // Marcaj de divergență, nu maschare.
             catch (Exception e)
             {
                 // The failure is recorded under the section's own key, and the remaining sections
@@ -437,7 +437,7 @@ internal static class SetariDesen
             .Numar("dimscale", db.Dimscale, 4)
             .Numar("textsize", db.Textsize, 4);
         // fără desen anotativ nu e scară de adnotare; în loc să se abandoneze
-        // toate `curente`, se trece peste acest câmp (P3.12)
+        // toate `curente`, se trece peste acest câmp
         try
         {
             // The argument is evaluated before anything is written. If it throws, the writer is
