@@ -118,12 +118,12 @@ namespace BriveTro.AutoCad
                 // table needs at least one row.
                 int coloane = randuri.Max(x => x.Count);
                 // A title takes one extra row above the data rows.
-                int toti = randuri.Count + (titlu.Length > 0 ? 1 : 0);
+                int randuriTotal = randuri.Count + (titlu.Length > 0 ? 1 : 0);
                 var tabel = new Table();
                 tabel.SetDatabaseDefaults(db);
                 tabel.TableStyle = db.Tablestyle;          // stilul activ
                 tabel.Position = Pct(p, "x", "y");
-                tabel.SetSize(toti, coloane);
+                tabel.SetSize(randuriTotal, coloane);
                 List<double> latimi = p.TryGetValue("latimi", out var vl) && vl is List<object> ol
                     ? ol.Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToList() : null;
                 for (int c = 0; c < coloane; c++)
@@ -131,7 +131,7 @@ namespace BriveTro.AutoCad
                         ? latimi[c]
                         : Math.Max(4, randuri.Max(x => c < x.Count ? (x[c] ?? "").Length : 0)) * ih * 0.75 + ih * 1.5;
                 // Every row, the title included, is twice the text height.
-                for (int r = 0; r < toti; r++) tabel.Rows[r].Height = ih * 2;
+                for (int r = 0; r < randuriTotal; r++) tabel.Rows[r].Height = ih * 2;
                 int start = 0;
                 if (titlu.Length > 0)
                 {
@@ -160,7 +160,7 @@ namespace BriveTro.AutoCad
         private static bool EDesen(string tip) => TipuriDesen.Contains(tip);
 
         // Un punct, sub cheie: `[x, y]`.
-        private static Point3d Pt1(Dictionary<string, object> p, string cheie)
+        private static Point3d PunctDin(Dictionary<string, object> p, string cheie)
         {
             if (!p.ContainsKey(cheie)) throw new ArgumentException("lipseste `" + cheie + "` = [[x, y]]");
             // The value is wrapped under "puncte" so the shared parser reads exactly one point.
@@ -170,7 +170,7 @@ namespace BriveTro.AutoCad
 
         // Centrul: `centru`, sau `x`, `y`.
         private static Point3d Centru(Dictionary<string, object> p) =>
-            p.ContainsKey("centru") ? Pt1(p, "centru") : Pct(p, "x", "y");
+            p.ContainsKey("centru") ? PunctDin(p, "centru") : Pct(p, "x", "y");
 
         private static double Rad(double grade) => grade * Math.PI / 180;
 
@@ -229,7 +229,7 @@ namespace BriveTro.AutoCad
                     int n = o.Tip == "copiaza" ? 1 : JsonCititor.Intreg(p, "numar") ?? 0;
                     int randuri = JsonCititor.Intreg(p, "randuri") ?? 1;
                     double pasR = D(p, "pas_randuri") ?? 0;
-                    if (o.Tip == "multiplica" && (n < 1 || n > MaxOperatii)) throw new ArgumentException("`numar` = câte copii, între 1 și 200");
+                    if (o.Tip == "multiplica" && (n < 1 || n > MaxOperatii)) throw new ArgumentException($"`numar` = câte copii, între 1 și {MaxOperatii}");
                     // The new copies, (n + 1) per row less the originals, times the entities, are
                     // capped. For example, (50 + 1) × 4 − 1 = 203 copies × 20 = 4060 passes.
                     if (randuri < 1 || randuri > 100 || ((n + 1) * randuri - 1) * o.Handles.Count > 5000)
@@ -399,8 +399,7 @@ namespace BriveTro.AutoCad
                 {
                     var axa = Puncte(new Dictionary<string, object> { ["puncte"] = p["axa"] }, 2);
                     // The mirror line lies in the XY plane at Z = 0.
-                    var km = Matrix3d.Mirroring(new Line3d(new Point3d(axa[0].X, axa[0].Y, 0), new Point3d(axa[1].X, axa[1].Y, 0)));
-                    Transforma(db, tr, o, km);
+                    Transforma(db, tr, o, Matrix3d.Mirroring(new Line3d(new Point3d(axa[0].X, axa[0].Y, 0), new Point3d(axa[1].X, axa[1].Y, 0))));
                     break;
                 }
                 case "roteste":

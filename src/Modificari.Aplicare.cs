@@ -21,7 +21,7 @@ internal static partial class Modificari
             case "strat":
             {
                 var strat = Strat(db, tr, T(p, "strat"), trebuie: true);
-                foreach (var sp in o.Handles) Ent(db, tr, sp, OpenMode.ForWrite).Layer = strat;
+                foreach (var h in o.Handles) Ent(db, tr, h, OpenMode.ForWrite).Layer = strat;
                 break;
             }
             case "strat_nou":
@@ -99,9 +99,9 @@ internal static partial class Modificari
             {
                 // `obiect` are prioritate: piesa din biblioteca se defineste in desen la nevoie.
                 string nume = T(p, "nume").Trim();
-                if (T(p, "obiect").Trim() is { Length: > 0 } num)
-                    nume = BibliotecaBlocuri.Defineste(db, tr, BibliotecaBlocuri.Gaseste(num)
-                        ?? throw new InvalidOperationException($"piesa „{num}” nu mai e in biblioteca"));
+                if (T(p, "obiect").Trim() is { Length: > 0 } obiect)
+                    nume = BibliotecaBlocuri.Defineste(db, tr, BibliotecaBlocuri.Gaseste(obiect)
+                        ?? throw new InvalidOperationException($"piesa „{obiect}” nu mai e in biblioteca"));
                 var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
                 var def = (BlockTableRecord)tr.GetObject(bt[nume], OpenMode.ForRead);
                 double scara = D(p, "scara") ?? FactorUnitati(def, db);
@@ -109,10 +109,10 @@ internal static partial class Modificari
                 // `marime` overrides both `scara` and the unit factor: the larger side of the
                 // block box is scaled to it. Example: a 200 × 50 box with marime 20 gives scara
                 // 0.1. A degenerate box keeps the earlier scale.
-                if (D(p, "marime") is double ml && ml > 0 && CutieBloc(tr, def) is Extents3d cutie)
+                if (D(p, "marime") is double marime && marime > 0 && CutieBloc(tr, def) is Extents3d cutie)
                 {
                     double gabarit = Math.Max(cutie.MaxPoint.X - cutie.MinPoint.X, cutie.MaxPoint.Y - cutie.MinPoint.Y);
-                    if (gabarit > 1e-9) scara = ml / gabarit;
+                    if (gabarit > 1e-9) scara = marime / gabarit;
                 }
                 double rot = (D(p, "rotatie_grade") is double r ? r : 0) * Math.PI / 180.0;
                 // `ancora: centru` — punctul dat devine centrul cutiei piesei, nu colt.
@@ -131,16 +131,15 @@ internal static partial class Modificari
                 var brf = new BlockReference(colt, def.ObjectId) { ScaleFactors = new Scale3d(scara), Rotation = rot };
                 // The reference is added before any attribute is appended to it.
                 o.Handles.Add(Adauga(db, tr, brf, p));
-                var valori = p.TryGetValue("atribute", out object? av) && av is Dictionary<string, object?> am
-                    ? am : new Dictionary<string, object?>();
+                var valori = p.TryGetValue("atribute", out object? av) && av is Dictionary<string, object?> atribute
+                    ? atribute : new Dictionary<string, object?>();
                 // Blocks without attribute definitions end here, after the reference is already
                 // added.
                 if (!def.HasAttributeDefinitions) break;
                 foreach (ObjectId idAtt in def)
                 {
-                    DBObject od = tr.GetObject(idAtt, OpenMode.ForRead);
                     // Constant attributes get no reference on the instance and are skipped.
-                    if (od is not AttributeDefinition adef || adef.Constant) continue;
+                    if (tr.GetObject(idAtt, OpenMode.ForRead) is not AttributeDefinition adef || adef.Constant) continue;
                     var ar = new AttributeReference();
                     ar.SetAttributeFromBlock(adef, brf.BlockTransform);
                     // Tags match case-insensitively. If keys differ only in case, the first one
@@ -160,13 +159,13 @@ internal static partial class Modificari
                 // Displacement * Rotation applies the rotation about (centru_x; centru_y) first
                 // and the move second. centru_x and centru_y are required only when the rotation
                 // is non-zero.
-                if (D(p, "rotire_grade") is double rg2 && rg2 != 0)
-                    m *= Matrix3d.Rotation(rg2 * Math.PI / 180.0, Vector3d.ZAxis, new Point3d(Cere(p, "centru_x"), Cere(p, "centru_y"), 0));
-                foreach (string sp in o.Handles) Ent(db, tr, sp, OpenMode.ForWrite).TransformBy(m);
+                if (D(p, "rotire_grade") is double grade && grade != 0)
+                    m *= Matrix3d.Rotation(grade * Math.PI / 180.0, Vector3d.ZAxis, new Point3d(Cere(p, "centru_x"), Cere(p, "centru_y"), 0));
+                foreach (string h in o.Handles) Ent(db, tr, h, OpenMode.ForWrite).TransformBy(m);
                 break;
             }
             case "sterge":
-                foreach (string sp in o.Handles) Ent(db, tr, sp, OpenMode.ForWrite).Erase();
+                foreach (string h in o.Handles) Ent(db, tr, h, OpenMode.ForWrite).Erase();
                 break;
             case "hasura":
             {
@@ -243,9 +242,9 @@ internal static partial class Modificari
     {
         // The 2.5 fallback applies only when TEXTSIZE is not positive. Only an explicit `inaltime`
         // can reach the check below.
-        double it = D(p, cheie) ?? (db.Textsize > 0 ? db.Textsize : 2.5);
-        if (it <= 0) throw new ArgumentException($"`{cheie}` trebuie sa fie pozitiva");
-        return it;
+        double inaltime = D(p, cheie) ?? (db.Textsize > 0 ? db.Textsize : 2.5);
+        if (inaltime <= 0) throw new ArgumentException($"`{cheie}` trebuie sa fie pozitiva");
+        return inaltime;
     }
 
     /// <summary>Textul pentru MText: rupturile de rand (reale ori scrise ca \n) devin \P.</summary>

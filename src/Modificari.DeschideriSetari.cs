@@ -51,13 +51,13 @@ internal static partial class Modificari
     // ---------- scara in plan: contur pe fiecare rampa + trepte, linia de urcare si sageata la capat ----------
     private static void Scara2D(Database db, Transaction tr, Op o, double f)
     {
-        var p = o.P; var pct = PuncteM(p, "puncte", f, 2); var rez = M(p, "latime", 1.0, f); const double pas = 0.28;
+        var p = o.P; var pct = PuncteM(p, "puncte", f, 2); var latime = M(p, "latime", 1.0, f); const double pas = 0.28;
         const string strat = "A-SCARI";
         Point3d P3(Point2d x) => new(x.X, x.Y, 0);
         for (var i = 0; i < pct.Count - 1; i++)
         {
             var a = pct[i]; var b = pct[i + 1];
-            var dir = (b - a).GetNormal(); var lat = new Vector2d(-dir.Y, dir.X) * (rez / 2);
+            var dir = (b - a).GetNormal(); var lat = new Vector2d(-dir.Y, dir.X) * (latime / 2);
             var pl = new Polyline(); pl.AddVertexAt(0, a + lat, 0, 0, 0); pl.AddVertexAt(1, b + lat, 0, 0, 0); pl.AddVertexAt(2, b - lat, 0, 0, 0); pl.AddVertexAt(3, a - lat, 0, 0, 0); pl.Closed = true;
             o.Handles.Add(Pune(db, tr, pl, strat));
             // With exactly four points the middle run is a landing: it gets an outline but no
@@ -122,8 +122,7 @@ internal static partial class Modificari
         if (mm is < 0 or > 2.11) throw new ArgumentException("`grosime_mm` între 0 și 2,11");
         var sute = (int)Math.Round(mm.Value * 100);
         // On a tie the earlier entry in Grosimi wins, because OrderBy is stable.
-        var cea = Grosimi.OrderBy(x => Math.Abs(x - sute)).First();
-        return (LineWeight)cea;
+        return (LineWeight)Grosimi.OrderBy(x => Math.Abs(x - sute)).First();
     }
 
     // straturile/blocurile create in operatia curenta nu exista inca la transaction → se creeaza la scriere

@@ -59,9 +59,9 @@ internal static partial class Modificari {
                 op.Handles = HandlesDin(p).Take(1).ToList();
                 Entity es = Ent(db, tr, op.Handles[0]);
                 string vechi = es is DBText dt ? dt.TextString : es is MText mt ? mt.Text : throw new ArgumentException("entitatea " + op.Handles[0] + " nu e un text");
-                string noi = T(p, "text");
-                if (noi.Length == 0) throw new ArgumentException("lipseste `text`");
-                op.Descriere = "Textul „" + Scurt(vechi) + "” devine „" + Scurt(noi) + "”";
+                string textNou = T(p, "text");
+                if (textNou.Length == 0) throw new ArgumentException("lipseste `text`");
+                op.Descriere = "Textul „" + Scurt(vechi) + "” devine „" + Scurt(textNou) + "”";
                 // The new MTEXT contents are plain text, so inline formatting is lost.
                 if (es is MText) op.Atentie = "MTEXT: formatarea din interiorul textului se pierde (textul nou e simplu)";
                 break;
@@ -134,9 +134,8 @@ internal static partial class Modificari {
                 // name, the existing block is used.
                 if (obiectB.Length > 0)
                 {
-                    BibliotecaBlocuri.Piesa? ref0 = BibliotecaBlocuri.Gaseste(obiectB);
-                    if (ref0 == null) throw new ArgumentException("piesa „" + obiectB + "” nu e in biblioteca (daltelor_autocad_biblioteca)");
-                    BibliotecaBlocuri.Piesa piesa = ref0;
+                    BibliotecaBlocuri.Piesa? piesa = BibliotecaBlocuri.Gaseste(obiectB);
+                    if (piesa == null) throw new ArgumentException("piesa „" + obiectB + "” nu e in biblioteca (daltelor_autocad_biblioteca)");
                     numeB = piesa.Nume;
                     nota = bt.Has(numeB) ? " (desenul are deja blocul „" + numeB + "”: se foloseste acela)"
                                          : " (adus din biblioteca: " + piesa.Fisier + ")";

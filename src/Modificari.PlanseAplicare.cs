@@ -66,19 +66,18 @@ namespace BriveTro.AutoCad
                 {
                     // desen din model space pus pe planșă ca Viewport la scară; scara se trece în cartuș dacă e goală
                     var plansa = LayoutDupaNume(db, tr, T(p, "plansa").Trim());
-                    double scara = D(p, "scara").Value, s = MmPeUnitate(db, out string atGeo);
-                    var fer = Fereastra(db, p);
-                    Point3d a = fer.Item1, b = fer.Item2;
+                    double scara = D(p, "scara").Value, s = MmPeUnitate(db, out string atentieUnitati);
+                    var (a, b) = Fereastra(db, p);
                     // Example: with s = 1000 at 1:50, fac = 20, so a window 10 units wide becomes
                     // 200 mm on paper.
                     double fac = s / scara;                                   // desen → unități foaie (mm)
                     double wd = (b.X - a.X) * fac, hd = (b.Y - a.Y) * fac;    // cât se desenează pe hârtie
-                    var (LL, LH) = DimensiuneFoaie(tr, plansa);               // foaia întreagă, nu zona imprimabilă
+                    var (latimeFoaie, inaltimeFoaie) = DimensiuneFoaie(tr, plansa);               // foaia întreagă, nu zona imprimabilă
                     // For a 420 x 297 sheet the zone spans x 25..405 and y 92..282, i.e. 380 x 190
                     // mm.
-                    double xL = 25, xR = LL - 15, chenL = 92, chenT = LH - 15; // zona utilă deasupra cartușului
+                    double xL = 25, xR = latimeFoaie - 15, yJos = 92, ySus = inaltimeFoaie - 15; // zona utilă deasupra cartușului
                     var atentii = new List<string>();
-                    if (atGeo != null) atentii.Add(atGeo);
+                    if (atentieUnitati != null) atentii.Add(atentieUnitati);
                     Point3d centru;
                     if (p.ContainsKey("pozitie"))
                     {
@@ -86,21 +85,21 @@ namespace BriveTro.AutoCad
                         centru = new Point3d(pc.X, pc.Y, 0);
                     }
                     else
-                        centru = new Point3d((xL + xR) / 2, (chenL + chenT) / 2, 0);
+                        centru = new Point3d((xL + xR) / 2, (yJos + ySus) / 2, 0);
                     // The 0.5 mm slack keeps round-off from raising a warning. A drawing that does
                     // not fit is still placed, only with a note.
-                    if (wd > xR - xL + 0.5 || hd > chenT - chenL + 0.5)
+                    if (wd > xR - xL + 0.5 || hd > ySus - yJos + 0.5)
                     {
                         // This is the smallest scale denominator at which the window fits the
                         // usable zone. Example: a window 40 units wide with s = 1000 on a 420 mm
                         // wide sheet (380 mm usable) needs 40000 / 380 ≈ 105.3, so the first usual
                         // scale of at least that is offered.
-                        double nec = Math.Max((b.X - a.X) * s / (xR - xL), (b.Y - a.Y) * s / (chenT - chenL));
+                        double nec = Math.Max((b.X - a.X) * s / (xR - xL), (b.Y - a.Y) * s / (ySus - yJos));
                         // FirstOrDefault gives 0 when no listed scale is large enough, which turns
                         // the note into advice to use a larger sheet.
                         int su = ScariUzuale.FirstOrDefault(k => k >= nec);
                         atentii.Add("La " + Scara(scara) + " desenul are " + Nr(wd) + " x " + Nr(hd) + " mm și nu încape"
-                            + " deasupra cartușului (" + Nr(xR - xL) + " x " + Nr(chenT - chenL) + " mm)" + (su > 0 ? ": ar încăpea la " + Scara(su) + " sau pe o foaie mai mare" : ": alege o foaie mai mare") + ".");
+                            + " deasupra cartușului (" + Nr(xR - xL) + " x " + Nr(ySus - yJos) + " mm)" + (su > 0 ? ": ar încăpea la " + Scara(su) + " sau pe o foaie mai mare" : ": alege o foaie mai mare") + ".");
                     }
                     var vp = new Viewport { CenterPoint = centru, Width = wd, Height = hd };
                     vp.SetDatabaseDefaults(db);
@@ -211,13 +210,13 @@ namespace BriveTro.AutoCad
             try
             {
                 // întâi o foaie full bleed / borderless de formatul cerut din lista imprimantei, apoi numele ISO full bleed în ambele orientări
-                string? rotatie = null;
+                string? hirtie = null;
                 try
                 {
                     psv.SetPlotConfigurationName(l, "DWG To PDF.pc3", null);
                     psv.RefreshLists(l);
                     var media = psv.GetCanonicalMediaNameList(l).Cast<string>().ToList();
-                    rotatie = media.FirstOrDefault(m => m.IndexOf("full_bleed_" + format + "_", StringComparison.OrdinalIgnoreCase) >= 0)
+                    hirtie = media.FirstOrDefault(m => m.IndexOf("full_bleed_" + format + "_", StringComparison.OrdinalIgnoreCase) >= 0)
                         ?? media.FirstOrDefault(m => m.IndexOf("borderless", StringComparison.OrdinalIgnoreCase) >= 0 && m.IndexOf("_" + format + "_", StringComparison.OrdinalIgnoreCase) >= 0);
                 }
                 catch (AcRtEx) { }
@@ -226,20 +225,20 @@ namespace BriveTro.AutoCad
                 // ISO_full_bleed_A3_(420.00_x_297.00_MM) and then
                 // ISO_full_bleed_A3_(297.00_x_420.00_MM).
                 var (iL, iH) = Formate[format];
-                var rotatii = (rotatie != null ? new[] { rotatie } : new string[0])
+                var hirtii = (hirtie != null ? new[] { hirtie } : new string[0])
                     .Concat(new[]
                     {
                         string.Format(CultureInfo.InvariantCulture, "ISO_full_bleed_{0}_({1:0.00}_x_{2:0.00}_MM)", format, iL, iH),
                         string.Format(CultureInfo.InvariantCulture, "ISO_full_bleed_{0}_({1:0.00}_x_{2:0.00}_MM)", format, iH, iL)
                     }).ToList();
-                // Reset so that rotatie ends up holding only a name the validator accepted.
-                rotatie = null;
-                foreach (var rot in rotatii)
+                // Reset so that hirtie ends up holding only a name the validator accepted.
+                hirtie = null;
+                foreach (var nume in hirtii)
                 {
-                    try { psv.SetPlotConfigurationName(l, "DWG To PDF.pc3", rot); rotatie = rot; break; }
+                    try { psv.SetPlotConfigurationName(l, "DWG To PDF.pc3", nume); hirtie = nume; break; }
                     catch (AcRtEx) { }
                 }
-                if (rotatie == null)
+                if (hirtie == null)
                     return "Imprimanta „DWG To PDF” n-are hârtia " + format + " (sau nu e instalată): planșa a rămas pe hârtia implicită; alege-o în Page Setup.";
                 var picate = new List<string>();
                 // Each step fails on its own; a failed step is named in the note instead of
@@ -260,13 +259,13 @@ namespace BriveTro.AutoCad
                 Incearca("orientarea", () => psv.SetPlotRotation(l, hartieVerticala
                     ? (vertical ? PlotRotation.Degrees000 : PlotRotation.Degrees090)
                     : (vertical ? PlotRotation.Degrees090 : PlotRotation.Degrees000)));
-                Jurnal.Scrie("plansa: hirtia " + rotatie + (picate.Count > 0 ? ", picate: " + string.Join("; ", picate) : ""));
+                Jurnal.Scrie("plansa: hirtia " + hirtie + (picate.Count > 0 ? ", picate: " + string.Join("; ", picate) : ""));
                 string note = picate.Count > 0 ? "Hârtia " + format + " e pusă, dar n-au mers: " + string.Join("; ", picate) + "; verifică în Page Setup." : null;
                 // A name without full_bleed came from the borderless match, so a margin warning is
                 // added. Trim also covers a null note.
-                return rotatie.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0
+                return hirtie.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0
                     ? note
-                    : (note + " Hârtia „" + rotatie + "” are margini de imprimare: chenarul poate ieși tăiat la margine.").Trim();
+                    : (note + " Hârtia „" + hirtie + "” are margini de imprimare: chenarul poate ieși tăiat la margine.").Trim();
             }
             catch (Exception x)
             {
@@ -371,7 +370,7 @@ namespace BriveTro.AutoCad
         /// <summary>
         /// The default is multiplied by f too.
         /// </summary>
-        private static double M(Dictionary<string, object> p, string k, double implicit_, double f) => (D(p, k) ?? implicit_) * f;
+        private static double M(Dictionary<string, object> p, string k, double implicita, double f) => (D(p, k) ?? implicita) * f;
 
         /// <summary>Intersecția dreptelor p1+t*d1 și p2+u*d2; null dacă sunt (aproape) paralele.</summary>
         private static Point2d? Intersectie(Point2d p1, Vector2d d1, Point2d p2, Vector2d d2)
@@ -402,24 +401,24 @@ namespace BriveTro.AutoCad
                 var normal = new Vector2d(-dir.Y, dir.X);
                 seg.Add((a + normal * d, dir));
             }
-            var outer = new List<Point2d>();
+            var decalate = new List<Point2d>();
             for (int i = 0; i < n; i++)
             {
-                if (!inchis && i == 0) { outer.Add(seg[0].a); continue; }
+                if (!inchis && i == 0) { decalate.Add(seg[0].a); continue; }
                 if (!inchis && i == n - 1)
                 {
                     var last = seg[segN - 1];
                     // The last segment's offset start plus its length gives its offset end.
-                    outer.Add(last.a + last.dir * pts[n - 2].GetDistanceTo(pts[n - 1]));
+                    decalate.Add(last.a + last.dir * pts[n - 2].GetDistanceTo(pts[n - 1]));
                     continue;
                 }
                 // Vertex i joins segments i-1 and i, and on a closed polygon vertex 0 takes the
                 // last segment. Parallel neighbours fall back to the start of segment i.
                 var (a1, d1) = seg[(i - 1 + segN) % segN];
                 var (a2, d2) = seg[i % segN];
-                outer.Add(Intersectie(a1, d1, a2, d2) ?? a2);
+                decalate.Add(Intersectie(a1, d1, a2, d2) ?? a2);
             }
-            return outer;
+            return decalate;
         }
 
         /// <summary>

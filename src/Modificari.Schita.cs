@@ -57,24 +57,24 @@ internal static partial class Modificari
             default: throw new ArgumentException("`aliniere`: interior, exterior, ax, stanga sau dreapta");
         }
 
-        var a0 = Decaleaza(vf, dA, inchis);
-        var a1 = Decaleaza(vf, dB, inchis);
-        var ses = new List<Seg>();
+        var fataA = Decaleaza(vf, dA, inchis);
+        var fataB = Decaleaza(vf, dB, inchis);
+        var segmente = new List<Seg>();
         // A closed contour also gets the segment from the last vertex back to vertex 0, through
         // the modulo below.
         int nrSeg = inchis ? vf.Count : vf.Count - 1;
         for (int i = 0; i < nrSeg; i++)
         {
             int j = (i + 1) % vf.Count;
-            // Zero-length segments are skipped. The offset arrays stay indexed by vertex, so a0[i]
+            // Zero-length segments are skipped. The offset arrays stay indexed by vertex, so fataA[i]
             // still matches vf[i].
             if (vf[i].GetDistanceTo(vf[j]) < 1e-9) continue;     // două puncte la loc
-            ses.Add(new Seg { S = vf[i], E = vf[j], DA = dA, DB = dB, A0 = a0[i], A1 = a0[j], B0 = a1[i], B1 = a1[j] });
+            segmente.Add(new Seg { S = vf[i], E = vf[j], DA = dA, DB = dB, A0 = fataA[i], A1 = fataA[j], B0 = fataB[i], B1 = fataB[j] });
         }
-        return ses;
+        return segmente;
     }
 
-    private static DBDictionary Dict(Database db, Transaction tr, bool scrie)
+    private static DBDictionary DictionarPereti(Database db, Transaction tr, bool scrie)
     {
         var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
         // Without write access a missing dictionary gives null; with write access it is created.
@@ -91,7 +91,7 @@ internal static partial class Modificari
     private static List<Seg> SegmenteSalvate(Database db, Transaction tr)
     {
         var l = new List<Seg>();
-        var d = Dict(db, tr, false);
+        var d = DictionarPereti(db, tr, false);
         if (d == null) return l;
         foreach (DBDictionaryEntry e in d)
         {
@@ -115,7 +115,7 @@ internal static partial class Modificari
 
     private static void SalveazaSeg(Database db, Transaction tr, Seg s)
     {
-        var d = Dict(db, tr, true);
+        var d = DictionarPereti(db, tr, true);
         var xr = new Xrecord();
         xr.Data = new ResultBuffer(new TypedValue((int)DxfCode.Real, s.S.X), new TypedValue((int)DxfCode.Real, s.S.Y),
             new TypedValue((int)DxfCode.Real, s.E.X), new TypedValue((int)DxfCode.Real, s.E.Y), new TypedValue((int)DxfCode.Real, s.DA), new TypedValue((int)DxfCode.Real, s.DB),
@@ -153,7 +153,7 @@ internal static partial class Modificari
     private static void DescrieSchita(Database db, Transaction tr, Op o)
     {
         var p = o.P;
-        double f = PeMetru(db, out var rezerv);
+        double f = PeMetru(db, out var atentieUnitati);
         // Walls described earlier in the same batch are kept here, so a door or window later in
         // that batch can find a wall that is not saved yet.
         _peretiNoi ??= new List<Seg>();
@@ -165,7 +165,7 @@ internal static partial class Modificari
                 // The description shows the raw value in metres. Its default of 0.25 matches the
                 // default given to M.
                 o.Descriere = segs.Count + " pereți de " + Nr(D(p, "grosime") ?? 0.25) + " m (" + (T(p, "aliniere").Length > 0 ? T(p, "aliniere") : "implicit") + "), pe A-PERETI, cu hașură";
-                o.Atentie = Lipeste(rezerv, aten);
+                o.Atentie = Lipeste(atentieUnitati, aten);
                 break;
             case "usa":
             case "fereastra":
@@ -181,31 +181,31 @@ internal static partial class Modificari
                 if (lung - latime / 2 < -1e-6 || lung + latime / 2 > s.L + 1e-6)
                     throw new ArgumentException((o.Tip == "usa" ? "ușa" : "fereastra") + " de " + Nr(latime / f) + " m nu încape în segmentul de perete de " + Nr(s.L / f) + " m");
                 o.Descriere = (o.Tip == "usa" ? "Ușă" : "Fereastră") + " de " + Nr(latime / f) + " m în peretele de la (" + Nr(p0.X / f) + "; " + Nr(p0.Y / f) + ") m: golul tăiat și simbolul, pe " + (o.Tip == "usa" ? "A-USI" : "A-FERESTRE");
-                o.Atentie = rezerv;
+                o.Atentie = atentieUnitati;
                 break;
             case "incapere":
                 var p1 = PuncteM(p, "punct", f, 1)[0];
                 string nume = T(p, "nume").Trim();
                 if (nume.Length == 0) throw new ArgumentException("dă `nume`");
                 o.Descriere = "Încăperea „" + nume + "”" + (T(p, "numar").Length > 0 ? " (" + T(p, "numar") + ")" : "") + " la (" + Nr(p1.X / f) + "; " + Nr(p1.Y / f) + ") m: numele și aria, pe A-INCAPERI";
-                o.Atentie = rezerv;
+                o.Atentie = atentieUnitati;
                 break;
             case "scara_forma":
                 var pv = PuncteM(p, "puncte", f, 2);
                 if (pv.Count != 2 && pv.Count != 3 && pv.Count != 4) throw new ArgumentException("scara: 2 puncte (dreaptă), 3 (în L) sau 4 (în U)");
                 o.Descriere = "Scară " + (pv.Count == 2 ? "dreaptă" : pv.Count == 3 ? "în L" : "în U") + ", lățimea " + Nr(D(p, "latime") ?? 1) + " m, cu treptele și săgeata de urcare, pe A-SCARI";
-                o.Atentie = rezerv;
+                o.Atentie = atentieUnitati;
                 break;
             case "gol_placa":
                 var vf = PuncteM(p, "puncte", f, 3);
                 o.Descriere = "Golul din placă (" + vf.Count + " vârfuri): contur punctat cu diagonala, pe A-GOLURI";
-                o.Atentie = rezerv;
+                o.Atentie = atentieUnitati;
                 break;
             case "text_schita":
                 if (T(p, "text").Length == 0) throw new ArgumentException("lipseste `text`");
                 var pt = PuncteM(p, "punct", f, 1)[0];
                 o.Descriere = "Textul „" + Scurt(T(p, "text")) + "” la (" + Nr(pt.X / f) + "; " + Nr(pt.Y / f) + ") m";
-                o.Atentie = rezerv;
+                o.Atentie = atentieUnitati;
                 break;
             default:
                 break;
@@ -322,10 +322,10 @@ internal static partial class Modificari
         // Height is set again after SetDatabaseDefaults. AlignmentPoint is what places text whose
         // alignment is not left.
         t.Height = h; t.AlignmentPoint = c; t.Position = c;
-        string hh = Pune(db, tr, t, strat);
+        string handle = Pune(db, tr, t, strat);
         // AdjustAlignment is called after the text has been added to the database.
         t.AdjustAlignment(db);
-        return hh;
+        return handle;
     }
 
     /// <summary>Un segment = un contur închis din patru vârfuri (față 1 / față 2, la cele două capete), cu hașură ANSI31; Xrecord-ul în dicționar. Întoarce handle-urile (conturul, hașura).</summary>
@@ -364,7 +364,7 @@ internal static partial class Modificari
             }
             catch { }
         }
-        var d = Dict(db, tr, true);
+        var d = DictionarPereti(db, tr, true);
         // The entry is found by the outline handle it was saved under.
         if (d.Contains(s.Pl)) tr.GetObject(d.GetAt(s.Pl), OpenMode.ForWrite).Erase();
     }

@@ -24,10 +24,10 @@ internal static partial class Modificari
         // get their specific explanation instead of the generic unknown-section message.
         if (FaraEchivalent.TryGetValue(sectiune, out string? f))
             throw new ArgumentException($"„{sectiune}” n-are echivalent în AutoCAD: {f}");
-        if (!ActiuniSetare.TryGetValue(sectiune, out var ai))
+        if (!ActiuniSetare.TryGetValue(sectiune, out var actiuni))
             throw new ArgumentException($"secțiune necunoscută „{sectiune}”; în AutoCAD: {string.Join(", ", ActiuniSetare.Keys)}");
-        if (!ai.Contains(actiune))
-            throw new ArgumentException($"„{sectiune}” știe: {string.Join(", ", ai)}");
+        if (!actiuni.Contains(actiune))
+            throw new ArgumentException($"„{sectiune}” știe: {string.Join(", ", actiuni)}");
 
         switch (sectiune)
         {
@@ -50,8 +50,7 @@ internal static partial class Modificari
                         throw new ArgumentException($"`format`: {string.Join(", ", SetariDesen.FormateLungime.Keys)}");
                     schimb.Add($"formatul {fmt}");
                 }
-                int? zec = JsonCititor.Intreg(p, "zecimale");
-                if (zec is int z)
+                if (JsonCititor.Intreg(p, "zecimale") is int z)
                 {
                     // 0 to 8 is the range AutoCAD accepts for displayed precision. The same bounds
                     // apply to angular decimals and to dimension decimals.
@@ -66,8 +65,7 @@ internal static partial class Modificari
                         throw new ArgumentException($"`unghi`: {string.Join(", ", SetariDesen.FormateUnghi.Keys)}");
                     schimb.Add($"unghiurile în {un}");
                 }
-                zec = JsonCititor.Intreg(p, "zecimale_unghi");
-                if (zec is int zu)
+                if (JsonCititor.Intreg(p, "zecimale_unghi") is int zu)
                 {
                     if (zu is < 0 or > 8)
                         throw new ArgumentException("`zecimale_unghi` 0-8");
@@ -136,19 +134,19 @@ internal static partial class Modificari
                 var tinte = StraturiDupa(db, tr, p);
                 if (tinte.Count > 1)
                     throw new ArgumentException("șterge câte un strat, cu numele exact");
-                LayerTableRecord lt = tinte[0];
+                LayerTableRecord strat = tinte[0];
                 // AutoCAD refuses to delete layer 0, Defpoints and the current layer. Rejecting
                 // them here keeps the description from promising a deletion that would fail.
-                if (lt.Name == "0" || lt.Name.Equals("Defpoints", StringComparison.OrdinalIgnoreCase) || lt.ObjectId == db.Clayer)
-                    throw new ArgumentException($"stratul „{lt.Name}” nu se poate șterge (0, Defpoints sau curent)");
+                if (strat.Name == "0" || strat.Name.Equals("Defpoints", StringComparison.OrdinalIgnoreCase) || strat.ObjectId == db.Clayer)
+                    throw new ArgumentException($"stratul „{strat.Name}” nu se poate șterge (0, Defpoints sau curent)");
                 // Database.Purge does not erase anything. It removes from the collection every id
                 // that is still referenced, so an empty collection afterwards means the layer is
                 // in use by entities or blocks.
-                var purge = new ObjectIdCollection { lt.ObjectId };
+                var purge = new ObjectIdCollection { strat.ObjectId };
                 db.Purge(purge);
                 if (purge.Count == 0)
-                    throw new ArgumentException($"stratul „{lt.Name}” are entități sau e folosit în blocuri: mută-le întâi (operația `strat`)");
-                o.Descriere = $"ȘTERG stratul gol „{lt.Name}”";
+                    throw new ArgumentException($"stratul „{strat.Name}” are entități sau e folosit în blocuri: mută-le întâi (operația `strat`)");
+                o.Descriere = $"ȘTERG stratul gol „{strat.Name}”";
                 return;
             }
             case "tipuri_linie":
@@ -164,16 +162,14 @@ internal static partial class Modificari
                     return;
                 }
                 var ce = new List<string>();
-                double? lts = D(p, "ltscale");
-                if (lts is double v)
+                if (D(p, "ltscale") is double v)
                 {
                     // A zero or negative linetype scale is rejected. PSLTSCALE is shown as 1 or 0.
                     if (v <= 0)
                         throw new ArgumentException("`ltscale` > 0");
                     ce.Add($"LTSCALE {Nr(v)}");
                 }
-                bool? psit = JsonCititor.Bool(p, "psltscale");
-                if (psit is bool b)
+                if (JsonCititor.Bool(p, "psltscale") is bool b)
                     ce.Add($"PSLTSCALE {(b ? "1" : "0")}");
                 if (ce.Count == 0)
                     throw new ArgumentException("dă `ltscale` și/sau `psltscale`");
@@ -197,8 +193,7 @@ internal static partial class Modificari
                 var ce = new List<string>();
                 if (T(p, "font").Length > 0)
                     ce.Add($"fontul {T(p, "font")}");
-                double? dv = D(p, "inaltime");
-                if (dv is double inalt)
+                if (D(p, "inaltime") is double inalt)
                 {
                     // Zero is allowed and means the height is given at each text, not by the
                     // style.
@@ -206,15 +201,13 @@ internal static partial class Modificari
                         throw new ArgumentException("`inaltime` ≥ 0 (0 = se dă la fiecare text)");
                     ce.Add($"înălțimea {Nr(inalt)}");
                 }
-                dv = D(p, "latime");
-                if (dv is double larg)
+                if (D(p, "latime") is double larg)
                 {
                     if (larg <= 0)
                         throw new ArgumentException("`latime` > 0");
                     ce.Add($"lățimea {Nr(larg)}");
                 }
-                dv = D(p, "oblic_grade");
-                if (dv is double oblic)
+                if (D(p, "oblic_grade") is double oblic)
                     ce.Add($"oblic {Nr(oblic)}°");
                 if (T(p, "nume_nou").Length > 0)
                     ce.Add($"numele devine „{T(p, "nume_nou")}”");
@@ -251,9 +244,9 @@ internal static partial class Modificari
                     DinTabel(tr, db.TextStyleTableId, T(p, "stil_text"), "stilul de text");
                 // The description is built before the empty check because creating a style with no
                 // field changes is valid. Only modifica requires at least one change.
-                string ceva = DescriereCota(p);
-                o.Descriere = $"{(actiune == "creeaza" ? "Stil de cotă nou „" + nume + "”" + (T(p, "din").Length > 0 ? ", copie după „" + T(p, "din") + "”" : "") : "Stilul de cotă „" + nume + "”")}{(ceva.Length > 0 ? ": " + ceva : "")}";
-                if (actiune == "modifica" && ceva.Length == 0)
+                string schimbari = DescriereCota(p);
+                o.Descriere = $"{(actiune == "creeaza" ? "Stil de cotă nou „" + nume + "”" + (T(p, "din").Length > 0 ? ", copie după „" + T(p, "din") + "”" : "") : "Stilul de cotă „" + nume + "”")}{(schimbari.Length > 0 ? ": " + schimbari : "")}";
+                if (actiune == "modifica" && schimbari.Length == 0)
                     throw new ArgumentException("nimic de schimbat");
                 // This warning is set for every dimension style action, including creation.
                 o.Atentie = "Cotele existente cu stilul ăsta se actualizează singure; scara (DIMSCALE) se aplică la cotele noi.";
@@ -362,24 +355,24 @@ internal static partial class Modificari
 
     private static string DescriereStrat(Dictionary<string, object?> p)
     {
-        var cine = new List<string>();
+        var ce = new List<string>();
         if (p.ContainsKey("culoare"))
-            cine.Add($"culoarea {Convert.ToString(p["culoare"], CultureInfo.InvariantCulture)}");
+            ce.Add($"culoarea {Convert.ToString(p["culoare"], CultureInfo.InvariantCulture)}");
         if (T(p, "tip_linie").Length > 0)
-            cine.Add($"linia {T(p, "tip_linie")}");
+            ce.Add($"linia {T(p, "tip_linie")}");
         if (D(p, "grosime_mm") is double g)
-            cine.Add($"grosimea {Nr((int)GrosimeDin(p)!.Value / 100.0)} mm");
+            ce.Add($"grosimea {Nr((int)GrosimeDin(p)!.Value / 100.0)} mm");
         if (JsonCititor.Bool(p, "tiparit") is bool ti)
-            cine.Add(ti ? "se tipărește" : "nu se tipărește");
+            ce.Add(ti ? "se tipărește" : "nu se tipărește");
         if (JsonCititor.Bool(p, "pornit") is bool po)
-            cine.Add(po ? "pornit" : "oprit");
+            ce.Add(po ? "pornit" : "oprit");
         if (JsonCititor.Bool(p, "inghetat") is bool ing)
-            cine.Add(ing ? "înghețat" : "dezghețat");
+            ce.Add(ing ? "înghețat" : "dezghețat");
         if (JsonCititor.Bool(p, "blocat") is bool blo)
-            cine.Add(blo ? "blocat" : "deblocat");
+            ce.Add(blo ? "blocat" : "deblocat");
         if (T(p, "descriere").Length > 0)
-            cine.Add($"descrierea „{Scurt(T(p, "descriere"))}”");
-        return cine.Count == 0 ? "" : ": " + string.Join(", ", cine);
+            ce.Add($"descrierea „{Scurt(T(p, "descriere"))}”");
+        return ce.Count == 0 ? "" : ": " + string.Join(", ", ce);
     }
 
     private static string DescriereCota(Dictionary<string, object?> p)

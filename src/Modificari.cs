@@ -68,15 +68,15 @@ internal static partial class Modificari
         // This transaction is never committed.
         using (var tr = db.TransactionManager.StartOpenCloseTransaction())
         {
-            int re = 0;
+            int nr = 0;
             foreach (var el in lista)
             {
-                re++;
-                if (el is not Dictionary<string, object?> op) { erori.Add($"operatia {re}: nu e un obiect"); continue; }
+                nr++;
+                if (el is not Dictionary<string, object?> op) { erori.Add($"operatia {nr}: nu e un obiect"); continue; }
                 // Every operation is validated and all errors are collected, so one reply lists
                 // every bad operation. Errors are numbered from 1.
                 try { ops.Add(Descrie(db, tr, op)); }
-                catch (Exception ex) { erori.Add($"operatia {re} ({JsonCititor.Text(op, "tip")}): {ex.Message}"); }
+                catch (Exception ex) { erori.Add($"operatia {nr} ({JsonCititor.Text(op, "tip")}): {ex.Message}"); }
             }
         }
         _straturiNoi = null; _numeNoi = null;
@@ -195,7 +195,7 @@ internal static partial class Modificari
                     var ops = Valideaza(doc, p);
                     // If the plan does not cover every operation type, nothing is applied, and the
                     // operations are stored as a proposal with the reason.
-                    if (Plan.Acopera(doc, idPlan, ops.Select(TipPentruPlan).ToList(), out string motivN))
+                    if (Plan.Acopera(doc, idPlan, ops.Select(TipPentruPlan).ToList(), out string motiv))
                     {
                         Jurnal.Scrie($"modifica: in planul {idPlan}, fara intrebare ({ops.Count} operatii)");
                         // On the plan path the space is the current one at apply time. A chat
@@ -208,7 +208,7 @@ internal static partial class Modificari
                         rezultat.TrySetResult(r);
                         return Task.CompletedTask;
                     }
-                    rezultat.TrySetResult(Stocheaza(doc, ops, motivN));
+                    rezultat.TrySetResult(Stocheaza(doc, ops, motiv));
                     return Task.CompletedTask;
                 }
                 catch (Exception e) { rezultat.TrySetException(e); return Task.CompletedTask; }
