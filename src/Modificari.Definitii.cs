@@ -33,7 +33,7 @@ namespace BriveTro.AutoCad
 
         /// <summary>Celulele cartușului: cheia, eticheta, rândul (0..6) și
         /// marginile stânga/dreapta ale celulei.</summary>
-        private static readonly (string Atrib, string Eticheta, int Rand, double X, double l)[] Celule = {
+        private static readonly (string Atrib, string Eticheta, int Rand, double X, double XDreapta)[] Celule = {
             ("elaborator", "Elaborator", 0, 0, 120),
             ("nr_inmatriculare", "Nr. înmatriculare", 0, 120, 180),
             ("beneficiar", "Beneficiar", 1, 0, 180),
@@ -55,7 +55,7 @@ namespace BriveTro.AutoCad
         /// it halved across its long side: A0's 1189 halved gives A1's 594, and A1's long side of
         /// 841 is A0's short side.
         /// </summary>
-        private static readonly Dictionary<string, (double l, double L)> Formate = new Dictionary<string, (double l, double L)> {
+        private static readonly Dictionary<string, (double Lunga, double Scurta)> Formate = new Dictionary<string, (double Lunga, double Scurta)> {
             ["A0"] = (1189, 841), ["A1"] = (841, 594), ["A2"] = (594, 420), ["A3"] = (420, 297), ["A4"] = (297, 210)
         };
         /// <summary>

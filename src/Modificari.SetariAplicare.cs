@@ -21,7 +21,7 @@ internal static partial class Modificari {
             case "unitati":
                 string lg = T(p, "lungime").Trim().ToLowerInvariant();
                 if (lg.Length > 0) {
-                    db.Insunits = SetariDesen.Unitati_[lg];
+                    db.Insunits = SetariDesen.UnitatiLungime[lg];
                     // Measurement changes only for these units; any other unit leaves it as it
                     // was.
                     if (lg is "mm" or "cm" or "dm" or "m" or "km") db.Measurement = MeasurementValue.Metric;
@@ -113,9 +113,9 @@ internal static partial class Modificari {
                     else stil.Font = new FontDescriptor(fnt, false, false, 0, 0);
                 }
                 if (D(p, "inaltime") is { } ih) stil.TextSize = ih;
-                if (D(p, "latime") is { } lw) stil.XScale = lw;
+                if (D(p, "latime") is { } latime) stil.XScale = latime;
                 // ObliquingAngle is stored in radians.
-                if (D(p, "oblic_grade") is { } og) stil.ObliquingAngle = og * Math.PI / CartusL;
+                if (D(p, "oblic_grade") is { } og) stil.ObliquingAngle = Rad(og);
                 if (T(p, "nume_nou").Length > 0) stil.Name = T(p, "nume_nou").Trim();
                 if (JsonCititor.Bool(p, "curent") == true) db.Textstyle = stil.ObjectId;
                 break;
@@ -127,8 +127,8 @@ internal static partial class Modificari {
                     cota = new DimStyleTableRecord();
                     // A new style starts as a copy of "din", or of the current dimension style
                     // when "din" is empty, so values not given here are inherited.
-                    var den = T(p, "din").Length > 0 ? ds[T(p, "din")] : db.Dimstyle;
-                    cota.CopyFrom((DimStyleTableRecord)tr.GetObject(den, OpenMode.ForRead));
+                    var stilSursa = T(p, "din").Length > 0 ? ds[T(p, "din")] : db.Dimstyle;
+                    cota.CopyFrom((DimStyleTableRecord)tr.GetObject(stilSursa, OpenMode.ForRead));
                     cota.Name = T(p, "nume").Trim();
                     ds.Add(cota);
                     tr.AddNewlyCreatedDBObject(cota, true);
@@ -144,11 +144,11 @@ internal static partial class Modificari {
                 if (JsonCititor.Intreg(p, "zecimale") is { } dz) cota.Dimdec = dz;
                 if (T(p, "stil_text").Length > 0)
                     cota.Dimtxsty = DinTabel(tr, db.TextStyleTableId, T(p, "stil_text"), "stilul de text");
-                string sab = T(p, "sageata_tip").Trim();
-                if (sab.Length > 0) {
-                    cota.Dimblk = sab.Equals("inchisa_plina", StringComparison.OrdinalIgnoreCase)
+                string tipSageata = T(p, "sageata_tip").Trim();
+                if (tipSageata.Length > 0) {
+                    cota.Dimblk = tipSageata.Equals("inchisa_plina", StringComparison.OrdinalIgnoreCase)
                         ? ObjectId.Null // vârful pe care-l știe toată lumea
-                        : SageataBloc(db, sab); // numele AutoCAD-ului (blocul _Dot, _Open...)
+                        : SageataBloc(db, tipSageata); // numele AutoCAD-ului (blocul _Dot, _Open...)
                     cota.Dimsah = false; // altfel contează săgețile separate, nu aceasta
                 }
                 if (JsonCititor.Bool(p, "curent") == true) {
@@ -229,7 +229,7 @@ internal static partial class Modificari {
         if (CuloareDin(p) is { } cul) l.Color = cul;
         if (GrosimeDin(p) is { } g) l.LineWeight = g;
         if (T(p, "tip_linie").Length > 0) l.LinetypeObjectId = DinTabel(tr, db.LinetypeTableId, T(p, "tip_linie"), "tipul de linie");
-        if (JsonCititor.Bool(p, "tiparit") is { } tip) l.IsPlottable = tip;
+        if (JsonCititor.Bool(p, "tiparit") is { } tiparit) l.IsPlottable = tiparit;
         // "pornit" is the opposite of IsOff.
         if (JsonCititor.Bool(p, "pornit") is { } por) l.IsOff = !por;
         if (JsonCititor.Bool(p, "inghetat") is { } inh) l.IsFrozen = inh;
@@ -245,7 +245,7 @@ internal static partial class Modificari {
         if (!nume.StartsWith("_")) nume = "_" + nume;
         // The previous DIMBLK is kept so the finally block can put it back. An empty value is
         // restored as ".", which resets DIMBLK to the default arrow.
-        var formularul = Application.GetSystemVariable("DIMBLK") as string;
+        var dimblkVechi = Application.GetSystemVariable("DIMBLK") as string;
         try {
             // Setting DIMBLK is what brings the arrow block into the drawing. A name AutoCAD does
             // not know makes this throw, and the error is reported with the arrow name.
@@ -258,7 +258,7 @@ internal static partial class Modificari {
             // A failure while restoring DIMBLK is swallowed, so it cannot hide the exception from
             // the set or the block found after it.
             try {
-                Application.SetSystemVariable("DIMBLK", string.IsNullOrEmpty(formularul) ? "." : formularul);
+                Application.SetSystemVariable("DIMBLK", string.IsNullOrEmpty(dimblkVechi) ? "." : dimblkVechi);
             }
             catch { }
         }
@@ -277,7 +277,7 @@ internal static partial class Modificari {
         // An empty "tipuri" list means every kind in TipuriImport.
         if (tipuri.Count == 0) tipuri = TipuriImport.ToList();
         var nume = Texte(p, "nume");
-        var suprascrieBool = JsonCititor.Bool(p, "suprascrie") ?? false;
+        var suprascrie = JsonCititor.Bool(p, "suprascrie") ?? false;
         var note = new List<string>();
 
         // The source is opened without default content and no document. CloseInput(true) reads the
@@ -305,7 +305,7 @@ internal static partial class Modificari {
             // A record is taken when no names were given or one of them matches. Without
             // suprascrie, it must also be absent from the destination.
             foreach (var (n, id) in Intrari(ot, src, blocuri: tip == "blocuri"))
-                if ((nume.Count == 0 || nume.Any(x => Potriveste(n, x))) && (suprascrieBool || !existente.Contains(n)))
+                if ((nume.Count == 0 || nume.Any(x => Potriveste(n, x))) && (suprascrie || !existente.Contains(n)))
                     ids.Add(id);
             // When nothing is selected, no clone is attempted for this kind.
             if (ids.Count == 0) { note.Add($"{tip}: nimic nou"); continue; }
@@ -315,7 +315,7 @@ internal static partial class Modificari {
                 // replaced; without it, they are kept.
                 sursa.WblockCloneObjects(
                     ids, dest, new IdMapping(),
-                    suprascrieBool ? DuplicateRecordCloning.Replace : DuplicateRecordCloning.Ignore, false);
+                    suprascrie ? DuplicateRecordCloning.Replace : DuplicateRecordCloning.Ignore, false);
                 note.Add($"{tip}: {ids.Count} aduse");
             }
             catch (Exception ex) { note.Add($"{tip}: n-au venit ({ex.Message})"); }

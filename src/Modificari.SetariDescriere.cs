@@ -34,13 +34,13 @@ internal static partial class Modificari
             case "unitati":
             {
                 var schimb = new List<string>();
-                // The value is lowercased before the lookup, so the keys of Unitati_ must be
+                // The value is lowercased before the lookup, so the keys of UnitatiLungime must be
                 // lowercase to match.
                 string l = T(p, "lungime").Trim().ToLowerInvariant();
                 if (l.Length > 0)
                 {
-                    if (!SetariDesen.Unitati_.ContainsKey(l))
-                        throw new ArgumentException($"`lungime`: {string.Join(", ", SetariDesen.Unitati_.Keys)}");
+                    if (!SetariDesen.UnitatiLungime.ContainsKey(l))
+                        throw new ArgumentException($"`lungime`: {string.Join(", ", SetariDesen.UnitatiLungime.Keys)}");
                     schimb.Add($"unitatea {l}");
                 }
                 string fmt = T(p, "format").Trim().ToLowerInvariant();

@@ -70,19 +70,19 @@ namespace BriveTro.AutoCad
         w.Cheie("blocuri").Lista();
                 foreach (ObjectId oid in bt)
                 {
-                    var br = (BlockTableRecord)tr.GetObject(oid, OpenMode.ForRead);
+                    var btr = (BlockTableRecord)tr.GetObject(oid, OpenMode.ForRead);
                     // Skips layout records, anonymous blocks, external references and their
                     // dependent blocks, so only named blocks of this drawing are listed.
-                    if (br.IsLayout || br.IsAnonymous || br.IsFromExternalReference || br.IsDependent) continue;
-                    if (!f.Potriveste(br.Name)) continue;
+                    if (btr.IsLayout || btr.IsAnonymous || btr.IsFromExternalReference || btr.IsDependent) continue;
+                    if (!f.Potriveste(btr.Name)) continue;
                     var atrb = new List<string>();
-                    if (br.HasAttributeDefinitions)
-                        foreach (ObjectId aid in br)
+                    if (btr.HasAttributeDefinitions)
+                        foreach (ObjectId aid in btr)
                             if (tr.GetObject(aid, OpenMode.ForRead) is AttributeDefinition ad && !ad.Constant) atrb.Add(ad.Tag);
                     int nr = 0;
                     // If the reference ids cannot be collected, the insert count stays 0.
-                    try { nr = br.GetBlockReferenceIds(true, false).Count; } catch { }
-                    w.Obiect().Text("nume", br.Name).Intreg("inserari", nr).Bool("dinamic", br.IsDynamicBlock).Cheie("atribute").Lista();
+                    try { nr = btr.GetBlockReferenceIds(true, false).Count; } catch { }
+                    w.Obiect().Text("nume", btr.Name).Intreg("inserari", nr).Bool("dinamic", btr.IsDynamicBlock).Cheie("atribute").Lista();
                     foreach (var a in atrb) w.Text(a);
                     w.GataLista().GataObiect();
                 }
@@ -90,11 +90,11 @@ namespace BriveTro.AutoCad
         w.Cheie("xref").Lista();
                 foreach (ObjectId oid in bt)
                 {
-                    var br = (BlockTableRecord)tr.GetObject(oid, OpenMode.ForRead);
-                    if (!br.IsFromExternalReference) continue;
+                    var btr = (BlockTableRecord)tr.GetObject(oid, OpenMode.ForRead);
+                    if (!btr.IsFromExternalReference) continue;
                     // Only the file name of the reference path is returned, not its folder.
-                    w.Obiect().Text("nume", br.Name).Text("cale", System.IO.Path.GetFileName(br.PathName))
-                        .Bool("incarcat", !br.IsUnloaded).GataObiect();
+                    w.Obiect().Text("nume", btr.Name).Text("cale", System.IO.Path.GetFileName(btr.PathName))
+                        .Bool("incarcat", !btr.IsUnloaded).GataObiect();
                 }
         w.GataLista();
         // SymbolTable, baza comuna tuturor tabelelor cu nume: acelasi tipar, doar tabelul difera

@@ -120,7 +120,7 @@ internal static class SetariDesen
         }
     }
 
-    internal static readonly Dictionary<string, UnitsValue> Unitati_ = new()
+    internal static readonly Dictionary<string, UnitsValue> UnitatiLungime = new()
     {
         ["mm"] = UnitsValue.Millimeters,
         ["cm"] = UnitsValue.Centimeters,
@@ -170,7 +170,7 @@ internal static class SetariDesen
         // A value with no key in its map is written as its own text: the enum name for units and
         // the bare number for the formats.
         j.Obiect()
-            .Text("lungime", Cheie(Unitati_, db.Insunits))
+            .Text("lungime", Cheie(UnitatiLungime, db.Insunits))
             .Text("format", Cheie(FormateLungime, db.Lunits))
             .Intreg("zecimale", db.Luprec)
             .Text("unghi", Cheie(FormateUnghi, db.Aunits))
@@ -227,8 +227,8 @@ internal static class SetariDesen
         var n = 0;
         foreach (ObjectId id in tabel)
         {
-            var str = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
-            if (str.IsDependent)
+            var strat = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
+            if (strat.IsDependent)
             {
                 continue;
             }
@@ -239,13 +239,13 @@ internal static class SetariDesen
                 continue;
             }
             j.Obiect()
-                .Text("nume", str.Name)
-                .Text("culoare", Culoare(str.Color))
+                .Text("nume", strat.Name)
+                .Text("culoare", Culoare(strat.Color))
                 .Text("tip_linie", ((LinetypeTableRecord)tr.GetObject(
-                    str.LinetypeObjectId, OpenMode.ForRead)).Name);
+                    strat.LinetypeObjectId, OpenMode.ForRead)).Name);
             // For the negative markers the field becomes the text "implicită" instead of a number,
             // so "grosime_mm" can hold either type.
-            var mm = GrosimeMm(str.LineWeight);
+            var mm = GrosimeMm(strat.LineWeight);
             if (mm >= 0)
             {
                 j.Numar("grosime_mm", mm, 2);
@@ -255,13 +255,13 @@ internal static class SetariDesen
                 j.Text("grosime_mm", "implicită");
             }
             j
-                .Bool("tiparit", str.IsPlottable)
-                .Bool("pornit", !str.IsOff)
-                .Bool("inghetat", str.IsFrozen)
-                .Bool("blocat", str.IsLocked);
-            if (!string.IsNullOrEmpty(str.Description))
+                .Bool("tiparit", strat.IsPlottable)
+                .Bool("pornit", !strat.IsOff)
+                .Bool("inghetat", strat.IsFrozen)
+                .Bool("blocat", strat.IsLocked);
+            if (!string.IsNullOrEmpty(strat.Description))
             {
-                j.Text("descriere", str.Description);
+                j.Text("descriere", strat.Description);
             }
             j.GataObiect();
         }
@@ -410,13 +410,13 @@ internal static class SetariDesen
             .Text("comentarii", si.Comments)
             .Text("salvat_de", si.LastSavedBy)
             .Cheie("proprii").Obiect();
-        var ed = si.CustomProperties;
+        var proprii = si.CustomProperties;
         // The enumerator starts before the first entry, so MoveNext must run before Key and Value
         // are read.
-        while (ed.MoveNext())
+        while (proprii.MoveNext())
         {
-            j.Text(Convert.ToString(ed.Key)!,
-                Convert.ToString(ed.Value)!);
+            j.Text(Convert.ToString(proprii.Key)!,
+                Convert.ToString(proprii.Value)!);
         }
         j.GataObiect().GataObiect();
     }
