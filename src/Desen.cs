@@ -72,7 +72,7 @@ internal static class Desen
         try { cgeocs = Convert.ToString(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CGEOCS")) ?? ""; } catch { }
 
         using OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction();
-        LayerTableRecord strat = (LayerTableRecord)((Transaction)tr).GetObject(db.Clayer, OpenMode.ForRead);
+        LayerTableRecord strat = (LayerTableRecord)tr.GetObject(db.Clayer, OpenMode.ForRead);
         
         JsonScriitor j = new JsonScriitor().Obiect()
             .Text("fisier", System.IO.Path.GetFileName(doc.Name))
@@ -117,7 +117,7 @@ internal static class Desen
         LayerTableRecord stratCurent = (LayerTableRecord)tr.GetObject(db.Clayer, OpenMode.ForRead);
         
         List<LayerTableRecord> straturi = new List<LayerTableRecord>();
-        foreach (ObjectId id in (SymbolTable)tabelStraturi)
+        foreach (ObjectId id in tabelStraturi)
             straturi.Add((LayerTableRecord)tr.GetObject(id, OpenMode.ForRead));
         JsonScriitor j = new JsonScriitor().Obiect()
             // Intorcem si stratul curent, ca sa nu-l ceara clientul separat.
@@ -168,12 +168,12 @@ internal static class Desen
                 if (doarSelectia && !selectie!.Contains(id)) continue;
                 if (tr.GetObject(id, OpenMode.ForRead, false) is not BlockReference br) continue;
                 // Blocurile anonime (nume cu "*") sunt interne si nu se listeaza.
-                string numeDinamic = br.IsDynamicBlock ? ((BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead)).Name : ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Name;
+                string numeBloc = br.IsDynamicBlock ? ((BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead)).Name : ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Name;
                 // The anonymous-name test runs after the dynamic block's real name is resolved. A
                 // dynamic insert whose own definition is anonymous is therefore still listed,
                 // under its source block name.
-                if (numeDinamic.StartsWith("*", StringComparison.Ordinal)) continue;
-                if (!string.IsNullOrEmpty(cauta) && numeDinamic.IndexOf(cauta, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                if (numeBloc.StartsWith("*", StringComparison.Ordinal)) continue;
+                if (!string.IsNullOrEmpty(cauta) && numeBloc.IndexOf(cauta, StringComparison.OrdinalIgnoreCase) < 0) continue;
 
                 List<KeyValuePair<string, string>> atribute = new List<KeyValuePair<string, string>>();
                 foreach (ObjectId ida in br.AttributeCollection)
@@ -186,7 +186,7 @@ internal static class Desen
 
                 JsonScriitor it = j.Obiect()
                     .Text("handle", br.Handle.ToString())
-                    .Text("bloc", numeDinamic).Text("spatiu", spatiu).Text("strat", br.Layer)
+                    .Text("bloc", numeBloc).Text("spatiu", spatiu).Text("strat", br.Layer)
                     .Numar("x", br.Position.X, 4).Numar("y", br.Position.Y, 4).Numar("z", br.Position.Z, 4)
                     .Numar("rotatie_grade", br.Rotation * 180.0 / Math.PI, 2)
                     .Numar("scara_x", br.ScaleFactors.X, 4).Numar("scara_y", br.ScaleFactors.Y, 4)
@@ -371,28 +371,28 @@ internal static class Desen
                     // be computed, the key is omitted.
                     try { j.Numar("perimetru", curba.GetDistanceAtParameter(curba.EndParam) - curba.GetDistanceAtParameter(curba.StartParam), 4); } catch { }
 
-                    if (e is Polyline pl2d)
+                    if (e is Polyline polilinie)
                     {
-                        j.Intreg("nr_varfuri", pl2d.NumberOfVertices);
+                        j.Intreg("nr_varfuri", polilinie.NumberOfVertices);
                         if (cuVarfuri)
                         {
                             j.Cheie("varfuri").Lista();
                             // This flag is set while the vertices are written, so no separate pass
                             // over the bulges is needed.
                             bool areBombari = false;
-                            for (int i = 0; i < pl2d.NumberOfVertices; i++)
+                            for (int i = 0; i < polilinie.NumberOfVertices; i++)
                             {
-                                Point2d pt = pl2d.GetPoint2dAt(i);
+                                Point2d pt = polilinie.GetPoint2dAt(i);
                                 ScriePunct(j, pt.X, pt.Y);
                                 // Bulges are written only when at least one is nonzero. The
                                 // "bombari" list then lines up index by index with "varfuri".
-                                if (pl2d.GetBulgeAt(i) != 0) areBombari = true;
+                                if (polilinie.GetBulgeAt(i) != 0) areBombari = true;
                             }
                             j.GataLista();
                             if (areBombari)
                             {
                                 j.Cheie("bombari").Lista();
-                                for (int i = 0; i < pl2d.NumberOfVertices; i++) j.Numar(pl2d.GetBulgeAt(i), 4);
+                                for (int i = 0; i < polilinie.NumberOfVertices; i++) j.Numar(polilinie.GetBulgeAt(i), 4);
                                 j.GataLista();
                             }
                         }
@@ -598,8 +598,8 @@ internal static class Desen
         bool trunchiat = false;
         // The criteria pass runs only when "criteriu" is an object. Without it, only explicit
         // handles are selected.
-        bool arataCriteriu = p is not null && p.TryGetValue("criteriu", out object? cv) && cv is Dictionary<string, object?>;
-        if (arataCriteriu)
+        bool cuCriteriu = p is not null && p.TryGetValue("criteriu", out object? cv) && cv is Dictionary<string, object?>;
+        if (cuCriteriu)
         {
             Dictionary<string, object?> cr = (Dictionary<string, object?>)p!["criteriu"]!;
             string? stratCer = JsonCititor.Text(cr, "strat");
@@ -700,7 +700,7 @@ internal static class Desen
         j.Cheie("negasite").Lista();
         foreach (string h in nuGasite) j.Text(h);
         j.GataLista().Bool("zoom", zoomat);
-        if (arataCriteriu)
+        if (cuCriteriu)
         {
             j.Bool("trunchiat", trunchiat).Cheie("pe_tip").Obiect();
             foreach (KeyValuePair<string, int> kv in pe_tip) j.Intreg(kv.Key, kv.Value);
@@ -805,7 +805,7 @@ internal static class Desen
                 {
                     if (tr.GetObject(id, OpenMode.ForRead, false) is not Entity e) continue;
                     // Viewports are not counted as layer content.
-                    if (e is Autodesk.AutoCAD.DatabaseServices.Viewport) continue;
+                    if (e is Viewport) continue;
                     if (!Potriveste(e, strat, selectie, doarSelectia)) continue;
 
                     // The per-layer accumulator is created the first time a layer is seen.
@@ -1029,11 +1029,11 @@ internal static class Desen
     /// <summary>Textele (DBText, MText) din definitia blocului, transformate in coordonatele
     /// desenului; blocurile imbricate se parcurg pana la adancimea 2. Sursa raportata e
     /// inserarea de sus.</summary>
-    private static void BlocText(Transaction tr, BlockReference sus, BlockReference sursa, Matrix3d m, string spatiu,
+    private static void BlocText(Transaction tr, BlockReference sus, BlockReference inserare, Matrix3d m, string spatiu,
                                  int adinc, Func<Entity, string, string?, string?, Point3d, double, bool> adauga)
     {
         BlockTableRecord btr;
-        try { btr = (BlockTableRecord)tr.GetObject(sursa.BlockTableRecord, OpenMode.ForRead); }
+        try { btr = (BlockTableRecord)tr.GetObject(inserare.BlockTableRecord, OpenMode.ForRead); }
         catch { return; } // definitia nu se poate deschide
         // Xref and layout definitions are not read for text.
         if (btr.IsFromExternalReference || btr.IsLayout) return; // XREF si layout intreg: fara continut util citit

@@ -176,16 +176,16 @@ internal static class DesenPdf
         if (r.Desen != doc.Name)
             throw new InvalidOperationException("refacerea " + cod + " e a altui desen decît cel deschis acum");
         // „loturi" poate veni cu oricare lot.
-        { var ce = JsonCititor.Intreg(p, "loturi"); if (ce != null) r.Loturi = ce.Value; }
+        { var loturi = JsonCititor.Intreg(p, "loturi"); if (loturi != null) r.Loturi = loturi.Value; }
         // Felie deja facuta — sare curat (comanda batuta de doua ori).
         if (r.Facute.Contains(lotul.Value))
             return new JsonScriitor().Obiect().Intreg("create", 0).Bool("deja", true).Intreg("lot", lotul.Value)
                 .Intreg("loturi_facute", r.Facute.Count).Bool("gata", r.Loturi > 0 && r.Facute.Count >= r.Loturi).GataObiect().ToString();
 
         // UN lot = o singura tranzactie. Unitati: scara lotului.
-        var fp = Numar(p, "metri_pe_unitate") ?? 1.0;
+        var metriPeUnitate = Numar(p, "metri_pe_unitate") ?? 1.0;
         // Written as a negation so that NaN is rejected too.
-        if (!(fp > 0)) throw new ArgumentException("`metri_pe_unitate` trebuie să fie pozitiv");
+        if (!(metriPeUnitate > 0)) throw new ArgumentException("`metri_pe_unitate` trebuie să fie pozitiv");
         double e0 = 0, n0 = 0;
         // The offset is used only when the origin is exactly two doubles. Otherwise coordinates
         // are drawn without an offset.
@@ -194,11 +194,11 @@ internal static class DesenPdf
             && o2.Count == 2 && o2[0] is double est && o2[1] is double nord) { e0 = est; n0 = nord; }
         // scara linetype-ului DASHED, in unitatile desenului (ca LinetypeScale).
         var scara = Numar(p, "scara") ?? 0;
-        // Dash scale example: scara 500 with fp 1 on a metric drawing gives 500 / 1000 / 1 = 0.5.
+        // Dash scale example: scara 500 with metriPeUnitate 1 on a metric drawing gives 500 / 1000 / 1 = 0.5.
         // On an imperial drawing the same input gives 12.7, which matches the acad.lin pattern
         // that Intrerupt loads instead of acadiso.lin.
-        var ltScara = scara > 0 ? scara / 1000.0 / fp * (doc.Database.Measurement == MeasurementValue.Metric ? 1.0 : 25.4) : 1.0;
-        var chrono = System.Diagnostics.Stopwatch.StartNew();
+        var ltScara = scara > 0 ? scara / 1000.0 / metriPeUnitate * (doc.Database.Measurement == MeasurementValue.Metric ? 1.0 : 25.4) : 1.0;
+        var ceas = System.Diagnostics.Stopwatch.StartNew();
         // Only the first MaxErori messages are kept. The count in "create" stays exact.
         var erori = new List<string>();
         int create = 0;
@@ -211,9 +211,9 @@ internal static class DesenPdf
 
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             int idx = 0;
-            // The origin offset is added before dividing by fp, so plan metres become drawing
-            // units. Example: x = 10, e0 = 500000, fp = 0.001 gives X = 500010000.
-            Point3d P(double x, double y) => new((x + e0) / fp, (y + n0) / fp, 0.0);
+            // The origin offset is added before dividing by metriPeUnitate, so plan metres become drawing
+            // units. Example: x = 10, e0 = 500000, metriPeUnitate = 0.001 gives X = 500010000.
+            Point3d P(double x, double y) => new((x + e0) / metriPeUnitate, (y + n0) / metriPeUnitate, 0.0);
             foreach (var ov in ops)
             {
                 // The counter moves before the try, so skipped and failed operations keep their
@@ -222,7 +222,7 @@ internal static class DesenPdf
                 try
                 {
                     if (!(ov is Dictionary<string, object> op)) throw new ArgumentException("nu e un obiect");
-                    var e = Entitate(op, r, P, fp, scara, ltScara);
+                    var e = Entitate(op, r, P, metriPeUnitate, scara, ltScara);
                     if (e is null) continue;      // text gol — nimic, nici eroare
                     ms.AppendEntity(e);
                     tr.AddNewlyCreatedDBObject(e, true);
@@ -249,12 +249,12 @@ internal static class DesenPdf
         // Completion is known only once some batch has sent "loturi". It counts distinct batch
         // numbers, whatever their values.
         var gata = r.Loturi > 0 && r.Facute.Count >= r.Loturi;
-        Jurnal.Scrie("desen_pdf: " + cod + " lotul " + lotul + ": " + create + " create, " + erori.Count + " erori, " + chrono.ElapsedMilliseconds + " ms");
+        Jurnal.Scrie("desen_pdf: " + cod + " lotul " + lotul + ": " + create + " create, " + erori.Count + " erori, " + ceas.ElapsedMilliseconds + " ms");
         if (gata) Bulina.Anunta("Am refăcut desenul din PDF " + cod + " (" + r.Create.Count + " elemente). Se șterge tot cu „anulează” din chat.");
-        var sw = new JsonScriitor().Obiect().Intreg("create", create).Intreg("lot", lotul.Value)
-            .Intreg("loturi_facute", r.Facute.Count).Bool("gata", gata).Intreg("ms", chrono.ElapsedMilliseconds)
-            .Cheie("erori").Lista(); foreach (var s in erori) sw.Text(s); sw.GataLista();
-        return sw.GataObiect().ToString();
+        var w = new JsonScriitor().Obiect().Intreg("create", create).Intreg("lot", lotul.Value)
+            .Intreg("loturi_facute", r.Facute.Count).Bool("gata", gata).Intreg("ms", ceas.ElapsedMilliseconds)
+            .Cheie("erori").Lista(); foreach (var s in erori) w.Text(s); w.GataLista();
+        return w.GataObiect().ToString();
     }
 
     private static double? Numar(Dictionary<string, object>? p, string k)
@@ -374,8 +374,8 @@ internal static class DesenPdf
         var pts = new Point2dCollection();
         for (int k = 0; k < v.Count; k += 2)
         {
-            if (!(v[k] is double x && v[k + 1] is double yy)) return null;
-            var q = P(x, yy);
+            if (!(v[k] is double x && v[k + 1] is double y)) return null;
+            var q = P(x, y);
             var pq = new Point2d(q.X, q.Y);
             // Consecutive points closer than 1e-9 drawing units collapse into one.
             if (pts.Count > 0 && pts[pts.Count - 1].GetDistanceTo(pq) < 1e-9) continue;
@@ -388,9 +388,9 @@ internal static class DesenPdf
         double a = 0;
         for (int k = 0; k < pts.Count; k++)
         {
-            var x0 = pts[k]; var x1 = pts[(k + 1) % pts.Count];
+            var p0 = pts[k]; var p1 = pts[(k + 1) % pts.Count];
             // Shoelace sum: a is twice the signed area, so either winding is accepted.
-            a += x0.X * x1.Y - x1.X * x0.Y;
+            a += p0.X * p1.Y - p1.X * p0.Y;
         }
         var sw = pts.Cast<Point2d>().Max(z => z.X) - pts.Cast<Point2d>().Min(z => z.X);
         var sh = pts.Cast<Point2d>().Max(z => z.Y) - pts.Cast<Point2d>().Min(z => z.Y);
@@ -477,10 +477,10 @@ internal static class DesenPdf
     // Grosimile AutoCAD (in sute de milimetru).
     private static readonly int[] Grosimi = { 0, 5, 9, 13, 15, 18, 20, 25, 30, 35, 40, 50, 53, 60, 70, 80, 90, 100, 106, 120, 140, 158, 200, 211 };
 
-    private static Color? Culoare(string h)
+    private static Color? Culoare(string hex)
     {
         // Accepts "RRGGBB" with or without a leading "#". Anything else gives null.
-        var m = Regex.Match(h ?? "", "^#?([0-9a-fA-F]{2})([0-9a-fA-F]{2})([0-9a-fA-F]{2})$");
+        var m = Regex.Match(hex ?? "", "^#?([0-9a-fA-F]{2})([0-9a-fA-F]{2})([0-9a-fA-F]{2})$");
         return m.Success
             ? Color.FromRgb(Convert.ToByte(m.Groups[1].Value, 16), Convert.ToByte(m.Groups[2].Value, 16), Convert.ToByte(m.Groups[3].Value, 16))
             : null;
@@ -500,15 +500,15 @@ internal static class DesenPdf
         var db = doc.Database;
         // straturile refacerii (din cerere si din rulare) si cele cu prefixul
         // DALTELOR-PDF <cod> — NU prefixul DALTELOR-PDF al tuturor refacerilor
-        var noi = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var numeStraturi = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Names are normalised exactly as at creation, so they match the existing layers.
         if (p.TryGetValue("straturi", out var sl) && sl is List<object> slist)
-            foreach (var n in slist.OfType<string>()) noi.Add(NumeStrat(n));
+            foreach (var n in slist.OfType<string>()) numeStraturi.Add(NumeStrat(n));
         { lock (Rulari) if (Rulari.TryGetValue(cod, out var rr))
-                foreach (var c in rr.Categorii.Values) noi.Add(c.Nume); }
+                foreach (var c in rr.Categorii.Values) numeStraturi.Add(c.Nume); }
         var prefix = NumeStrat("DALTELOR-PDF " + cod);
-        int er = 0;
-        var toate = new HashSet<ObjectId>();
+        int sterse = 0;
+        var straturiTinta = new HashSet<ObjectId>();
         using (var tr = db.TransactionManager.StartTransaction())
         {
             var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
@@ -516,51 +516,51 @@ internal static class DesenPdf
             {
                 var lr = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
                 // AutoCAD layer names are case-insensitive, so the comparison is too.
-                if (noi.Contains(lr.Name) || (lr.Name + " ").StartsWith(prefix + " ", StringComparison.OrdinalIgnoreCase)) toate.Add(id);
+                if (numeStraturi.Contains(lr.Name) || (lr.Name + " ").StartsWith(prefix + " ", StringComparison.OrdinalIgnoreCase)) straturiTinta.Add(id);
             }
             // entitatile create de refacere, plus tot ce sta pe straturile-tinta
             // (resturile unei refaceri intrerupte)
-            var urma = new HashSet<ObjectId>();
+            var deSters = new HashSet<ObjectId>();
             { lock (Rulari) if (Rulari.TryGetValue(cod, out var rr2))
-                foreach (var cr in rr2.Create) { if (cr.IsValid && !cr.IsErased && cr.Database == db) urma.Add(cr); } }
+                foreach (var cr in rr2.Create) { if (cr.IsValid && !cr.IsErased && cr.Database == db) deSters.Add(cr); } }
             // Model space is scanned only when target layers exist. Other blocks and layouts are
             // not searched.
-            if (toate.Count > 0)
+            if (straturiTinta.Count > 0)
             {
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                 foreach (ObjectId id in ms)
-                    if (!urma.Contains(id) && tr.GetObject(id, OpenMode.ForRead, false) is Entity en && toate.Contains(en.LayerId)) urma.Add(id);
+                    if (!deSters.Contains(id) && tr.GetObject(id, OpenMode.ForRead, false) is Entity en && straturiTinta.Contains(en.LayerId)) deSters.Add(id);
             }
             int blocate = 0;
-            foreach (var id in urma)
+            foreach (var id in deSters)
             {
                 if (!(tr.GetObject(id, OpenMode.ForRead, false) is Entity e)) continue;
                 // Entities on locked layers are left in place and only counted.
                 if (((LayerTableRecord)tr.GetObject(e.LayerId, OpenMode.ForRead)).IsLocked) { blocate++; continue; }
-                e.UpgradeOpen(); e.Erase(); er++;
+                e.UpgradeOpen(); e.Erase(); sterse++;
             }
             tr.Commit();
             if (blocate > 0) Jurnal.Scrie("desen_pdf: " + blocate + " elemente pe straturi blocate, nesterse");
         }
         // straturile goale se purjeaza; stratul curent ramane
-        int sstr = 0;
+        int straturiSterse = 0;
         using (var tr = db.TransactionManager.StartTransaction())
         {
             // The current layer can never be erased, so it is kept out of the candidates.
-            var cand = new ObjectIdCollection(toate.Where(z => z != db.Clayer).ToArray());
+            var cand = new ObjectIdCollection(straturiTinta.Where(z => z != db.Clayer).ToArray());
             // Purge drops from the collection every layer that is still referenced, so only unused
             // layers are erased below.
             if (cand.Count > 0) db.Purge(cand);
             // A layer that cannot be erased is skipped, and the count includes only the ones
             // erased.
-            foreach (ObjectId id in cand) { try { tr.GetObject(id, OpenMode.ForWrite).Erase(); sstr++; } catch { } }
+            foreach (ObjectId id in cand) { try { tr.GetObject(id, OpenMode.ForWrite).Erase(); straturiSterse++; } catch { } }
             tr.Commit();
         }
         // The run is forgotten. Drawing again needs a fresh proposal, since the old one was used
         // up.
         lock (Rulari) Rulari.Remove(cod);
-        Jurnal.Scrie("desen_pdf: " + cod + " sters, " + er + " elemente, " + sstr + " straturi");
-        if (er > 0) Bulina.Anunta("Am șters desenul din PDF " + cod + ": " + er + " elemente.");
-        return new JsonScriitor().Obiect().Intreg("sterse", er).Intreg("straturi_sterse", sstr).GataObiect().ToString();
+        Jurnal.Scrie("desen_pdf: " + cod + " sters, " + sterse + " elemente, " + straturiSterse + " straturi");
+        if (sterse > 0) Bulina.Anunta("Am șters desenul din PDF " + cod + ": " + sterse + " elemente.");
+        return new JsonScriitor().Obiect().Intreg("sterse", sterse).Intreg("straturi_sterse", straturiSterse).GataObiect().ToString();
     }
 }

@@ -85,11 +85,11 @@ internal static class Parcele
     /// </summary>
     static Index Ia(Database db, bool refa, out bool dinCache)
     {
-        bool aDinCache;
+        bool aveaIndex;
         lock (Lacat)
         {
             var i = _idx;
-            aDinCache = i != null;
+            aveaIndex = i != null;
             // The database is compared by its unmanaged pointer.
             if (i != null && i.DbPtr == db.UnmanagedObject && !i.Murdar && !refa) { dinCache = true; return i; }
             // Handlers of the old index are removed before it is dropped, so its events no longer
@@ -98,7 +98,7 @@ internal static class Parcele
             _idx = null;
         }
 
-        if (aDinCache) GC.Collect();
+        if (aveaIndex) GC.Collect();
         var nou = Construieste(db);
         try
         {
@@ -247,8 +247,8 @@ internal static class Parcele
         for (int start = 0; start < toate.Count; start += 20000)
         using (var tr = db.TransactionManager.StartOpenCloseTransaction())
         {
-            int hMax = Math.Min(toate.Count, start + 20000);
-            for (int k = start; k < hMax; k++)
+            int sfarsit = Math.Min(toate.Count, start + 20000);
+            for (int k = start; k < sfarsit; k++)
             {
                 var id = toate[k];
                 if (id.IsErased) continue;
@@ -298,13 +298,13 @@ internal static class Parcele
                     try { c = tr.GetObject(id, OpenMode.ForRead, false) as Curve; }
                     catch { continue; }
                     var pl = c as Polyline;
-                    bool Inchis;
+                    bool inchis;
                     // A lightweight polyline also counts as closed when it has more than 2
                     // vertices and its last vertex is within 1e-6 of the first. A Polyline2d
                     // counts only by its Closed flag.
-                    if (pl != null) { int nv = pl.NumberOfVertices; Inchis = pl.Closed || (nv > 2 && pl.GetPoint2dAt(0).GetDistanceTo(pl.GetPoint2dAt(nv - 1)) < 1e-6); }
-                    else Inchis = ((Polyline2d)c).Closed;
-                    if (!Inchis) continue;
+                    if (pl != null) { int nv = pl.NumberOfVertices; inchis = pl.Closed || (nv > 2 && pl.GetPoint2dAt(0).GetDistanceTo(pl.GetPoint2dAt(nv - 1)) < 1e-6); }
+                    else inchis = ((Polyline2d)c).Closed;
+                    if (!inchis) continue;
 
                     var s = Strat(tr, c.LayerId, strat);
                     if (s.Exclus) { x.NrCladiri++; continue; }
@@ -345,11 +345,11 @@ internal static class Parcele
         // Textele cu nume de UAT capata numele uatului in care se afla.
         foreach (var n in x.Nume)
         {
-            Uat ba = null;
+            Uat celMaiMic = null;
             foreach (var u in x.Uaturi)
                 if (n.X >= u.X0 && n.X <= u.X1 && n.Y >= u.Y0 && n.Y <= u.Y1 && InPoligon(u.V, n.X, n.Y))
-                    if (ba == null || u.Arie < ba.Arie) ba = u;
-            if (ba != null && ba.Nume == null) { ba.Nume = n.Text; ba.Norm = n.Norm; }
+                    if (celMaiMic == null || u.Arie < celMaiMic.Arie) celMaiMic = u;
+            if (celMaiMic != null && celMaiMic.Nume == null) { celMaiMic.Nume = n.Text; celMaiMic.Norm = n.Norm; }
         }
 
         x.ConstruitMs = (int)ceas.ElapsedMilliseconds;
@@ -467,15 +467,15 @@ internal static class Parcele
     /// <summary>Ray casting. Punctele direct pe margine rar dau rezultat corect; nu conteaza.</summary>
     static bool InPoligon(double[] v, double x, double y)
     {
-        bool dedins = false; int nv = v.Length / 2;
+        bool inauntru = false; int nv = v.Length / 2;
         // j trails i, so the last edge closes from the last vertex back to the first. The division
         // runs only when the edge straddles y, so yj - yi is never zero there.
         for (int i = 0, j = nv - 1; i < nv; j = i++)
         {
             double xi = v[2 * i], yi = v[2 * i + 1], xj = v[2 * j], yj = v[2 * j + 1];
-            if ((yi > y) != (yj > y) && x < (xj - xi) * (y - yi) / (yj - yi) + xi) dedins = !dedins;
+            if ((yi > y) != (yj > y) && x < (xj - xi) * (y - yi) / (yj - yi) + xi) inauntru = !inauntru;
         }
-        return dedins;
+        return inauntru;
     }
 
     /// <summary>Aria cu semn a poligonului (formula Shoelace).</summary>
@@ -589,9 +589,9 @@ internal static class Parcele
         // (teren)" becomes "1084/16", and "322783." becomes "322783".
         var p0 = s.Split(SeparatoriText, StringSplitOptions.RemoveEmptyEntries);
         s = p0.Length > 0 ? p0[0] : "";
-        int fa = s.Length;
-        while (fa > 0 && !char.IsLetterOrDigit(s[fa - 1])) fa--;
-        return s.Substring(0, fa);
+        int lung = s.Length;
+        while (lung > 0 && !char.IsLetterOrDigit(s[lung - 1])) lung--;
+        return s.Substring(0, lung);
     }
 
     internal static string NormUat(string s)
@@ -638,12 +638,12 @@ internal static class Parcele
         p?.TryGetValue("numar", out oNumar);
         // JSON numbers arrive as double. This format prints 322783 as "322783" and 1234.5 as
         // "1234.5", with no exponent and no decimal comma.
-        string bruto = oNumar is double d ? d.ToString("0.##########", CultureInfo.InvariantCulture) : Convert.ToString(oNumar) ?? "";
-        if (string.IsNullOrWhiteSpace(bruto))
+        string brut = oNumar is double d ? d.ToString("0.##########", CultureInfo.InvariantCulture) : Convert.ToString(oNumar) ?? "";
+        if (string.IsNullOrWhiteSpace(brut))
             throw new ArgumentException("da `numar`: numarul cadastral sau topografic al parcelei (ex. 322783)");
-        var cerut = NormNumar(bruto);
+        var cerut = NormNumar(brut);
         if (cerut.Length == 0)
-            throw new ArgumentException("„" + bruto + "” nu contine un numar cadastral / topografic (ex. 322783 sau 1234/2/1)");
+            throw new ArgumentException("„" + brut + "” nu contine un numar cadastral / topografic (ex. 322783 sau 1234/2/1)");
         string uatCerut = NormUat(JsonCititor.Text(p, "uat"));
         if (uatCerut.Length == 0) uatCerut = null;
         bool arata = JsonCititor.Bool(p, "arata") ?? true;
@@ -657,7 +657,7 @@ internal static class Parcele
         if (x.NrBlocuri > 0) atentie.Add("desenul are " + x.NrBlocuri + " referinte de bloc / xref in spatiul model; textele din ele nu sint cautate");
 
         var uaturi = x.Uaturi.Where(u => u.Nume != null).ToList();
-        string identificat = null; bool? idGasit = null;
+        string identificat = null; bool? uatGasit = null;
         if (uatCerut != null)
         {
             if (uaturi.Count == 0) atentie.Add("desenul nu are contururi de UAT cu nume (straturi cu UAT / ADM); `uat` a fost ignorat");
@@ -674,24 +674,24 @@ internal static class Parcele
                     var incl = nume.Where(n => n.Contains(uatCerut) || uatCerut.Contains(n)).ToList();
                     if (incl.Count == 1) identificat = incl[0];
                 }
-                idGasit = identificat != null;
+                uatGasit = identificat != null;
             }
         }
 
-        var prefer = new List<Rezultat>();
-        var altent = new List<Rezultat>();
-        int taiate = 0; bool plafonat = false;
+        var cuParcela = new List<Rezultat>();
+        var faraParcela = new List<Rezultat>();
+        int citite = 0; bool plafonat = false;
         // A text matches only when one of its tokens equals the normalized number exactly. '/',
         // '-' and '.' are not separators, so "1084/16" is one token. When a requested UAT was not
         // identified, the search is skipped entirely and both lists stay empty.
-        if (idGasit != false && x.Cap.TryGetValue(cerut, out int urm))
+        if (uatGasit != false && x.Cap.TryGetValue(cerut, out int urm))
         {
             var vazute = new HashSet<string>();
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             for (int k = urm; k >= 0; k = x.PerUrm[k])
             {
                 // The cap counts texts that were read, before the UAT filter is applied.
-                if (taiate >= MaxEtichete) { plafonat = true; break; }
+                if (citite >= MaxEtichete) { plafonat = true; break; }
                 Entity e;
                 try { e = tr.GetObject(x.Texte[x.PerText[k]], OpenMode.ForRead, false) as Entity; }
                 catch { continue; }
@@ -699,53 +699,53 @@ internal static class Parcele
                 if (e is DBText dt) { txt = dt.TextString; pt = PunctText(dt); }
                 else if (e is MText mt) { txt = mt.Text; pt = mt.Location; }
                 else continue;
-                taiate++;
+                citite++;
                 var r = new Rezultat
                 {
                     Exacta = string.Equals(txt.Trim(), cerut, StringComparison.OrdinalIgnoreCase),
-                    EtId = ((DBObject)e).Handle.ToString(), EtText = txt, EtX = pt.X, EtY = pt.Y,
+                    EtId = e.Handle.ToString(), EtText = txt, EtX = pt.X, EtY = pt.Y,
                     Uat = UatLa(x, pt.X, pt.Y)
                 };
                 // When a UAT is identified, labels outside every named UAT are dropped.
                 if (identificat != null && (r.Uat == null || r.Uat.Norm != identificat)) continue;
                 r.Parcela = Contur(x, tr, pt.X, pt.Y);
-                if (r.Parcela == null) { altent.Add(r); continue; }
+                if (r.Parcela == null) { faraParcela.Add(r); continue; }
                 // Only the first label found inside a parcel is kept, and the walk goes newest
                 // text first.
                 if (!vazute.Add(r.Parcela.Handle)) continue;
-                prefer.Add(r);
+                cuParcela.Add(r);
             }
         }
         if (plafonat) atentie.Add("peste " + MaxEtichete + " texte contin acest numar; am cautat doar primele " + MaxEtichete + " (da si `uat`)");
 
         // Exact matches come first, then smaller parcels.
-        prefer = prefer.OrderBy(r => r.Exacta ? 0 : 1).ThenBy(r => r.Parcela.Arie).ToList();
-        bool trunchiat = prefer.Count > max;
-        if (trunchiat) prefer = prefer.Take(max).ToList();
-        if (altent.Count > max) altent = altent.Take(max).ToList();
+        cuParcela = cuParcela.OrderBy(r => r.Exacta ? 0 : 1).ThenBy(r => r.Parcela.Arie).ToList();
+        bool trunchiat = cuParcela.Count > max;
+        if (trunchiat) cuParcela = cuParcela.Take(max).ToList();
+        if (faraParcela.Count > max) faraParcela = faraParcela.Take(max).ToList();
 
         // ---- 2. evidentiere, cu motiv si verificare ---------------------
         bool evidentiat = false;
         string motiv = null;
         if (!arata) motiv = "arata:false";
-        else if (idGasit == false)
+        else if (uatGasit == false)
             motiv = "UAT-ul cerut nu exista in desen";
-        else if (prefer.Count == 0)
-            motiv = altent.Count > 0
+        else if (cuParcela.Count == 0)
+            motiv = faraParcela.Count > 0
                 ? "numarul e in desen, dar nu e in niciun contur inchis de parcela"
                 : "nicio parcela cu acest numar" + (identificat != null ? " in UAT-ul cerut" : "");
-        else if (prefer.Count > 1 && identificat == null)
-            motiv = prefer.Select(r => r.Uat?.Norm).Distinct().Count() > 1
+        else if (cuParcela.Count > 1 && identificat == null)
+            motiv = cuParcela.Select(r => r.Uat?.Norm).Distinct().Count() > 1
                 ? "mai multe parcele cu acest numar in UAT-uri diferite; spune UAT-ul"
                 : "mai multe parcele cu acest numar in acelasi UAT; spune UAT-ul ca sa le evidentiez pe toate";
         else
         {
-            var alese = prefer.Take(20).ToList();
-            var handle = alese.Select(r => r.Parcela.Handle).ToList();
+            var alese = cuParcela.Take(20).ToList();
+            var handles = alese.Select(r => r.Parcela.Handle).ToList();
             int marcate = 0;
-            try { var n = new List<string>(); marcate = Marcaje.Evidentiaza(doc, handle, culoare, n); Marcaje.Umple(doc, handle, culoare); }
+            try { marcate = Marcaje.Evidentiaza(doc, handles, culoare, new List<string>()); Marcaje.Umple(doc, handles, culoare); }
             catch (Exception e) { atentie.Add("evidentierea tranzitorie n-a mers (AutoCAD fara grafica?): " + e.Message); }
-            try { Desen.Selecteaza(doc, new Dictionary<string, object> { ["handles"] = handle.Cast<object>().ToList(), ["zoom"] = false }); }
+            try { Desen.Selecteaza(doc, new Dictionary<string, object> { ["handles"] = handles.Cast<object>().ToList(), ["zoom"] = false }); }
             catch (Exception e) { Jurnal.Scrie("parcela: selectia: " + e.Message); }
             double mX0 = double.MaxValue, mY0 = double.MaxValue, mX1 = double.MinValue, mY1 = double.MinValue;
             foreach (var r in alese)
@@ -762,9 +762,9 @@ internal static class Parcele
         // ---- 3. raspunsul -----------------------------------------------
         var w = new JsonScriitor().Obiect().Text("numar", cerut).Text("uat_cerut", uatCerut);
         // The value is null when no UAT was asked for or the drawing has no named UATs.
-        w.Cheie("uat_gasit"); if (idGasit == null) w.Nul(); else w.Bool(idGasit.Value);
+        w.Cheie("uat_gasit"); if (uatGasit == null) w.Nul(); else w.Bool(uatGasit.Value);
         w.Cheie("gasite").Lista();
-        foreach (var r in prefer)
+        foreach (var r in cuParcela)
         {
             var pc = r.Parcela; int i = pc.Idx;
             w.Obiect().Text("id", pc.Handle).Text("strat", pc.Strat).Text("uat", r.Uat?.Nume)
@@ -777,7 +777,7 @@ internal static class Parcele
         }
         w.GataLista().Bool("trunchiat", trunchiat);
         w.Cheie("fara_parcela").Lista();
-        foreach (var r in altent)
+        foreach (var r in faraParcela)
         {
             w.Obiect();
             Eticheta(w.Cheie("eticheta"), r);
@@ -786,7 +786,7 @@ internal static class Parcele
         }
         w.GataLista();
         // `uat_disponibile`: cind UAT-ul cerut nu e gasit, lista UAT-urilor din desen.
-        if (idGasit == false)
+        if (uatGasit == false)
         {
             w.Cheie("uat_disponibile").Lista();
             foreach (var z in uaturi.Select(u => u.Nume).Distinct().OrderBy(z => z, StringComparer.Ordinal).Take(100)) w.Text(z);
