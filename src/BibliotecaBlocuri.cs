@@ -21,18 +21,18 @@ static class BibliotecaBlocuri
     }
 
     static List<Piesa> _index;
-    static DateTime _la;
+    static DateTime _indexatLa;
 
     static IEnumerable<(string sursa, string cale)> Radacini()
     {
         // DesignCenter — din directorul Sample al instalării curente.
-        string aci = null;
+        string dosarAutoCad = null;
         // If the process path cannot be read, the DesignCenter source is skipped.
-        try { aci = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); }
+        try { dosarAutoCad = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName); }
         catch { }
-        if (aci != null && Directory.Exists(Path.Combine(aci, "Sample")))
+        if (dosarAutoCad != null && Directory.Exists(Path.Combine(dosarAutoCad, "Sample")))
         {
-            foreach (var d in Directory.GetDirectories(Path.Combine(aci, "Sample")))
+            foreach (var d in Directory.GetDirectories(Path.Combine(dosarAutoCad, "Sample")))
                 if (Directory.Exists(Path.Combine(d, "DesignCenter")))
                 {
                     yield return ("dc", Path.Combine(d, "DesignCenter"));
@@ -64,7 +64,7 @@ static class BibliotecaBlocuri
     {
         // The index is rebuilt at most every 10 minutes; an empty result is cached too, so files
         // added meanwhile appear only after expiry.
-        if (_index != null && (DateTime.UtcNow - _la).TotalMinutes < 10) return _index;
+        if (_index != null && (DateTime.UtcNow - _indexatLa).TotalMinutes < 10) return _index;
         var lst = new List<Piesa>();
         foreach (var (sursa, radacina) in Radacini())
         {
@@ -117,7 +117,7 @@ static class BibliotecaBlocuri
                 catch (Exception e) { Jurnal.Scrie("biblioteca blocuri: " + rel + ": " + e.Message); }
             }
         }
-        _index = lst; _la = DateTime.UtcNow;
+        _index = lst; _indexatLa = DateTime.UtcNow;
         Jurnal.Scrie("biblioteca blocuri: " + lst.Count + " piese");
         return lst;
     }
@@ -192,13 +192,13 @@ static class BibliotecaBlocuri
                 return p.Nume;
             }
             ObjectId srcId;
-            using (var tri = src.TransactionManager.StartOpenCloseTransaction())
+            using (var trSursa = src.TransactionManager.StartOpenCloseTransaction())
             {
-                var si = (BlockTable)tri.GetObject(src.BlockTableId, OpenMode.ForRead);
+                var btSursa = (BlockTable)trSursa.GetObject(src.BlockTableId, OpenMode.ForRead);
                 // The index can be up to 10 minutes old, so the block may have left the file
                 // since.
-                if (!si.Has(p.Bloc)) throw new InvalidOperationException("blocul „" + p.Bloc + "” nu mai e in " + p.Fisier);
-                srcId = si[p.Bloc];
+                if (!btSursa.Has(p.Bloc)) throw new InvalidOperationException("blocul „" + p.Bloc + "” nu mai e in " + p.Fisier);
+                srcId = btSursa[p.Bloc];
             }
             var ids = new ObjectIdCollection(); ids.Add(srcId);
             // With Ignore, records already in the drawing under the same name, such as layers or

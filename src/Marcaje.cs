@@ -63,14 +63,14 @@ namespace BriveTro.AutoCad
             var tm = Gi.TransientManager.CurrentTransientManager;
             var gasite = 0;
             // raza minimă: o fracțiune din înălțimea vederii curente
-            double pernaMin;
+            double razaMin;
             try
             {
                 using var vt = doc.Editor.GetCurrentView();
                 // Example: a view 120 units high gives a minimum radius of 2.
-                pernaMin = vt.Height / 60.0;
+                razaMin = vt.Height / 60.0;
             }
-            catch { pernaMin = 0; }
+            catch { razaMin = 0; }
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 foreach (var (handle, nivel) in elemente)
@@ -92,7 +92,7 @@ namespace BriveTro.AutoCad
                     var centru = new Point3d((ext.MinPoint.X + ext.MaxPoint.X) / 2.0,
                         (ext.MinPoint.Y + ext.MaxPoint.Y) / 2.0, 0);
                     // raza: 0.6 din latura cea mai lungă a extinderii, dar cel puțin raza minimă
-                    var raza = Math.Max(pernaMin, 0.6 * Math.Max(ext.MaxPoint.X - ext.MinPoint.X,
+                    var raza = Math.Max(razaMin, 0.6 * Math.Max(ext.MaxPoint.X - ext.MinPoint.X,
                         ext.MaxPoint.Y - ext.MinPoint.Y));
                     // A point-like object with zero extents and no readable view would give radius
                     // 0, so 1 is used instead.

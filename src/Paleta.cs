@@ -158,10 +158,10 @@ namespace BriveTro.AutoCad
             {
                 // A separate, writable user data folder under LocalAppData, instead of the default
                 // folder next to the host executable.
-                string rddata = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                string dosarDate = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "BriveTro", "WebView2-AutoCAD");
-                string dll = System.IO.Path.GetDirectoryName(typeof(Paleta).Assembly.Location);
-                foreach (string dir in new[] { dll, System.IO.Path.Combine(dll, "runtimes", "win-x64", "native") })
+                string dosarAddin = System.IO.Path.GetDirectoryName(typeof(Paleta).Assembly.Location);
+                foreach (string dir in new[] { dosarAddin, System.IO.Path.Combine(dosarAddin, "runtimes", "win-x64", "native") })
                 {
                     // The loader is looked for next to the add-in, then in the
                     // runtimes/win-x64/native layout used by the NuGet package.
@@ -179,7 +179,7 @@ namespace BriveTro.AutoCad
                 }
                 // A null browser folder selects the installed WebView2 Runtime. "--disable-gpu"
                 // makes the browser render without GPU acceleration.
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, rddata,
+                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dosarDate,
                     new CoreWebView2EnvironmentOptions("--disable-gpu"));
                 _web = new WebView2();
                 Radacina.Children.Clear();
@@ -216,12 +216,12 @@ namespace BriveTro.AutoCad
                 Jurnal.Eroare("paleta.webview2", ex);
                 _web = null;
                 Radacina.Children.Clear();
-                StackPanel pod = new StackPanel { Margin = new Thickness(12) };
-                pod.Children.Add(Mesaj("Chatul nu poate rula aici (lipsește componenta WebView2 a Windows). Îl poți folosi în browser, cu același cont."));
+                StackPanel panou = new StackPanel { Margin = new Thickness(12) };
+                panou.Children.Add(Mesaj("Chatul nu poate rula aici (lipsește componenta WebView2 a Windows). Îl poți folosi în browser, cu același cont."));
                 Button bt = new Button { Content = "Deschide chatul în browser", Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
                 bt.Click += (o, a) => { Deschide(AdresaPortalului + "/asistent"); };
-                pod.Children.Add(bt);
-                Radacina.Children.Add(pod);
+                panou.Children.Add(bt);
+                Radacina.Children.Add(panou);
             }
         }
 

@@ -19,7 +19,7 @@ internal static class Panglica
     public static void Porneste()
     {
         if (ComponentManager.Ribbon != null)
-            Fa();
+            AdaugaFila();
         else
             ComponentManager.ItemInitialized += LaInitializare;
 
@@ -28,7 +28,7 @@ internal static class Panglica
         Application.SystemVariableChanged += (_, e) =>
         {
             if (string.Equals(e.Name, "WSCURRENT", StringComparison.OrdinalIgnoreCase))
-                Fa();
+                AdaugaFila();
         };
     }
 
@@ -38,15 +38,15 @@ internal static class Panglica
         // ribbon exists, then detaches so this path adds the tab only once.
         if (ComponentManager.Ribbon == null) return;
         ComponentManager.ItemInitialized -= LaInitializare;
-        Fa();
+        AdaugaFila();
     }
 
-    private static void Fa()
+    private static void AdaugaFila()
     {
         try
         {
             var ribbon = ComponentManager.Ribbon;
-            // Fa runs at startup and on every WSCURRENT change, so an existing tab is left alone
+            // AdaugaFila runs at startup and on every WSCURRENT change, so an existing tab is left alone
             // instead of being added twice.
             if (ribbon == null || ribbon.FindTab(IdTab) != null) return;
 
@@ -80,7 +80,7 @@ internal static class Panglica
         }
         catch (System.Exception ex)
         {
-            // Fa runs inside AutoCAD event handlers, so errors are logged rather than thrown into
+            // AdaugaFila runs inside AutoCAD event handlers, so errors are logged rather than thrown into
             // the host.
             Jurnal.Eroare("panglica", ex);
         }
@@ -90,7 +90,7 @@ internal static class Panglica
     /// mică = o linie, pentru comenzile de cont, care nu sunt punctul principal.</summary>
     private static RibbonButton Buton(string text, string comanda, string explicatie, bool mare)
     {
-        var b = new RibbonButton
+        return new RibbonButton
         {
             Text = text,
             ShowText = true,
@@ -105,7 +105,6 @@ internal static class Panglica
             CommandParameter = comanda,
             CommandHandler = new Comanda()
         };
-        return b;
     }
 
     /// <summary>Sigla, din resursele compilate în add-in; null dacă resursa lipsește

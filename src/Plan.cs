@@ -109,8 +109,8 @@ internal static class Plan
         lock (Propuneri)
         {
             // Expired proposals are purged on each new proposal, so abandoned ones do not pile up.
-            foreach (var vid in Propuneri.Where(z => z.Value.Exp < DateTime.UtcNow).Select(z => z.Key).ToList())
-                Propuneri.Remove(vid);
+            foreach (var idExpirat in Propuneri.Where(z => z.Value.Exp < DateTime.UtcNow).Select(z => z.Key).ToList())
+                Propuneri.Remove(idExpirat);
             Propuneri[id] = (p ?? new Dictionary<string, object?>(), DateTime.UtcNow.AddMinutes(ValabilaMinute), doc.Name);
         }
         Jurnal.Scrie("plan: propunere " + id);
@@ -194,11 +194,11 @@ internal static class Plan
         };
         Jurnal.Scrie("plan " + _activ.Id + ": aprobat in chat (" + tipuri.Count + " tipuri, " + max + " operatii, " + minute + " minute)");
         Bulina.Anunta("Plan aprobat: „" + titlu + "”, " + minute + " minute. Îl oprești cu ARCHASTARE.");
-        var work = new JsonScriitor().Obiect().Bool("aprobat", true).Text("plan", _activ.Id)
+        var raspuns = new JsonScriitor().Obiect().Bool("aprobat", true).Text("plan", _activ.Id)
             .Intreg("minute", minute).Intreg("max_elemente", max)
             .Cheie("tipuri").Lista();
-        foreach (var t in tipuri) work.Text(t);
-        return work.GataLista().GataObiect().ToString();
+        foreach (var t in tipuri) raspuns.Text(t);
+        return raspuns.GataLista().GataObiect().ToString();
     }
 
     /// <summary>Spune dacă planul activ acoperă operațiile cerute; dacă nu, dă motivul.</summary>

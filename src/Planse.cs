@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.PlottingServices;
-using Autodesk.AutoCAD.Runtime;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace BriveTro.AutoCad;
@@ -27,8 +26,7 @@ internal static class Planse
     private static string NumeFisier(string nume)
     {
         // Characters that are invalid in file names become '_'.
-        var fara = new string(nume.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
-        return fara + ".pdf";
+        return new string(nume.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray()) + ".pdf";
     }
 
     internal static string IaPlanse(Document doc, Dictionary<string, object?>? p)
@@ -66,25 +64,25 @@ internal static class Planse
 
         // Ce se tipărește: modelul dacă l-au cerut, ori toate planșele dacă nu s-a cerut
         // nimic anume, ori exact ce s-a cerut.
-        List<Info> fac;
+        List<Info> deTiparit;
         var erori = new List<string>();
         // With `model`, only the Model layout is printed, even if sheets were also named.
-        if (model) fac = layouturi.Where(x => x.Model).Take(1).ToList();
+        if (model) deTiparit = layouturi.Where(x => x.Model).Take(1).ToList();
         else if (cerute.Count == 0)
         {
-            fac = layouturi.Where(x => !x.Model).ToList();
+            deTiparit = layouturi.Where(x => !x.Model).ToList();
         }
         else
         {
             // Names match case-insensitively. Unknown names become errors, but the known ones are
             // still printed.
-            fac = layouturi.Where(x => cerute.Any(n => string.Equals(n, x.Nume, StringComparison.OrdinalIgnoreCase))).ToList();
+            deTiparit = layouturi.Where(x => cerute.Any(n => string.Equals(n, x.Nume, StringComparison.OrdinalIgnoreCase))).ToList();
             foreach (var n in cerute)
                 if (!layouturi.Any(x => string.Equals(n, x.Nume, StringComparison.OrdinalIgnoreCase)))
                     erori.Add(n + ": nu exista in desen");
         }
         // Nothing selected and no errors means the drawing has no paper layouts.
-        if (fac.Count == 0 && erori.Count == 0)
+        if (deTiparit.Count == 0 && erori.Count == 0)
             erori.Add("desenul n-are layout-uri de tiparit (doar Model): cere `model`");
 
         // A fresh folder per call keeps files from different calls apart.
@@ -104,7 +102,7 @@ internal static class Planse
             // With background plotting off, the plot finishes before the file check below.
             AcApp.SetSystemVariable("BACKGROUNDPLOT", 0);
 
-            foreach (var li in fac)
+            foreach (var li in deTiparit)
             {
                 // A failure on one sheet is recorded and the loop moves on to the next.
                 try
@@ -121,7 +119,7 @@ internal static class Planse
                         // restored in the finally block.
                         LayoutManager.Current.CurrentLayout = li.Nume;
                         settings = new PlotSettings(l.ModelType);
-                        ((RXObject)settings).CopyFrom(l);
+                        settings.CopyFrom(l);
                         var pv = PlotSettingsValidator.Current;
                         // The paper name is read before the device changes, because the new device
                         // may not offer it.
@@ -202,17 +200,17 @@ internal static class Planse
         Directory.CreateDirectory(iesire);
         // The base name comes from the document path, with invalid characters replaced. An empty
         // result becomes "desen".
-        var baza0 = Path.GetFileNameWithoutExtension(doc.Name ?? "");
-        foreach (var c in Path.GetInvalidFileNameChars()) baza0 = baza0.Replace(c, '_');
-        if (baza0.Trim().Length == 0) baza0 = "desen";
-        var dxf = Path.Combine(iesire, baza0 + ".dxf");
+        var baza = Path.GetFileNameWithoutExtension(doc.Name ?? "");
+        foreach (var c in Path.GetInvalidFileNameChars()) baza = baza.Replace(c, '_');
+        if (baza.Trim().Length == 0) baza = "desen";
+        var dxf = Path.Combine(iesire, baza + ".dxf");
         doc.Database.DxfOut(dxf, 16, DwgVersion.AC1032);
         var iesit = dxf;
         // DWG is produced by reading the DXF into a separate database with no document and saving
         // that database.
         if (fmt == "dwg")
         {
-            iesit = Path.Combine(iesire, baza0 + ".dwg");
+            iesit = Path.Combine(iesire, baza + ".dwg");
             using (var db = new Database(false, true))
             {
                 db.DxfIn(dxf, null);
@@ -224,7 +222,7 @@ internal static class Planse
         var fi = new FileInfo(iesit);
         var sw = new JsonScriitor().Obiect().Cheie("fisiere").Lista();
         // Exactly one of these is written: the file entry or the error.
-        if (fi.Exists && fi.Length > 0) sw.Obiect().Text("nume", baza0 + "." + fmt).Text("cale", iesit).GataObiect();
+        if (fi.Exists && fi.Length > 0) sw.Obiect().Text("nume", baza + "." + fmt).Text("cale", iesit).GataObiect();
         sw.GataLista().Cheie("erori").Lista();
         if (!fi.Exists || fi.Length <= 0) sw.Text(fmt.ToUpperInvariant() + "-ul n-a iesit");
         Jurnal.Scrie("ia_planse " + fmt + ": " + (fi.Exists ? fi.Length + " octeti" : "nimic"));

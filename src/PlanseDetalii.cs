@@ -77,14 +77,14 @@ namespace BriveTro.AutoCad
                     BlockReference cartus = null;
                     int max = 0;
                     // un bloc DALTELOR (standardul firmei) are intaietate fata de orice alt bloc cu atribute
-                    bool potrivit = false;
+                    bool cartusDALTELOR = false;
                     var desene = new List<Viewport>();
                     foreach (ObjectId oid in btr)
                     {
                         var obj = tr.GetObject(oid, OpenMode.ForRead, false);
                         // Viewport number 1 is the layout's own paper space view, not a drawing.
                         // The overall viewport is skipped as well.
-                        if (obj is Viewport v && v.Number != 1 && !IsOverall(v, btr, tr)) desene.Add(v);
+                        if (obj is Viewport v && v.Number != 1 && !EsteDeAnsamblu(v, btr, tr)) desene.Add(v);
                         else if (obj is BlockReference br && br.AttributeCollection.Count > 0)
                         {
                             bool esteDALTELOR = ((BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead))
@@ -93,15 +93,15 @@ namespace BriveTro.AutoCad
                             // is chosen, a non-DALTELOR block never replaces it. Among blocks of
                             // the same kind, only a strictly larger attribute count wins, so on a
                             // tie the first one met stays.
-                            if ((esteDALTELOR && !potrivit) || (esteDALTELOR == potrivit && br.AttributeCollection.Count > max))
-                            { cartus = br; max = br.AttributeCollection.Count; potrivit = esteDALTELOR; }
+                            if ((esteDALTELOR && !cartusDALTELOR) || (esteDALTELOR == cartusDALTELOR && br.AttributeCollection.Count > max))
+                            { cartus = br; max = br.AttributeCollection.Count; cartusDALTELOR = esteDALTELOR; }
                         }
                     }
                     if (cartus != null)
                     {
                         string numeBloc = ((BlockTableRecord)tr.GetObject(cartus.DynamicBlockTableRecord, OpenMode.ForRead)).Name;
                         w.Cheie("cartus").Obiect().Text("bloc", numeBloc).Text("handle", cartus.Handle.ToString())
-                            .Bool("daltelor", potrivit).Cheie("valori").Obiect();
+                            .Bool("daltelor", cartusDALTELOR).Cheie("valori").Obiect();
                         foreach (ObjectId aid in cartus.AttributeCollection)
                             if (tr.GetObject(aid, OpenMode.ForRead, false) is AttributeReference a)
                                 w.Text(a.Tag.ToLowerInvariant(), a.TextString);
@@ -150,7 +150,7 @@ namespace BriveTro.AutoCad
 
         // viewport-ul de ansamblu: primul viewport al planseului, la scara 1, cu vederea centrata
         // pe centrul lui de pe hartie
-        static bool IsOverall(Viewport vp, BlockTableRecord btr, Transaction tr)
+        static bool EsteDeAnsamblu(Viewport vp, BlockTableRecord btr, Transaction tr)
         {
             foreach (ObjectId oid in btr)
             {

@@ -34,14 +34,14 @@ namespace BriveTro.AutoCad
             string nume = Path.GetFileName(cale);
             // un sablon are cel mult 90 MB
             if (octeti > MaxOcteti) throw new ArgumentException(nume + " are " + Mb(octeti) + "; un sablon poate avea cel mult 90 MB");
-            string de = JsonCititor.Text(p, "nume");
+            string numeSablon = JsonCititor.Text(p, "nume");
             bool deschis = false;
             // An open drawing counts only by exact path, ignoring case. The warning then tells the
             // user that the copy on disk is sent, not unsaved changes.
             foreach (Document d in Application.DocumentManager) if (string.Equals(d.Database.Filename, cale, StringComparison.OrdinalIgnoreCase)) { deschis = true; break; }
             if (!Fisiere.Intreaba("Brivetro vrea să trimită în contul tău fișierul:\n" + cale + " (" + Mb(octeti) + ")\n\n"
                 + (deschis ? "E deschis acum în AutoCAD: pleacă versiunea SALVATĂ pe disc. Dacă ai modificări nesalvate, răspunde Nu, salvează-l (Ctrl+S) și cere din nou.\n\n" : "")
-                + "Îl leagă de șablonul tău personal „" + de + "”: desenele noi pot porni din el. Fișierul se păstrează cifrat în contul tău, ca documentele din dosare."))
+                + "Îl leagă de șablonul tău personal „" + numeSablon + "”: desenele noi pot porni din el. Fișierul se păstrează cifrat în contul tău, ca documentele din dosare."))
                 return new JsonScriitor().Obiect().Bool("trimis", false).Text("motiv", "omul a refuzat in AutoCAD").GataObiect().ToString();
             Jurnal.Scrie("sablon_urca: permis, " + octeti + " octeti");
             // This only checks and asks. The result carries the path, name and size, not the
@@ -94,11 +94,11 @@ namespace BriveTro.AutoCad
                 return new JsonScriitor().Obiect().Bool("deschis", false).Text("motiv", "omul a refuzat in AutoCAD").Text("fisier", nume).GataObiect().ToString();
             // Adding a document from a .dwt starts a new unsaved drawing based on it. The template
             // file itself is not opened.
-            Document dn = Application.DocumentManager.Add(cale);
-            Application.DocumentManager.MdiActiveDocument = dn;
-            Jurnal.Scrie("sablon_deschide: desen nou din " + Path.GetFileName(cale) + " -> " + dn.Name);
-            return new JsonScriitor().Obiect().Bool("deschis", true).Text("proiect", Path.GetFileNameWithoutExtension(dn.Name))
-                .Text("fisier", nume).Text("proiect_nou", Path.GetFileName(dn.Name)).GataObiect().ToString();
+            Document desenNou = Application.DocumentManager.Add(cale);
+            Application.DocumentManager.MdiActiveDocument = desenNou;
+            Jurnal.Scrie("sablon_deschide: desen nou din " + Path.GetFileName(cale) + " -> " + desenNou.Name);
+            return new JsonScriitor().Obiect().Bool("deschis", true).Text("proiect", Path.GetFileNameWithoutExtension(desenNou.Name))
+                .Text("fisier", nume).Text("proiect_nou", Path.GetFileName(desenNou.Name)).GataObiect().ToString();
         }
     }
 }
