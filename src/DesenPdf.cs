@@ -271,8 +271,8 @@ internal static class DesenPdf
         if (JsonCititor.Intreg(op, "c") is not { } cid) throw new ArgumentException("fără categorie `c`");
         if (!r.Categorii.TryGetValue(cid, out var cat)) throw new ArgumentException("categoria " + cid + " nu există");
         var col = Culoare(JsonCititor.Text(op, "col"));
-        var pts = op.TryGetValue("p", out var pt) && pt is List<object> pl
-            ? pl.Select(z => z is double d ? d : double.NaN).ToList() : null;
+        var pts = op.TryGetValue("p", out var pt) && pt is List<object> coordonate
+            ? coordonate.Select(z => z is double d ? d : double.NaN).ToList() : null;
         Entity e;
         switch (tip)
         {
@@ -282,14 +282,14 @@ internal static class DesenPdf
                 break;
             case "p":
                 if (pts == null || pts.Count < 4 || pts.Count % 2 != 0 || pts.Any(double.IsNaN)) throw new ArgumentException("polilinia vrea perechi de coordonate");
-                var pl2 = new Polyline(pts.Count / 2);
+                var pl = new Polyline(pts.Count / 2);
                 for (int i = 0; i < pts.Count; i += 2)
                 {
                     var q = P(pts[i], pts[i + 1]);
-                    pl2.AddVertexAt(i / 2, new Point2d(q.X, q.Y), 0, 0, 0);
+                    pl.AddVertexAt(i / 2, new Point2d(q.X, q.Y), 0, 0, 0);
                 }
-                pl2.Closed = JsonCititor.Intreg(op, "z") == 1;
-                e = pl2;
+                pl.Closed = JsonCititor.Intreg(op, "z") == 1;
+                e = pl;
                 break;
             case "o":
                 if (pts == null || pts.Count != 3 || pts.Any(double.IsNaN) || pts[2] <= 0) throw new ArgumentException("cercul vrea [cx, cy, r>0]");

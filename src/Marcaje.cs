@@ -260,8 +260,8 @@ namespace BriveTro.AutoCad
         {
             var elemente = new List<(string, string)>();
             // Only a list of dictionaries is read. Other entries and empty handles are dropped.
-            if (p.TryGetValue("elemente", out var v) && v is List<object> er)
-                foreach (var x in er.OfType<Dictionary<string, object>>())
+            if (p.TryGetValue("elemente", out var v) && v is List<object> lista)
+                foreach (var x in lista.OfType<Dictionary<string, object>>())
                 {
                     var h = JsonCititor.Text(x, "handle");
                     if (h.Length > 0) elemente.Add((h, JsonCititor.Text(x, "nivel")));

@@ -169,14 +169,14 @@ internal static partial class Modificari
                 break;
             case "hasura":
             {
-                var d = Ent(db, tr, o.Handles[0], OpenMode.ForRead);
+                var contur = Ent(db, tr, o.Handles[0], OpenMode.ForRead);
                 var h = new Hatch();
                 string idH = Adauga(db, tr, h, p);   // adaugat INAINTE de AppendLoop
                 h.SetHatchPattern(HatchPatternType.PreDefined,
                     (T(p, "model").Trim().Length > 0 ? T(p, "model").Trim() : "SOLID").ToUpperInvariant());
                 if (D(p, "scara") is double sc && sc > 0) h.PatternScale = sc;
                 h.Associative = true;
-                h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { d.ObjectId });
+                h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { contur.ObjectId });
                 h.EvaluateHatch(true);
                 o.Handles.Add(idH);
                 break;

@@ -131,8 +131,8 @@ internal static partial class Modificari
     /// <summary>Peretele sub punctul dat (între fețele lui, cu toleranța `tol`), cel mai apropiat de ax.</summary>
     private static (Seg s, double pozLung)? SegSub(IEnumerable<Seg> segs, Point2d q, double tol)
     {
-        (Seg, double)? cel = null;
-        double minL = double.MaxValue;
+        (Seg, double)? celMaiAproape = null;
+        double distMin = double.MaxValue;
         foreach (var s in segs)
         {
             var rel = q - s.S;
@@ -143,9 +143,9 @@ internal static partial class Modificari
             // Where walls overlap, as at corners, the wall whose mid-line between the faces is
             // nearest wins. For dA = 0 and dB = -0.25 the mid-line is at -0.125.
             double dist = Math.Abs(lat - (s.DA + s.DB) / 2);
-            if (dist < minL) { minL = dist; cel = (s, lung); }
+            if (dist < distMin) { distMin = dist; celMaiAproape = (s, lung); }
         }
-        return cel;
+        return celMaiAproape;
     }
 
     // ---------------- DESCRIERE ----------------
@@ -171,9 +171,9 @@ internal static partial class Modificari
             case "fereastra":
                 var p0 = PuncteM(p, "punct", f, 1)[0];
                 double latime = M(p, "latime", o.Tip == "usa" ? 0.90 : 1.20, f);
-                var all = SegmenteSalvate(db, tr).Concat(_peretiNoi);
+                var pereti = SegmenteSalvate(db, tr).Concat(_peretiNoi);
                 // The tolerance is 5 cm, converted to drawing units.
-                var gasit = SegSub(all, p0, 0.05 * f);
+                var gasit = SegSub(pereti, p0, 0.05 * f);
                 if (gasit == null) throw new ArgumentException("niciun perete desenat de Daltelor sub punctul (" + Nr(p0.X / f) + "; " + Nr(p0.Y / f) + ") m");
                 var (s, lung) = gasit.Value;
                 // The opening must fit inside one segment. For example, L = 3, lung = 0.4 and

@@ -180,23 +180,23 @@ internal static partial class Modificari {
 
             case "stari_straturi":
                 var lsm = db.LayerStateManager;
-                string sn = T(p, "nume").Trim();
+                string numeStare = T(p, "nume").Trim();
                 const LayerStateMasks tot =
                     LayerStateMasks.On | LayerStateMasks.Frozen | LayerStateMasks.Locked
                     | LayerStateMasks.Plot | LayerStateMasks.LineType | LayerStateMasks.Color
                     | LayerStateMasks.LineWeight;
                 if (act == "salveaza") {
                     // Any state with the same name is deleted first, so saving overwrites it.
-                    if (lsm.HasLayerState(sn)) lsm.DeleteLayerState(sn);
+                    if (lsm.HasLayerState(numeStare)) lsm.DeleteLayerState(numeStare);
                     lsm.SaveLayerState(
-                        sn, tot, ObjectId.Null);
+                        numeStare, tot, ObjectId.Null);
                 }
                 else if (act == "restaureaza") {
                     // Restoring applies every property in the mask to the layers, with no viewport
                     // given.
-                    lsm.RestoreLayerState(sn, ObjectId.Null, 0, tot);
+                    lsm.RestoreLayerState(numeStare, ObjectId.Null, 0, tot);
                 }
-                else lsm.DeleteLayerState(sn);
+                else lsm.DeleteLayerState(numeStare);
                 break;
 
             case "curente":

@@ -22,8 +22,8 @@ internal static partial class Modificari
             throw new ArgumentException("dă `sectiune` (vezi daltelor_autocad_setari)");
         // Sections with no AutoCAD counterpart are checked before the known-section lookup. They
         // get their specific explanation instead of the generic unknown-section message.
-        if (FaraEchivalent.TryGetValue(sectiune, out string? f))
-            throw new ArgumentException($"„{sectiune}” n-are echivalent în AutoCAD: {f}");
+        if (FaraEchivalent.TryGetValue(sectiune, out string? explicatie))
+            throw new ArgumentException($"„{sectiune}” n-are echivalent în AutoCAD: {explicatie}");
         if (!ActiuniSetare.TryGetValue(sectiune, out var actiuni))
             throw new ArgumentException($"secțiune necunoscută „{sectiune}”; în AutoCAD: {string.Join(", ", ActiuniSetare.Keys)}");
         if (!actiuni.Contains(actiune))

@@ -218,9 +218,9 @@ namespace BriveTro.AutoCad
                 Radacina.Children.Clear();
                 StackPanel panou = new StackPanel { Margin = new Thickness(12) };
                 panou.Children.Add(Mesaj("Chatul nu poate rula aici (lipsește componenta WebView2 a Windows). Îl poți folosi în browser, cu același cont."));
-                Button bt = new Button { Content = "Deschide chatul în browser", Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
-                bt.Click += (o, a) => { Deschide(AdresaPortalului + "/asistent"); };
-                panou.Children.Add(bt);
+                Button buton = new Button { Content = "Deschide chatul în browser", Margin = new Thickness(0, 12, 0, 0), Padding = new Thickness(10, 4, 10, 4) };
+                buton.Click += (o, a) => { Deschide(AdresaPortalului + "/asistent"); };
+                panou.Children.Add(buton);
                 Radacina.Children.Add(panou);
             }
         }

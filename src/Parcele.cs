@@ -826,13 +826,13 @@ internal static class Parcele
                 // The width must fit both the box width and its height at the window aspect ratio.
                 // For example, a 100 x 50 box with aspect 1.6 gives 100, which becomes 130 wide
                 // and 81.25 high after the 1.3 margin.
-                double xs = Math.Max(x1 - x0, (y1 - y0) * asp);
+                double latime = Math.Max(x1 - x0, (y1 - y0) * asp);
                 // A box reduced to a single point still gets width 1 before the margin.
-                if (xs <= 0) xs = 1;
-                xs *= 1.3;
+                if (latime <= 0) latime = 1;
+                latime *= 1.3;
                 v.CenterPoint = new Point2d((x0 + x1) / 2, (y0 + y1) / 2);
-                v.Width = xs;
-                v.Height = xs / asp;
+                v.Width = latime;
+                v.Height = latime / asp;
                 doc.Editor.SetCurrentView(v);
             }
             return true;

@@ -107,7 +107,7 @@ internal static class Planse
                 // A failure on one sheet is recorded and the loop moves on to the next.
                 try
                 {
-                    var numFis = Path.Combine(iesire, NumeFisier(li.Nume));
+                    var caleFisier = Path.Combine(iesire, NumeFisier(li.Nume));
 
                     // Setările de tipar ale planșei se copiază și se trec pe DWG To PDF. Hârtia
                     // rămâne a planșei dacă driver-ul o are; altfel A3.
@@ -153,8 +153,8 @@ internal static class Planse
                     using (var eng = PlotFactory.CreatePublishEngine())
                     {
                         eng.BeginPlot(null, null);
-                        // One copy is plotted to file, to `numFis`.
-                        eng.BeginDocument(info, doc.Name, null, 1, true, numFis);
+                        // One copy is plotted to file, to `caleFisier`.
+                        eng.BeginDocument(info, doc.Name, null, 1, true, caleFisier);
                         using (var pageInfo = new PlotPageInfo())
                             eng.BeginPage(pageInfo, info, true, null);
                         eng.BeginGenerateGraphics(null);
@@ -164,9 +164,9 @@ internal static class Planse
                         eng.EndPlot(null);
                     }
 
-                    var fi = new FileInfo(numFis);
+                    var fi = new FileInfo(caleFisier);
                     // A missing or empty file counts as a failed sheet.
-                    if (fi.Exists && fi.Length > 0) fisiere.Add(new KeyValuePair<string, string>(li.Nume, numFis));
+                    if (fi.Exists && fi.Length > 0) fisiere.Add(new KeyValuePair<string, string>(li.Nume, caleFisier));
                     else erori.Add(li.Nume + ": PDF-ul n-a iesit");
                 }
                 catch (System.Exception ex)
