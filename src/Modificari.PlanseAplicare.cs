@@ -72,7 +72,7 @@ namespace BriveTro.AutoCad
                     // 200 mm on paper.
                     double fac = s / scara;                                   // desen → unități foaie (mm)
                     double wd = (b.X - a.X) * fac, hd = (b.Y - a.Y) * fac;    // cât se desenează pe hârtie
-                    var (latimeFoaie, inaltimeFoaie) = DimensiuneFoaie(tr, plansa);               // foaia întreagă, nu zona imprimabilă
+                    var (latimeFoaie, inaltimeFoaie) = DimensiuneFoaie(tr, plansa); // foaia întreagă, nu zona imprimabilă
                     // For a 420 x 297 sheet the zone spans x 25..405 and y 92..282, i.e. 380 x 190
                     // mm.
                     double xL = 25, xR = latimeFoaie - 15, yJos = 92, ySus = inaltimeFoaie - 15; // zona utilă deasupra cartușului
