@@ -104,7 +104,7 @@ namespace BriveTro.AutoCad
                 if (latime != null && latime.Value > 0) mt.Width = latime.Value;
                 double? rot = D(p, "rotatie_grade");
                 // The rotation is given in degrees; the entity needs radians.
-                if (rot != null) mt.Rotation = rot.Value * Math.PI / 180;
+                if (rot != null) mt.Rotation = Rad(rot.Value);
                 o.Handles.Add(Adauga(db, tr, mt, p));
                 mt.TextHeight = h;
                 return;

@@ -58,7 +58,7 @@ internal static partial class Modificari
                 var t = new DBText { Position = Pct(p, "x", "y"), TextString = T(p, "text") };
                 t.SetDatabaseDefaults(db);
                 t.Height = Cere(p, "inaltime");
-                if (D(p, "rotatie_grade") is double rg) t.Rotation = rg * Math.PI / 180.0;
+                if (D(p, "rotatie_grade") is double rg) t.Rotation = Rad(rg);
                 bool centrat = JsonCititor.Bool(p, "centrat") == true;
                 if (centrat)
                 {
@@ -114,7 +114,7 @@ internal static partial class Modificari
                     double gabarit = Math.Max(cutie.MaxPoint.X - cutie.MinPoint.X, cutie.MaxPoint.Y - cutie.MinPoint.Y);
                     if (gabarit > 1e-9) scara = marime / gabarit;
                 }
-                double rot = (D(p, "rotatie_grade") is double r ? r : 0) * Math.PI / 180.0;
+                double rot = Rad(D(p, "rotatie_grade") is double r ? r : 0);
                 // `ancora: centru` — punctul dat devine centrul cutiei piesei, nu colt.
                 if (T(p, "ancora") == "centru" && CutieBloc(tr, def) is Extents3d cut)
                 {
@@ -160,7 +160,7 @@ internal static partial class Modificari
                 // and the move second. centru_x and centru_y are required only when the rotation
                 // is non-zero.
                 if (D(p, "rotire_grade") is double grade && grade != 0)
-                    m *= Matrix3d.Rotation(grade * Math.PI / 180.0, Vector3d.ZAxis, new Point3d(Cere(p, "centru_x"), Cere(p, "centru_y"), 0));
+                    m *= Matrix3d.Rotation(Rad(grade), Vector3d.ZAxis, new Point3d(Cere(p, "centru_x"), Cere(p, "centru_y"), 0));
                 foreach (string h in o.Handles) Ent(db, tr, h, OpenMode.ForWrite).TransformBy(m);
                 break;
             }
